@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace GameloopFix;
+
+public sealed partial class MainWindow : Window
+{
+}

@@ -1,0 +1,3 @@
+namespace GameloopFix;
+
+public record PubgTarget(string Adb,string Serial,string Version,string Root);
