@@ -1,3 +1,4 @@
+using System.IO;
 namespace GameloopFix;
 
 public record SessionBenchmark(DateTime Time,int Samples,int FrameSamples,double? CpuAverage,double? FpsAverage,double? FrameP95,double? FrameP99,double? EmulatorMemoryPeak);

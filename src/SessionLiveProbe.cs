@@ -1,3 +1,4 @@
+using System.IO;
 namespace GameloopFix;
 
 public static class SessionLiveProbe

@@ -1,0 +1,170 @@
+using System.Text;
+using System.Text.Json;
+using Xunit;
+
+namespace GameloopFix.Tests;
+
+/// <summary>
+/// The backup journal's rules, through the program's Journal with a small host that holds one
+/// value, as the program's own SelfTests do.
+/// </summary>
+public class JournalTests : IDisposable
+{
+    sealed class Host : IChangeHost
+    {
+        public ValueState Value = new(false, "None", "");
+        public Exception? Fail;
+        public int Writes;
+        public ValueState Read(Change c) => Value;
+        public void Write(Change c, ValueState v) { if (Fail is not null) throw Fail; Writes++; Value = v; }
+    }
+
+    readonly string dir = Directory.CreateTempSubdirectory("journal-").FullName;
+    string File_ => Path.Combine(dir, "backups.json");
+    public void Dispose() => Directory.Delete(dir, true);
+    static ValueState Dword(int n) => new(true, "DWord", n.ToString());
+    static Change Set(int n, string module = "game-mode") => new() { Module = module, Target = "HKCU|64|Test", Name = "value", After = Dword(n) };
+
+    [Fact]
+    public void Repeat_writes_merge_keep_the_first_original_and_move_ownership()
+    {
+        var host = new Host { Value = Dword(4) };
+        var journal = new Journal(File_, host);
+        var first = Set(8, "studio");
+        Assert.True(journal.Apply(first));
+        Assert.Equal("applied", first.Status);
+        Assert.True(journal.Apply(Set(12, "resources")));
+        var entry = Assert.Single(journal.Entries);
+        Assert.Same(first, entry);
+        Assert.Equal(("resources", Dword(4), Dword(12)), (entry.Module, entry.Before, entry.After));
+        // Asking for the value already there is no change and makes no entry.
+        Assert.False(journal.Apply(Set(12)));
+        Assert.Single(journal.Entries);
+        journal.Restore(entry);
+        Assert.Equal((Dword(4), "restored"), (host.Value, entry.Status));
+    }
+
+    [Fact]
+    public void Stale_review_and_outside_change_are_refused_before_any_write()
+    {
+        var host = new Host { Value = Dword(8) };
+        var journal = new Journal(File_, host);
+        var stale = Set(1); stale.ExpectedBefore = Dword(12);
+        Assert.Throws<IOException>(() => journal.Apply(stale));
+        Assert.Empty(journal.Entries);
+        journal.Apply(Set(1));
+        host.Value = Dword(9);
+        // A repeat write over an outside value keeps the entry as it was.
+        Assert.Throws<IOException>(() => journal.Apply(Set(2)));
+        Assert.Equal(Dword(1), journal.Entries[0].After);
+        Assert.Throws<IOException>(() => journal.Restore(journal.Entries[0]));
+        Assert.Equal((Dword(9), "applied", 1), (host.Value, journal.Entries[0].Status, host.Writes));
+    }
+
+    [Fact]
+    public void Failed_write_is_saved_for_recovery_rethrown_and_restorable_after_reload()
+    {
+        var host = new Host { Value = Dword(4096) };
+        new Journal(File_, host).Apply(Set(1));
+        var journal = new Journal(File_, host);
+        host.Fail = new System.ComponentModel.Win32Exception(5);
+        var error = Assert.Throws<System.ComponentModel.Win32Exception>(() => journal.Apply(Set(12288)));
+        Assert.Equal(5, error.NativeErrorCode);
+        host.Fail = null;
+        var reloaded = new Journal(File_, host);
+        var entry = Assert.Single(reloaded.Entries);
+        Assert.Equal(("recovery-needed", Dword(1), Dword(4096)), (entry.Status, entry.PendingFrom, entry.Before));
+        Assert.NotEmpty(entry.Error);
+        reloaded.Restore(entry);
+        Assert.Equal(Dword(4096), host.Value);
+    }
+
+    [Fact]
+    public void Restore_closes_without_writing_when_the_original_is_back()
+    {
+        var host = new Host();
+        var journal = new Journal(File_, host);
+        var change = Set(1);
+        journal.Apply(change);
+        host.Value = new(false, "None", "");
+        journal.Restore(change);
+        Assert.Equal(("restored", 1), (change.Status, host.Writes));
+        // A second restore of a closed entry does nothing.
+        journal.Restore(change);
+        Assert.Equal(1, host.Writes);
+    }
+
+    [Fact]
+    public void Clear_completed_drops_only_restored_entries()
+    {
+        var host = new Host();
+        var journal = new Journal(File_, host);
+        var done = Set(1); journal.Apply(done); journal.Restore(done);
+        var active = new Change { Target = "HKCU|64|Other", Name = "value", After = Dword(3) };
+        journal.Apply(active);
+        journal.ClearCompleted();
+        Assert.Same(active, Assert.Single(journal.Entries));
+        Assert.Single(new Journal(File_, host).Entries);
+    }
+
+    [Fact]
+    public void Journal_file_defaults_a_missing_kind_and_refuses_an_unreadable_file()
+    {
+        File.WriteAllText(File_, """[{"Module":"old","Target":"t","Name":"n","Before":{"Exists":false,"Kind":"None","Data":""},"After":{"Exists":true,"Kind":"DWord","Data":"1"},"Status":"applied"}]""");
+        var entry = Assert.Single(new Journal(File_, new Host()).Entries);
+        Assert.Equal(("registry", Dword(1)), (entry.Kind, entry.After));
+        File.WriteAllText(File_, "invalid");
+        Assert.ThrowsAny<JsonException>(() => new Journal(File_, new Host()));
+    }
+
+    /// <summary>
+    /// A minimal save: the GVAS header and the graphics fields PubgGraphics requires, then one
+    /// byte that stands for the rest of the game's data.
+    /// </summary>
+    static byte[] Save(int quality, int fps, byte tail)
+    {
+        using var ms = new MemoryStream(); using var w = new BinaryWriter(ms);
+        w.Write("GVAS"u8); w.Write(2); w.Write(529); w.Write(new byte[100]);
+        foreach (var (name, value) in new[] { ("BattleRenderQuality", quality), ("LobbyRenderQuality", quality), ("ManorRenderQuality", quality), ("MainCityRenderQuality", quality), ("BattleFPS", fps), ("LobbyFPS", fps), ("MainCityFPS", fps) })
+        {
+            foreach (var s in new[] { name, "IntProperty" }) { var raw = Encoding.ASCII.GetBytes(s + "\0"); w.Write(raw.Length); w.Write(raw); }
+            w.Write(4); w.Write(0); w.Write((byte)0); w.Write(value);
+        }
+        w.Write(tail);
+        return ms.ToArray();
+    }
+    static ValueState State(byte[] bytes) => new(true, "PubgSave", Convert.ToBase64String(bytes));
+    static Change Graphics(byte[] reviewed, byte[] after) => new() { Module = "pubg-graphics", Kind = "pubg-save", Target = "fixture", Name = "Active.sav", ExpectedBefore = State(reviewed), After = State(after) };
+
+    [Fact]
+    public void Fresh_graphics_edit_keeps_later_game_bytes_and_refuses_other_changes()
+    {
+        var source = Save(3, 4, 0);
+        var host = new Host { Value = State(source) };
+        var journal = new Journal(File_, host);
+        journal.ApplyFreshPubg(Graphics(source, PubgGraphics.Edit(source, new(5, 5, 5, 5, null))));
+        // The game rewrites an unrelated byte; the next edit is reviewed against that save.
+        var played = Convert.FromBase64String(host.Value.Data); played[^1] = 7;
+        host.Value = State(played);
+        journal.ApplyFreshPubg(Graphics(played, PubgGraphics.Edit(played, new(6, 6, 6, 6, null))));
+        var entry = Assert.Single(journal.Entries);
+        Assert.Equal((State(source), State(played)), (entry.Before, Assert.Single(entry.Revisions)));
+        Assert.Equal(7, Convert.FromBase64String(host.Value.Data)[^1]);
+        // An After that changes more than graphics is refused, and so is a stale review.
+        var current = Convert.FromBase64String(host.Value.Data);
+        var sneaky = PubgGraphics.Edit(current, new(3, 3, 3, 3, null)); sneaky[^1] = 9;
+        Assert.Throws<IOException>(() => journal.ApplyFreshPubg(Graphics(current, sneaky)));
+        Assert.Throws<IOException>(() => journal.ApplyFreshPubg(Graphics(played, PubgGraphics.Edit(played, new(3, 3, 3, 3, null)))));
+        Assert.Equal(State(current), host.Value);
+        journal.Restore(entry);
+        Assert.Equal(State(source), host.Value);
+    }
+
+    [Fact]
+    public void Large_byte_values_are_summarised()
+    {
+        var text = StateDisplay.Format(new ValueState(true, "FileBytes", Convert.ToBase64String(new byte[10_000])));
+        Assert.True(text.Length < 150 && text.Contains("10,000"), text);
+        Assert.Equal(("Not read", "Not set (absent)", "5"), (StateDisplay.Format(null), StateDisplay.Format(new(false, "None", "")), StateDisplay.Format(Dword(5))));
+    }
+}
