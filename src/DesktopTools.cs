@@ -40,6 +40,9 @@ public sealed class DesktopTools : IDisposable {
         tray.ContextMenuStrip=c; tray.DoubleClick+=(_,_)=>owner.Dispatcher.Invoke(Show);
     }
     public void Show() { owner.Show(); owner.WindowState=WindowState.Normal; owner.Activate(); }
+    public void Status(string text) { if(owner is MainWindow m) m.ShowStatus(text); }
+    /// <summary>The targets are pages of this window; <paramref name="opened"/> runs once the page is shown.</summary>
+    public void LaunchApp(string target,Action opened) { Show(); if(owner is MainWindow m) m.OpenPage(target); opened(); }
     nint Hook(nint hwnd,int msg,nint w,nint l,ref bool handled) {
         // 786 is WM_HOTKEY and w carries the id given to RegisterHotKey; the monitor hotkey also
         // restores the main window first.

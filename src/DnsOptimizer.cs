@@ -18,9 +18,9 @@ public record DnsProvider(
     string Primary,
     string Secondary,
     string Category,
-    string Description,
-    string Icon,
-    string Accent);
+    string Detail,
+    string Symbol,
+    string Color);
 public record DnsBenchmark(
     DnsProvider Provider,
     double? QueryMs,
@@ -28,9 +28,17 @@ public record DnsBenchmark(
     int Successes,
     int Attempts,
     string Detail,
-    double? Min = null,
-    double? Max = null,
+    double? MinimumMs = null,
+    double? MaximumMs = null,
     double[]? Samples = null);
+/// <summary>An active IPv4 adapter; Id is NetworkInterface.Id (the interface GUID on Windows).</summary>
+public record AdapterChoice(string Id, string Name, string Description)
+{
+    // The adapter combos show the record itself, so this is the text the user sees.
+    public override string ToString() => $"{Name} · {Description}";
+}
+/// <summary>The "DnsConfig" state: Automatic is DHCP-assigned DNS with no servers.</summary>
+public record DnsConfig(bool Automatic, string[] Servers);
 
 /// <summary>Adapter-scoped DNS selection with UDP query and ping measurement.</summary>
 public static class DnsOptimizer

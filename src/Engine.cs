@@ -168,7 +168,7 @@ public sealed class Engine
         return plan;
     }
 
-    List<Change> GameMode(int value) => ["AutoGameModeEnabled", "AllowAutoGameMode"].Select(n => new Change { Module = "game-mode", Target = @"HKCU|64|Software\Microsoft\GameBar", Name = n, After = WindowsHost.Dword(value) }).ToList();
+    List<Change> GameMode(int value) => new[] { "AutoGameModeEnabled", "AllowAutoGameMode" }.Select(n => new Change { Module = "game-mode", Target = @"HKCU|64|Software\Microsoft\GameBar", Name = n, After = WindowsHost.Dword(value) }).ToList();
 
     /// <summary>
     /// Quarantines the detected emulator's cache files; with shaders, only the shader caches.

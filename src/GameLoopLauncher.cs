@@ -335,7 +335,15 @@ public static class GameLoopLauncher
         return selected;
     }
 
-    public static (GameLoopLaunchSelection Selected, string Arguments) GlobalLaunch(
+    /// <summary>The launch location already saved for this installation (chooser's "Shortcut location").</summary>
+    public static GameLoopLaunchSelection KeptShortcutSelection(GameLoopInstallation install) =>
+        Read(install) ?? throw new IOException("No working shortcut or executable is saved for this installation. Select its .exe.");
+
+    /// <summary>A user-picked executable, validated and saved. The selection record has no field for source.</summary>
+    public static GameLoopLaunchSelection ManualSelection(GameLoopInstallation install, string path, string source) =>
+        Save(path, install);
+
+    public static (GameLoopLaunchSelection Selection, string Arguments) GlobalLaunch(
         GameLoopInstallation install)
     {
         if (install.Edition != "GameLoop Global")
@@ -420,7 +428,7 @@ public static class GameLoopLauncher
         File.WriteAllText(TgbEnginePath, JsonSerializer.Serialize(saved));
     }
 
-    public static (GameLoopLaunchSelection Selected, string Arguments) TgbLaunch(
+    public static (GameLoopLaunchSelection Selection, string Arguments) TgbLaunch(
         GameLoopInstallation install)
     {
         if (install.Edition == "GameLoop Global")

@@ -17,6 +17,24 @@ public partial class App:Application{private System.Threading.Mutex? mutex;inter
 /// elevation or single-instance check.
 /// </summary>
 protected override void OnStartup(StartupEventArgs e){base.OnStartup(e);AutomaticAdbForThisLaunch=e.Args.Length==0 || (e.Args.Length==1&&e.Args[0]=="--elevated");if(Array.IndexOf(e.Args,"--uninstall-prepare")>=0){Shutdown(ReleaseMaintenance.PrepareUninstall(null));return;}if(Array.IndexOf(e.Args,"--enable-adb-on-install")>=0){Shutdown(InstallerAdb.RunInstaller());return;}if(Array.IndexOf(e.Args,"--verify-advanced-package")>=0){try{AdvancedOptimizationPackage.LoadVerified();AioRuntimesPackage.Verify();Shutdown(0);}catch{Shutdown(1);}return;}
+        // Test, probe and export switches also run before elevation, mutex and window. Their
+        // runners close windows before Shutdown(code); under OnLastWindowClose that first close
+        // would already end the app with 0 and the later code would be ignored.
+        int run=Array.FindIndex(e.Args,a=>a is "--self-test" or "--live-test" or "--keyboard-live" or "--hud-probe" or "--feature-probe" or "--runtime-probe" or "--runtime-read" or "--global-live" or "--graphics-live" or "--session-live" or "--qa-recovery" or "--export-brand");
+        if(run>=0){ShutdownMode=ShutdownMode.OnExplicitShutdown;switch(e.Args[run]){
+            case "--self-test":Shutdown(SelfTests.Run());break;
+            case "--live-test":Shutdown(LiveTests.Run());break;
+            case "--keyboard-live":Shutdown(KeyboardLiveProbe.Run());break;
+            case "--hud-probe":RunHudProbe();break;
+            case "--feature-probe":RunFeatureProbe(Array.IndexOf(e.Args,"--mutate")>=0);break;
+            case "--runtime-probe":RunRuntimeProbe();break;
+            case "--runtime-read":RunRuntimeRead();break;
+            case "--global-live":RunGlobalLive();break;
+            case "--graphics-live":RunGraphicsProbe();break;
+            case "--session-live":RunSessionProbe();break;
+            case "--qa-recovery":RunRecovery();break;
+            // The folder follows the switch; a missing folder or a failed export exits with 1.
+            default:try{BrandAssets.Export(e.Args[run+1]);Shutdown(0);}catch{Shutdown(1);}break;}return;}
         // Elevation is attempted only for a bare launch. The relaunch carries "--elevated", so it
         // can never loop back here even when it still lacks admin rights.
         if(e.Args.Length==0&&!WindowsHost.Admin){try{

@@ -105,9 +105,9 @@ public sealed partial class MainWindow : Window
         }
         if (verified && pubgTarget is not null)
         {
-            // Metrics are skipped because only the engine PID is shown in the verified-target
-            // line.
-            var runtime = GameLoopRuntime.Capture(pubgTarget.Root, includeMetrics: false);
+            // The cached capture is enough, because only the engine PID is shown in the
+            // verified-target line.
+            var runtime = GameLoopRuntime.Capture(pubgTarget.Root);
             var connection = T("Verified target: PUBG Mobile · version code " + pubgTarget.Version +
                 " · GameLoop Android " + pubgTarget.Serial + (runtime.EnginePid is { } engine ? " · main aow_exe.exe PID " + engine : ""), 11, "#8EADB9");
             connection.Margin = new Thickness(0, 8, 0, 0);
@@ -269,7 +269,7 @@ public sealed partial class MainWindow : Window
             // Missing values fall back to 0; the fallback is only used when connected, where
             // current is always non-null.
             int savedRate = (battle ? current?.BattleFps : current?.LobbyFps) ?? 0;
-            var rateChoices = PubgGraphics.Rates.Select(q => new GraphicsChoice(q.Name, q.V)).ToArray();
+            var rateChoices = PubgGraphics.Rates.Select(q => new GraphicsChoice(q.Label, q.Value)).ToArray();
             // A saved value with no known name is added at the head of the list under its raw
             // number, so the combo can show and keep it instead of appearing empty or forcing a
             // change.
@@ -282,7 +282,7 @@ public sealed partial class MainWindow : Window
                 v => pubgChoice = battle ? pubgChoice! with { BattleFps = v.Value } : pubgChoice! with { LobbyFps = v.Value },
                 connected && !graphicsBusy);
             int savedQuality = (battle ? current?.BattleQuality : current?.LobbyQuality) ?? 0;
-            var qualityChoices = PubgGraphics.Qualities.Select(q => new GraphicsChoice(q.Name, q.V)).ToArray();
+            var qualityChoices = PubgGraphics.Qualities.Select(q => new GraphicsChoice(q.Label, q.Value)).ToArray();
             if (connected && !qualityChoices.Any(q => q.Value == savedQuality))
                 qualityChoices = new[] { new GraphicsChoice("Keep unknown option (" + savedQuality + ")", savedQuality) }.Concat(qualityChoices).ToArray();
             GraphicsField(group, "Graphics quality", qualityChoices,
@@ -340,10 +340,10 @@ public sealed partial class MainWindow : Window
         // Shows a warning when any of the four saved values matches no named quality or rate,
         // matching the "Keep unknown option" entries added to the fields.
         if (current is not null &&
-            (!PubgGraphics.Qualities.Any(q => q.V == current.BattleQuality) ||
-             !PubgGraphics.Qualities.Any(q => q.V == current.LobbyQuality) ||
-             !PubgGraphics.Rates.Any(q => q.V == current.BattleFps) ||
-             !PubgGraphics.Rates.Any(q => q.V == current.LobbyFps)))
+            (!PubgGraphics.Qualities.Any(q => q.Value == current.BattleQuality) ||
+             !PubgGraphics.Qualities.Any(q => q.Value == current.LobbyQuality) ||
+             !PubgGraphics.Rates.Any(q => q.Value == current.BattleFps) ||
+             !PubgGraphics.Rates.Any(q => q.Value == current.LobbyFps)))
             guidancePanel.Children.Add(T("Some PUBG values in this save have no verified preset name. Their exact numbers are shown and can be kept unchanged while other fields are edited.", 11, "#DDB889"));
         // A null Separate means the flag is missing from the save, as distinct from an explicit
         // true or false.

@@ -172,6 +172,7 @@ public sealed partial class MainWindow : Window
     readonly List<Sample> sessionSamples = new();
     string profile = "Custom", category = "All"; readonly HashSet<string> selected = new();
     string networkComparisonTarget = "1.1.1.1";
+    string networkProbeTarget = "1.1.1.1";
     string networkSessionNote = "Ready · No network settings changed";
     RouteHop[] routeHops = Array.Empty<RouteHop>();
     string routeTarget = "";
@@ -191,7 +192,7 @@ public sealed partial class MainWindow : Window
     readonly Dictionary<string, System.Windows.Controls.Primitives.ToggleButton> featureSwitches = new();
     string optimizerSearch = "";
     readonly HashSet<string> optimizerAlreadySet = new();
-    readonly Dictionary<string, (DateTime Observed, bool Applied)> optimizerCurrentReadback = new();
+    readonly Dictionary<string, (DateTime When, bool Already)> optimizerCurrentReadback = new();
     string presentMonPath = System.IO.Path.Combine(AppContext.BaseDirectory, "Tools", "PresentMon-2.3.1-x64.exe");
     readonly ContentControl referencePageIcon = new();
     readonly TextBlock referenceFps = new() { Text = "— FPS", FontSize = 18, FontWeight = FontWeights.Bold, Foreground = Brush("#FFFFFF") };
@@ -199,6 +200,8 @@ public sealed partial class MainWindow : Window
     DateTime studioLastAutoSyncUtc = DateTime.MinValue;
     public MainWindow()
     {
+        // The Tick's automatic ADB step then writes backups.json through this window's journal.
+        InstallerAdb.Journal = engine.Journal;
         BuildShell();
         // Rebuilds the dashboard only when the width crosses 1200 in either direction, so ordinary
         // resizing on one side of the threshold never triggers a full re-navigation.
@@ -230,15 +233,18 @@ public sealed partial class MainWindow : Window
                 if (sessionPreferences.MiniHudEnabled) ShowMiniHud();
                 if (sessionPreferences.GameFpsEnabled) ShowGameFps();
             }
+            // The UI harness and the capture modes start once the window is up; RunUiHarness picks
+            // the capture mode itself.
+            if (Environment.GetCommandLineArgs().Any(a => a is "--ui-test" or "--reference-capture" or "--studio-only" or "--screenshots-only")) await RunUiHarness();
         };
         Closing += (_, e) =>
         {
             // Once shutdown has run, further Closing events must not repeat restore and dispose
             // work.
             if (quitting) return;
-            // Outside a tray Exit request or a UI test run, closing only hides the window, and the
-            // process keeps running in the tray.
-            if (!exitRequested && !Environment.GetCommandLineArgs().Contains("--ui-test"))
+            // Outside a tray Exit request or a UI test or capture run, closing only hides the
+            // window, and the process keeps running in the tray.
+            if (!exitRequested && !Environment.GetCommandLineArgs().Any(a => a is "--ui-test" or "--reference-capture" or "--studio-only" or "--screenshots-only"))
             {
                 e.Cancel = true;
                 Hide();
@@ -263,7 +269,7 @@ public sealed partial class MainWindow : Window
             try
             {
                 timer.Stop();
-                networkProbe?.Cancel(); analyzerCancel?.Cancel(); dnsCancel?.Cancel(); toolCancel?.Cancel(); rigCancel?.Cancel();
+                networkProbe?.Cancel(); analyzerCancel?.Cancel(); dnsCancel?.Cancel(); toolCancel?.Cancel(); rigCancel?.Cancel(); routeCancel?.Cancel(); comparisonCancel?.Cancel();
                 StopSession(false);
                 EndGameSessionOnExit();
                 // Priority changes recorded in the journal and not yet restored are put back
@@ -326,6 +332,8 @@ public sealed partial class MainWindow : Window
     void Fail(Exception ex) { engine.Log("ERROR " + ex.Message); Say("Action failed: " + ex.Message); MessageBox.Show(this, ex.Message, "GameloopFix — action failed", MessageBoxButton.OK, MessageBoxImage.Warning); }
     void Say(string s) => status.Text = s;
     internal void OpenDashboard() => Navigate("Dashboard");
+    internal void OpenPage(string name) => Navigate(name);
+    internal void ShowStatus(string text) => Say(text);
     StackPanel Card(string heading, string? description = null) =>
         PremiumCard(heading, description, PageIcon(heading));
     static WrapPanel Row(Panel parent) { var r = new WrapPanel(); parent.Children.Add(r); return r; }

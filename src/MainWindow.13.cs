@@ -8,6 +8,8 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using LibreHardwareMonitor.Hardware;
 using Microsoft.Win32;
+using WpfHorizontalAlignment = System.Windows.HorizontalAlignment;
+using WpfVerticalAlignment = System.Windows.VerticalAlignment;
 
 namespace GameloopFix
 {
@@ -167,6 +169,38 @@ namespace GameloopFix
             File.WriteAllLines(dialog.FileName, new[] { "time,cpu_percent,ram_percent,ram_gb,emulator_mb,gpu_usage_percent,system_volume_active_percent,download_bytes_sec,upload_bytes_sec,uptime_sec,disk_free_gb,disk_total_gb,cpu_temp_c,gpu_temp_c,application_present_fps,frame_interval_ms,cpu_source,cpu_temp_source,gpu_temp_source,frame_source,ram_available_gb,ram_total_gb,commit_gb,commit_limit_gb,process_count,thread_count,handle_count,gameloop_running,sensor_age_sec,counter_source" }
                 .Concat(samples.Select(s => $"{s.Time:O},{U(s.Cpu)},{U(s.RamPercent)},{U(s.RamGb)},{U(s.EmulatorMb)},{U(s.Gpu)},{U(s.Disk)},{U(s.DownBps)},{U(s.UpBps)},{U(s.UptimeSeconds)},{U(s.DiskFreeGb)},{U(s.DiskTotalGb)},{U(s.CpuTemp)},{U(s.GpuTemp)},{U(s.Fps)},{U(s.FrameMs)},{C(s.CpuSource)},{C(s.CpuTempSource)},{C(s.GpuTempSource)},{C(s.FpsSource)},{U(s.RamAvailableGb)},{U(s.RamTotalGb)},{U(s.CommitGb)},{U(s.CommitLimitGb)},{s.ProcessCount},{s.ThreadCount},{s.HandleCount},{s.EmulatorRunning},{U(s.SensorAgeSeconds)},{C(s.CounterSource)}")));
             Say("Measured samples and reading sources exported.");
+        }
+
+        /// <summary>
+        /// A number cell in invariant culture; a missing reading is an empty cell, never 0.
+        /// </summary>
+        static string U(double? value) => value?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "";
+        /// <summary>
+        /// A quoted text cell with inner quotes doubled, so a source holding commas (PresentMon
+        /// messages) stays one column; CsvFields.Parse reads it back.
+        /// </summary>
+        static string C(string text) => "\"" + text.Replace("\"", "\"\"") + "\"";
+
+        static string BaselinePath => Path.Combine(WindowsHost.StateDir, "session-baseline.json");
+
+        private void SaveBaseline()
+        {
+            // The same two-frame-sample floor as Compare, so a baseline that can never be compared
+            // is not saved.
+            if (lastBenchmark is not { FrameSamples: >= 2 }) throw new IOException("Record a session with at least two real GameLoop frame samples before saving a baseline.");
+            Directory.CreateDirectory(WindowsHost.StateDir);
+            File.WriteAllText(BaselinePath, JsonSerializer.Serialize(lastBenchmark));
+            engine.Log("Performance baseline saved: " + BaselinePath);
+            Say("Last recording saved as baseline.");
+            // Rebuilding the page shows Saved in the BASELINE tile.
+            Navigate(page);
+        }
+
+        private void CompareBaseline()
+        {
+            if (lastBenchmark is null) throw new IOException("Complete a recording before comparing it with the baseline.");
+            var baseline = JsonSerializer.Deserialize<SessionBenchmark>(File.ReadAllText(BaselinePath)) ?? throw new IOException("The saved baseline is unreadable.");
+            ShowText("Compare with baseline", SessionComparison.Compare(baseline, lastBenchmark));
         }
 
         private void PerformanceRecordingCard()

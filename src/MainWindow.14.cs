@@ -1,4 +1,3 @@
-using GameloopFix.Telemetry;
 using Microsoft.Win32;
 using System.Diagnostics;
 using System.IO;
@@ -167,7 +166,7 @@ public sealed partial class MainWindow : Window
             // 1024 so that an idle link does not fill the chart. Count-like metrics scale to 15%
             // above their own peak with a floor of 1. Temperatures use a fixed 125 scale and the
             // rest a fixed 100 percent.
-            double maxValue = metric is "down" or "up" ? Math.Max(1024, visible.Select(a => a.NetDown + a.NetUp).DefaultIfEmpty().Max() * 1.15)
+            double maxValue = metric is "down" or "up" ? Math.Max(1024, visible.Select(a => (a.DownBps ?? 0) + (a.UpBps ?? 0)).DefaultIfEmpty().Max() * 1.15)
                 : metric is "fps" or "frame-ms" or "emulator" or "uptime" or "commit" or "available-ram" or "disk-free" or "processes"
                     ? Math.Max(1, visible.Select(a => Value(metric, a) ?? 0).DefaultIfEmpty().Max() * 1.15)
                     : metric.Contains("temp") ? 125 : 100;
@@ -213,6 +212,13 @@ public sealed partial class MainWindow : Window
         top.Children.Add(B("Restore all active", () => { Change[] act = engine.Journal.Entries.Where(c => c.Status != "restored").ToArray(); if (Confirm("Restore all", $"Restore {act.Length} entries in reverse order?")) BackendAction("Restoring saved originals…", () => engine.Restore(act), true); }));
         top.Children.Add(B("Clear completed history", () => { if (Confirm("Clear completed history", "Remove only entries already restored and verified? Active backups and quarantined files are preserved.")) { engine.Journal.ClearCompleted(); Navigate(page); } }));
         top.Children.Add(B("Open backup folder", () => Process.Start(new ProcessStartInfo(WindowsHost.StateDir) { UseShellExecute = true })));
+        // The maintenance tools write the shader-cleanup and pl-savrestore entries listed below.
+        // A tool's switch only selects it for "Run selected"; Run tool runs that tool alone.
+        UniformGrid tools = new() { Columns = 3 };
+        foreach (AdvancedFeature f in AdvancedCatalog.All)
+            tools.Children.Add(FeatureCard(f.Id, f.Title, f.Category, f.Description, f.Usage, f.Status, f.Available, advancedSelected, () => RunAdvanced([f.Id]), () => VerifyAdvanced(f), () => VerifyAdvanced(f), () => RestoreAdvanced(f)));
+        p.Children.Add(tools);
+        Row(p).Children.Add(B("Run selected", () => RunAdvanced([.. advancedSelected])));
         // Newest entries are shown first, since the journal is reversed for display.
         Change[] changes = engine.Journal.Entries.AsEnumerable().Reverse().ToArray();
         // Twenty entries per page, rounded up, with at least one page so the clamp below stays
@@ -295,6 +301,8 @@ public sealed partial class MainWindow : Window
             Padding = new Thickness(13, 11, 13, 11)
         };
         p.Children.Add(text);
+        // Re-reads the log file, so Refresh and Clear show its current text.
+        void Render() => RefreshActivityLog(category, filter, text, summary);
         filter.TextChanged += (_, _) => Render();
         category.SelectionChanged += (_, _) => Render();
         Render();
@@ -338,6 +346,9 @@ public sealed partial class MainWindow : Window
         if (samples.Count > 0) overlay.Update(samples[^1], "ready");
         RefreshOverlayControls();
     }
+
+    // The compact title-bar button opens a menu with both overlay switches.
+    private void ToggleCompactOverlay() => new ChromeLayout { owner = this, overlayMenuButton = compactOverlayButton! }.ShowOverlayMenu();
 
     private void ToggleOverlay()
     {

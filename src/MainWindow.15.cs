@@ -145,30 +145,57 @@ public sealed partial class MainWindow
         // the first layout pass and is ignored, so it does not force the narrow layout.
         row.SizeChanged += (_, _) => { var narrow = row.ActualWidth > 0 && row.ActualWidth < 660d; if (narrow) { Grid.SetColumn(actions, 0); Grid.SetRow(actions, 1); } else { Grid.SetColumn(actions, 1); Grid.SetRow(actions, 0); } };
         var result = T("Ready · eight probes per destination", 11, "#91A3AF"); result.Margin = new(0d, 5d, 0d, 7d); control.Children.Add(result);
-        Button start = null!; start = B("Test connection quality", async () =>
-        {
-            // The button stays disabled until the finally block, so test runs cannot overlap. Any
-            // live monitoring is stopped first.
-            start.IsEnabled = false; analyzerCancel?.Cancel(); result.Text = "Testing…";
-            // An empty box falls back to the analyzer's custom endpoint and probes it alone.
-            // Otherwise the typed endpoint comes first, followed by up to two IPv4 gateways, with
-            // duplicates removed ignoring case. A rejected endpoint throws ArgumentException,
-            // which the catch below shows as the result text.
-            try { var gateways = NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus == OperationalStatus.Up).SelectMany(n => n.GetIPProperties().GatewayAddresses).Select(a => a.Address).Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !a.Equals(IPAddress.Any)).Select(a => a.ToString()).Distinct().Take(2).ToArray(); var targets = String.IsNullOrWhiteSpace(input.Text) ? new[] { ValidateEndpoint(analyzerCustom) } : new[] { ValidateEndpoint(input.Text) }.Concat(gateways).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-                var rows = new List<(string, NetworkPoint[])>();
-                // Targets are probed one after another, eight times each, with one Ping reused for
-                // the sequential sends. With a 1.2 s timeout the worst case is 8 × 1.2 = 9.6 s per
-                // target, or about 29 s for three targets.
-                foreach (var endpoint in targets) { using var ping = new Ping(); var points = new List<NetworkPoint>(); for (var i = 0; i < 8; i++) try { var reply = await ping.SendPingAsync(endpoint, TimeSpan.FromMilliseconds(1200)); points.Add(new(DateTime.Now, endpoint, reply.Status == IPStatus.Success ? reply.RoundtripTime : null, reply.Status.ToString())); } catch (PingException exception) { points.Add(new(DateTime.Now, endpoint, null, exception.InnerException?.GetType().Name ?? "Probe unavailable")); } rows.Add((endpoint, [.. points])); }
-                if (!Lifetime.IsCompleted) { result.Text = "Cancelled"; return; }
-                Quality(rows); result.Text = String.Join(" · ", rows.Select(r => $"{r.Item1}: {Stats(r.Item2).rating}"));
-            }
-            catch (Exception error) { result.Text = "Network test unavailable: " + error.Message; engine.Log("Network quality: " + error.Message); }
-            finally { start.IsEnabled = true; }
-        });
-        Accent(start); start.Margin = new(0d); actions.Children.Add(start); var cancel = B("Cancel network test", () => Lifetime.Cancel()); cancel.Margin = new(8d, 0d, 0d, 0d); actions.Children.Add(cancel);
+        Button start = null!; start = B("Test connection quality", () => _ = networkDiagnostic(input, result, start));
+        Accent(start); start.Margin = new(0d); actions.Children.Add(start); var cancel = B("Cancel network test", () => networkProbe?.Cancel()); cancel.Margin = new(8d, 0d, 0d, 0d); actions.Children.Add(cancel);
         var controls = Row(control); controls.Children.Add(B("Export probe log", ExportNetwork)); controls.Children.Add(B("DNS Optimizer", () => { networkTab = "DNS Optimizer"; Navigate(page); }));
         control.Children.Add(T("ICMP is a diagnostic observation. No-reply can mean filtering and does not prove PUBG packet loss.", 10, "#8096A3"));
+    }
+
+    /// <summary>
+    /// The connection quality test. Its cancel source is networkProbe, shared with the ping panels,
+    /// so only one probe runs at a time across the window.
+    /// </summary>
+    async Task networkDiagnostic(TextBox input, TextBlock result, Button start)
+    {
+        if (networkProbe != null) { Say("A connection test is already running."); return; }
+        using var cancel = new CancellationTokenSource(); networkProbe = cancel;
+        // The button stays disabled until the finally block, so test runs cannot overlap. Any
+        // live monitoring is stopped first.
+        start.IsEnabled = false; analyzerCancel?.Cancel(); result.Text = "Testing…";
+        // An empty box falls back to the analyzer's custom endpoint and probes it alone.
+        // Otherwise the typed endpoint comes first, followed by up to two IPv4 gateways, with
+        // duplicates removed ignoring case. A rejected endpoint throws ArgumentException,
+        // which the catch below shows as the result text.
+        try { var gateways = NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus == OperationalStatus.Up).SelectMany(n => n.GetIPProperties().GatewayAddresses).Select(a => a.Address).Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !a.Equals(IPAddress.Any)).Select(a => a.ToString()).Distinct().Take(2).ToArray(); var targets = String.IsNullOrWhiteSpace(input.Text) ? new[] { ValidateEndpoint(analyzerCustom) } : new[] { ValidateEndpoint(input.Text) }.Concat(gateways).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+            var rows = new List<(string, NetworkPoint[])>();
+            // Targets are probed one after another, eight times each, with one Ping reused for
+            // the sequential sends. With a 1.2 s timeout the worst case is 8 × 1.2 = 9.6 s per
+            // target, or about 29 s for three targets.
+            foreach (var endpoint in targets) { using var ping = new Ping(); var points = new List<NetworkPoint>(); for (var i = 0; i < 8; i++) try { var reply = await ping.SendPingAsync(endpoint, TimeSpan.FromMilliseconds(1200), Array.Empty<byte>(), null, cancel.Token); points.Add(new(DateTime.Now, endpoint, reply.Status == IPStatus.Success ? reply.RoundtripTime : null, reply.Status.ToString())); } catch (PingException exception) { points.Add(new(DateTime.Now, endpoint, null, exception.InnerException?.GetType().Name ?? "Probe unavailable")); } rows.Add((endpoint, [.. points])); }
+            if (cancel.IsCancellationRequested) { result.Text = "Cancelled"; return; }
+            Quality(rows); result.Text = String.Join(" · ", rows.Select(r => $"{r.Item1}: {Stats(r.Item2).rating}"));
+        }
+        catch (OperationCanceledException) { result.Text = "Cancelled"; }
+        catch (Exception error) { result.Text = "Network test unavailable: " + error.Message; engine.Log("Network quality: " + error.Message); }
+        finally { networkProbe = null; start.IsEnabled = true; }
+    }
+    System.Threading.CancellationTokenSource? networkDiagnosticCancel => networkProbe;
+    /// <summary>
+    /// The verdict for one target, by the Dashboard's stability rule: at least 95% replies and at
+    /// most 15 ms mean RTT change is "Good".
+    /// </summary>
+    static (PingSummary Summary, string rating) Stats(NetworkPoint[] points)
+    { var summary = NetworkDiagnostics.Summarize(points.Select(p => p.Ms).ToArray()); return (summary, summary.Replies == 0 ? "No replies" : summary.LossPercent <= 5 && summary.JitterMs <= 15 ? "Good" : "Limited/unstable"); }
+    /// <summary>
+    /// Records a quality run in networkHistory (newest 3600 points, as the monitor keeps), which
+    /// the tiles and "Export probe log" read.
+    /// </summary>
+    void Quality(List<(string, NetworkPoint[])> rows)
+    {
+        foreach (var (_, points) in rows) networkHistory.AddRange(points);
+        if (networkHistory.Count > 3600) networkHistory.RemoveRange(0, networkHistory.Count - 3600);
+        engine.Log("Network quality: " + String.Join(" · ", rows.Select(r => $"{r.Item1} {Stats(r.Item2).Summary.Replies}/{r.Item2.Length} replies")));
+        RefreshNetwork();
     }
 
     async void StartAnalyzer(string custom)

@@ -185,6 +185,53 @@ public sealed partial class MainWindow:Window{
         return $"{changes.Length} changes backed up · Verify checks current values";
     }
 
+    /// <summary>
+    /// How to use each optimizer card, shown under Details and matched by the card search. A
+    /// module left out gets the generic switch text at the card.
+    /// </summary>
+    static readonly Dictionary<string,string> ModuleUsage=new(){
+        ["game-mode"]="Switch on to turn on Windows Game Mode for your account (AutoGameModeEnabled and AllowAutoGameMode set to 1). Switch off to restore the saved values, or to set both to 0 when none were saved.",
+        ["power"]="Switch on to make the High performance power plan active. Switch off to return to the plan that was active before, or to Balanced when none was saved. The card is unavailable when Windows has no High performance plan.",
+        ["resources"]="Choose the CPU cores and RAM for GameLoop in GameLoop Studio, then use Run tool to review and save them to GameLoop's configuration. Close GameLoop and its AppMarket launcher first.",
+        ["graphics"]="Choose the renderer and graphics options in GameLoop Studio, then use Run tool to review and save them to GameLoop's configuration. Close GameLoop and its AppMarket launcher first.",
+        ["cleanup"]="Close GameLoop and its AppMarket launcher, then use Run tool. It lists GameLoop's shader and UI cache files for review and moves them into quarantine instead of deleting them. Restore original moves them back.",
+        ["visual"]="Switch on to turn off the minimize and maximize window animation. Switch off to restore the saved setting, or to turn the animation back on when none was saved.",
+        ["background"]="Run tool lists the visible applications you can change. Tick the ones to lower to Below normal priority and review the change. Their original priorities are saved and put back on restore or when GameloopFix exits.",
+        ["recording"]="Switch on to turn off Game DVR background recording for your account (GameDVR_Enabled and AppCaptureEnabled set to 0). Switch off to restore the saved values, or to set both back to 1 when none were saved.",
+        ["keyboard"]="Switch on to set the shortest keyboard repeat delay and the fastest repeat rate. Switch off to restore the saved setting, or a slower delay and rate when none was saved.",
+        ["gpu-preference"]="Switch on to set the Windows graphics preference of the GameLoop emulator to High performance, so it runs on the dedicated graphics adapter. Switch off to restore the saved preference, or to remove it when none was saved.",
+        ["unpark"]="Switch on to keep every processor core unparked (minimum unparked cores 100% on AC and battery) in the active power plan. Switch off to restore the saved values, or the Windows default of 10% when none were saved. Administrator access is required.",
+        ["ntfs-access"]="Switch on to stop NTFS from updating each file's last access time. Switch off to restore the saved setting, or to turn the updates back on when none was saved. Administrator access is required.",
+        ["sysmain"]="Switch on to disable the SysMain (Superfetch) service. Switch off to restore its saved startup type, or Automatic when none was saved. Administrator access is required.",
+        ["indexing"]="Switch on to disable the Windows Search indexing service. Switch off to restore its saved startup type, or Automatic (delayed start) when none was saved. Administrator access is required.",
+        ["ultimate"]="Switch on to make the Ultimate Performance power plan active. Switch off to return to the plan that was active before, or to Balanced when none was saved. The card is unavailable when Windows has no Ultimate Performance plan, and the High Performance profile leaves it out."
+    };
+    /// <summary>
+    /// Completes the sentence "Not recommended if …" on each optimizer card.
+    /// </summary>
+    static readonly Dictionary<string,string> ModuleCaution=new(){
+        ["game-mode"]="a game, recorder or streaming app on this PC stutters or misbehaves while Windows Game Mode is on.",
+        ["power"]="the PC runs on battery or runs hot, since High performance keeps the processor at higher clocks and uses more power.",
+        ["resources"]="the CPU cores or RAM you give GameLoop would leave Windows and your other apps short, or GameLoop is still open.",
+        ["graphics"]="your graphics driver has trouble with the chosen renderer or options, or GameLoop is still open.",
+        ["cleanup"]="GameLoop is running or updating, or you want to avoid the slower first start while its caches are rebuilt.",
+        ["visual"]="you prefer the window animation or rely on it to follow windows on screen.",
+        ["background"]="an app you lower records, streams, downloads or syncs while you play, since it gets less processor time.",
+        ["recording"]="you use Xbox Game Bar to record clips or screenshots of your games.",
+        ["keyboard"]="the fastest key repeat makes you type doubled letters or over-scroll in menus.",
+        ["gpu-preference"]="the PC has only one graphics adapter, or GameLoop runs better on the integrated one.",
+        ["unpark"]="the PC runs on battery or its cooling is limited, since every processor core stays awake.",
+        ["ntfs-access"]="a backup, sync or storage tool on this PC relies on each file's last access time.",
+        ["sysmain"]="Windows starts from a hard disk drive, where SysMain speeds up the start of your apps.",
+        ["indexing"]="you search files, mail or the Start menu by content, since searches get slower without the index.",
+        ["ultimate"]="the PC is a laptop or runs on battery, since Ultimate Performance turns off power saving and raises power use."
+    };
+    /// <summary>
+    /// Reports a failure in the status bar. Its colour is fixed with the window, so color is not
+    /// used.
+    /// </summary>
+    void Status(string title,string detail,string color)=>Say(title+" "+detail);
+
     void BuildOriginalCards(){
         optimizerCards=new UniformGrid{Columns=3,Margin=new Thickness(0,0,-15,0)};
         body.Children.Add(optimizerCards);

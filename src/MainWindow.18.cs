@@ -15,6 +15,10 @@ namespace GameloopFix;
 public sealed partial class MainWindow : Window
 {
     /// <summary>
+    /// The category tiles of the Advanced page: the package categories plus the AIO runtimes tile.
+    /// </summary>
+    static readonly string[] AdvancedDisplayCategories = [.. AdvancedOptimizationPackage.Categories, "AIO Runtimes"];
+    /// <summary>
     /// Rebuilds the Advanced page from scratch on every navigation, so switches and the
     /// visible-file count are reset before anything is drawn; any early return leaves only the
     /// error card.
@@ -127,7 +131,9 @@ public sealed partial class MainWindow : Window
         var resultSummary = T("", 11, "#91AAB7");
         resultSummary.VerticalAlignment = VerticalAlignment.Center;
         var results = new StackPanel();
-        var all = B("← Back to categories", () => AdvancedCategory(null));
+        var view = new AdvancedFilesView { window = this, search = search, results = results, manifest = manifest, resultSummary = resultSummary, completedPaths = completed };
+        var all = B("← Back to categories", view.ResetFilter);
+        view.all = all;
         all.Tag = "Advanced all categories"; all.Height = 38; all.MinWidth = 178; all.Margin = new Thickness(0, 0, 14, 0);
         all.Background = Brush("#18303A"); all.BorderBrush = Brush("#4C808A"); all.Foreground = Brush("#A9FFF1");
         DockPanel.SetDock(all, Dock.Left);
@@ -135,8 +141,8 @@ public sealed partial class MainWindow : Window
         body.Children.Add(searchRow); body.Children.Add(resultRow); body.Children.Add(results);
         // Every keystroke re-filters against the manifest and completed set captured at page load;
         // they are only refreshed when the page is rebuilt.
-        search.TextChanged += (_, _) => AdvancedCategories(manifest, completed);
-        AdvancedCategories(manifest, completed);
+        search.TextChanged += view.OnSearchChanged;
+        view.Render();
     }
     /// <summary>
     /// async void is acceptable only because the whole body is wrapped in try/catch; an exception

@@ -127,6 +127,16 @@ public sealed partial class MainWindow : Window
         return combo;
     }
 
+    /// <summary>
+    /// Shows a Category picker item ("All" or a category name) as its text; the picker is never
+    /// written back through it.
+    /// </summary>
+    private sealed class LibraryCategoryDisplay : System.Windows.Data.IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => value?.ToString() ?? "";
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => throw new NotSupportedException();
+    }
+
     private FrameworkElement LibrarySearch(TextBox input, string hint)
     {
         var host = new Grid { Width = input.Width, Height = input.Height, Margin = new Thickness(0, 0, 8, 0) };

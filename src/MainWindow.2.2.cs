@@ -31,6 +31,8 @@ public sealed partial class MainWindow : Window
             Grid.SetColumn(current, 0); Grid.SetColumn(restore, 0); Grid.SetRow(current, 1); Grid.SetRow(restore, 2); current.Margin = new Thickness(0,8,0,8); }
         else { Grid.SetColumn(current, 1); Grid.SetColumn(restore, 2); Grid.SetRow(current, 0); Grid.SetRow(restore, 0); current.Margin = new Thickness(0); } }; }
 
+    /// <summary>B with a tooltip, for the DNS filter buttons.</summary>
+    Button B(string caption, string tooltip, Action action) { var button = B(caption, action); button.ToolTip = tooltip; return button; }
     void DnsFilter(StackPanel actions)
     {
         // Each tuple holds the button label, its tooltip and the filter value stored in dnsFilter.
@@ -79,6 +81,23 @@ public sealed partial class MainWindow : Window
         try{gameLoopGuest=await Backend<string>("Checking GameLoop Android architecture…",GameLoopLauncher.GuestArchitecture);gameLoopConnection="Connected to verified local GameLoop";Navigate("GameLoop");}
         catch(Exception e){gameLoopConnection="Unavailable";Fail(e);}
     }
+    void SelectGameLoopInstallation(GameLoopInstallChoice choice) => SelectGameLoopInstall(choice);
+    void SelectGameLoopInstallation(GameLoopInstallation install) => SelectGameLoopInstall(new GameLoopInstallChoice(install));
+    void SelectTgbEngine(GameLoopEngineChoice choice) => new GameLoopPageScope{owner=this,install=installedGameLoop!}.OnEngineChanged(choice);
+    /// <summary>Only the GameLoop page rebuilds itself after the launch; Studio stays as it is.</summary>
+    void LaunchGameLoop() => LaunchGameLoopNormally(page=="GameLoop");
+    void OpenGameLoopFolder() => OpenGameLoopFolder(installedGameLoop!);
+    void ToggleGameLoopShortcut() => ToggleGameLoopShortcut(installedGameLoop!);
+    void ReadGameLoopGuest() => ConnectGameLoop();
+    /// <summary>
+    /// Runs one legacy-page action on the detected install. A string result is the message to show;
+    /// any other result shows done. Failures reach Fail through B.
+    /// </summary>
+    void GameLoopHub(string action, Func<GameLoopInstallation, object> work, string done)
+    {
+        var install=installedGameLoop ?? (installedGameLoop=GameLoopLauncher.Detect()); var result=work(install);
+        var message=result as string ?? done; engine.Log("GameLoop "+action+": "+message); Say(message); Navigate("GameLoop");
+    }
 
     GameLoopLaunchSelection? PickGameLoopLaunch(GameLoopInstallation install, Window choice, TextBlock problem, bool shortcut)
     {
@@ -101,6 +120,13 @@ public sealed partial class MainWindow : Window
     void SetTrimThreshold(object value){sessionPreferences.TrimThreshold=(int)value;sessionPreferences.Save();}
     void SetTrimCooldown(object value){sessionPreferences.TrimCooldown=(int)value;sessionPreferences.Save();}
     void RamSearch(StackPanel list, TextBox search){search.TextChanged+=(_, _)=>RenderRamList(list,search);}
+
+    /// <summary>
+    /// Header and rows are separate grids, so fixed widths keep the columns aligned: icon,
+    /// application, memory, clean list, exclusion.
+    /// </summary>
+    static Grid RamGrid(){var g=new Grid();foreach(var w in new[]{new GridLength(46),new GridLength(1,GridUnitType.Star),new GridLength(100),new GridLength(115),new GridLength(115)})g.ColumnDefinitions.Add(new ColumnDefinition{Width=w});return g;}
+    static void Add(Grid grid, UIElement element, int column){Grid.SetColumn(element,column);grid.Children.Add(element);}
 
     void RenderRamList(StackPanel list, TextBox search)
     {

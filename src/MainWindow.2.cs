@@ -20,7 +20,7 @@ public sealed partial class MainWindow : Window
     {
         QueueRendererCapabilities();
         DashboardHeader();
-        body.Children.Add(DashboardGlassDeck(OverlaySettingsCard(withRecovery: true)));
+        body.Children.Add(DashboardGlassDeck(OverlaySettingsCard(glass: true)));
         // The thermal layout replaces everything below the header and glass deck. The return skips
         // the usage cards, metrics, quick actions, session panel and hardware summary.
         if (thermalDashboard) { ThermalCards(); ThermalDetails(); return; }

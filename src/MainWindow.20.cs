@@ -80,6 +80,8 @@ public sealed partial class MainWindow : Window {
         // height 30 gives 32 (the floor). The right margin is 7% of the card width held to 12..48,
         // so a 400-wide card gets 28.
         card.SizeChanged += (_, e) => { brandLogo.Width = Math.Clamp(e.NewSize.Height - 4, 32, 86); brandLogo.Height = brandLogo.Width; brandLogo.Margin = new Thickness(0, 4, Math.Clamp(e.NewSize.Width * 0.07, 12, 48), 4); };
+        // Each tile is a DashboardToggles card placed on this grid.
+        void OverlayTile(int column, string title, string note, bool mini) => new DashboardToggles { owner = this, grid = card, brandLogo = brandLogo }.AddToggle(column, title, note, mini);
         // The two tiles are built here with columns 1 and 2 and a mini flag, matching the two
         // 242-wide columns above.
         OverlayTile(1, "Mini HUD", "desktop stats panel", true); OverlayTile(2, "Game FPS", "desktop overlay", false);

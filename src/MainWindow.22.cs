@@ -34,7 +34,7 @@ public sealed partial class MainWindow : Window
         Width=Math.Max(MinWidth,Math.Min(1672,workArea.Width-20));Height=Math.Max(MinHeight,Math.Min(941,workArea.Height-20));
         // WindowStyle.None removes the system frame, so the caption, buttons and resize edges all
         // come from the WindowChrome and title bar built below.
-        Icon=new BitmapImage(new Uri("pack://application:,,,/Assets/GameloopFix-logo.png"));WindowStartupLocation=WindowStartupLocation.CenterScreen;WindowStyle=WindowStyle.None;ResizeMode=ResizeMode.CanResize;
+        base.Icon=new BitmapImage(new Uri("pack://application:,,,/Assets/GameloopFix-logo.png"));WindowStartupLocation=WindowStartupLocation.CenterScreen;WindowStyle=WindowStyle.None;ResizeMode=ResizeMode.CanResize;
         Background=Brush("#05080D");Foreground=Brush("#F5F7FB");FontFamily=new FontFamily("Segoe UI");UseLayoutRounding=true;SnapsToDevicePixels=true;
         TextOptions.SetTextFormattingMode(this,TextFormattingMode.Display);TextOptions.SetTextRenderingMode(this,TextRenderingMode.ClearType);
         // CaptionHeight 41 matches the height of the first grid row, so dragging works across the
@@ -168,9 +168,61 @@ public sealed partial class MainWindow : Window
         // Horizontal scrolling is disabled, so the body gets the viewport width and wraps or
         // stretches instead of growing sideways.
         main.Children.Add(new ScrollViewer{Style=(Style)FindResource("PremiumScrollViewer"),Content=body,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled});
+        chromeLayout=new ChromeLayout{owner=this,controls=controls,overlayMenuButton=overlayMenuButton!,root=root,fpsShell=fpsShell!,footer=footer,contact=contact,nav=nav,main=main,floatingHero=floatingHero};
         // The brand art is redrawn on every root size change, because the header and hero layout
         // depend on the available width.
         root.SizeChanged+=(_,_)=>RefreshBrandArt();
         EnableResponsiveBounds();
+    }
+
+    // BuildShell's title-bar buttons and its layout, kept for the resize pass.
+    StackPanel controls=null!;
+    ChromeLayout? chromeLayout;
+    /// <summary>
+    /// Adds one caption button to the title bar; call order is the left-to-right order on screen.
+    /// </summary>
+    Button Box(string caption,string tooltip,Action action)=>new ChromeLayout{owner=this,controls=controls}.AddCaptionButton(caption,tooltip,action);
+    /// <summary>
+    /// Sidebar navigation by page name. The Network Analyzer always opens on its Dashboard tab.
+    /// </summary>
+    void Show(string name)=>new ChromeLayout{owner=this}.NavigateFromMenu(name);
+    void ShowDiscord()=>new ChromeLayout{owner=this}.OpenContact(this,new RoutedEventArgs());
+    /// <summary>
+    /// The sidebar icon of each page; every page has its own shape. Any other name is returned as
+    /// it is, and Icon draws its crosshair for it.
+    /// </summary>
+    static string NavigationIconKey(string page)=>page switch{"Dashboard"=>"nav-home","GameLoop"=>"nav-gameloop","Graphics Editor"=>"nav-gpu","GameLoop Studio"=>"nav-sliders","Optimizer"=>"nav-gauge","Advance Optimization"=>"nav-play","Live Monitor"=>"nav-live-monitor","My Rig"=>"nav-desktop","Network Analyzer"=>"nav-wifi","RAM Cleaner"=>"nav-ram","Gameloop Cleaner"=>"nav-broom","Install Gameloop"=>"nav-download","Activity Log"=>"nav-document","Backups & Restore"=>"nav-database","DNS Optimizer"=>"nav-globe",_=>page};
+    /// <summary>
+    /// Help & Support: what each sidebar page is for, where the activity log and backups are kept,
+    /// and where to ask for support.
+    /// </summary>
+    void OpenReferenceHelp()=>ShowText("Help & Support",string.Join("\n\n",navigation.Keys.OrderBy(name=>name is "Activity Log" or "Backups & Restore").Select(name=>name+" — "+PageDescription(name)))+"\n\nThe activity log and the saved originals of every change are kept in "+WindowsHost.StateDir+".\n\nFor support and updates, use the \"Join our Discord\" card at the bottom of the sidebar.");
+    /// <summary>
+    /// Resize events come in bursts, so one layout pass is queued at a time. The pass relays out
+    /// the shell only when the width crosses 1180 or 850 px, the thresholds of OnRootSizeChanged
+    /// and UpdateHeaderResponsive.
+    /// </summary>
+    void RefreshBrandArt()
+    {
+        if(resizeQueued)return;resizeQueued=true;
+        Dispatcher.BeginInvoke(()=>{resizeQueued=false;int mode=ActualWidth>=1180?0:ActualWidth>=850?1:2;if(mode==responsiveMode)return;responsiveMode=mode;chromeLayout?.OnRootSizeChanged(this,null!);},DispatcherPriority.Background);
+    }
+    /// <summary>
+    /// The minimum size above is clamped once to the primary work area, and a borderless window
+    /// would maximise over the taskbar. Whenever the window is created, moved or changes DPI, its
+    /// maximum and minimum sizes follow the work area of the monitor it is on.
+    /// </summary>
+    void EnableResponsiveBounds()
+    {
+        void Fit()
+        {
+            var area=Forms.Screen.FromHandle(new System.Windows.Interop.WindowInteropHelper(this).Handle).WorkingArea;
+            // WorkingArea is in device pixels; the window sizes are device-independent units.
+            var size=(PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice??Matrix.Identity).Transform(new Vector(area.Width,area.Height));
+            MaxWidth=size.X;MaxHeight=size.Y;
+            MinWidth=Math.Min(800,Math.Max(760,size.X-32));MinHeight=Math.Min(620,Math.Max(480,size.Y-32));
+            RefreshBrandArt();
+        }
+        SourceInitialized+=(_,_)=>Fit();LocationChanged+=(_,_)=>Fit();DpiChanged+=(_,_)=>Fit();
     }
 }

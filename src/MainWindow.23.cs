@@ -15,6 +15,7 @@ namespace GameloopFix
         /// <summary>The Studio page: GameLoop engine, display, joystick and PUBG MOBILE settings on one canvas.</summary>
         void Studio()
         {
+var studio = new StudioPage { owner = this };
 string[] tgTargets = GameLoopConfig.Targets();
 // Reload only when the target the values came from no longer matches the selected target, or that
 // target is no longer detected; otherwise reopening the page keeps unsaved edits.
@@ -30,6 +31,7 @@ studioPage.Children.Add(studioNote);
 // ---- Instant action row, positioned at the upper right under the title bar. ----
 
 var tgTopApply = Accent(B("Apply Settings", () => SaveGameLoopConfig(includeResolution:false)));
+studio.topApply = tgTopApply;
 tgTopApply.HorizontalAlignment=HorizontalAlignment.Right; tgTopApply.Width=360; tgTopApply.Height=45; tgTopApply.FontSize=14; tgTopApply.Margin=new Thickness(0,2,0,13);
 // The top Apply button appears only when something is pending, either an edited field or an edited
 // model. A fresh, untouched load shows no save action.
@@ -37,10 +39,11 @@ tgTopApply.Visibility=settings.EditedFields.Count>0 || settings.ModelEdited ? Vi
 // The overview is built before the Apply button is added, so the summary sits above it in the page
 // order.
 Action tgSummaryRefreshed = StudioProfileOverview(studioPage);
+studio.refreshSummary = tgSummaryRefreshed;
 studioPage.Children.Add(tgTopApply);
-// The installation is matched by comparing its config path to exe, ignoring case. If no entry
+// The installation is matched by comparing its launcher path to exe, ignoring case. If no entry
 // matches, the edition banner is skipped.
-var selectedGameLoop = GameLoopLauncher.DetectAll().FirstOrDefault(item=>string.Equals(item.ConfigPath,exe,StringComparison.OrdinalIgnoreCase));
+var selectedGameLoop = GameLoopLauncher.DetectAll().FirstOrDefault(item=>string.Equals(item.Launcher,exe,StringComparison.OrdinalIgnoreCase));
 if(selectedGameLoop!=null){
     var selectedEditionLabel=T("SELECTED GAMELOOP INSTALLATION",10,"#A6BAC6"); selectedEditionLabel.Margin=new Thickness(0,1,0,3); studioPage.Children.Add(selectedEditionLabel);
     var selectedEditionGrid=new Grid{Height=28}; selectedEditionGrid.Background=Brush("#08131C");
@@ -91,7 +94,7 @@ Control cpu=Combo(vmChoices,"Logical processors",Enumerable.Range(1,Math.Min(64,
 bool ramOk=GameLoopConfig.CanEditNumber(settings,"VMMemorySizeInMB");
 // The saved RAM size is appended to the fixed list in the same way. A value such as 3072 MB then
 // shows as an extra last choice, and Distinct drops it if it is already in the list.
-Control ram=Combo(vmChoices,"RAM allocation",new[]{2048,4096,6144,8192,12288,16384}.Append(settings.Ram).Distinct().Select(m=>new RamChoice(m)).Cast<object>(),new RamChoice(settings.Ram),v=>SetSetting("VMMemorySizeInMB",((RamChoice)v).Megabytes)); ram.IsEnabled=ramOk;
+Control ram=Combo(vmChoices,"RAM allocation",new[]{2048,4096,6144,8192,12288,16384}.Append(settings.Ram).Distinct().Select(m=>new RamChoice(m)).Cast<object>(),new RamChoice(settings.Ram),v=>SetSetting("VMMemorySizeInMB",((RamChoice)v).Mb)); ram.IsEnabled=ramOk;
 
 // Dedicated WASD speed controls: only the four supported WASD values change.
 var joystick=new StackPanel{};
@@ -121,9 +124,9 @@ bool canResolution=GameLoopConfig.CanEditNumber(settings,"VMResWidth")&&GameLoop
 // Both resolution dropdowns write the same settings.Resolution, so the most recent pick wins. Only
 // "Save resolution only" writes the resolution, because the other save paths pass
 // includeResolution:false.
-var normalResolution=Combo(resRow,"Normal Resolutions",normalResolutions.Cast<object>(),normalResolutions.FirstOrDefault(c=>c.Resolution==settings.Resolution),r=>{var c=(ResolutionChoice)r; settings.Resolution=c.Resolution;});
+var normalResolution=Combo(resRow,"Normal Resolutions",normalResolutions.Cast<object>(),normalResolutions.FirstOrDefault(c=>c.Value==settings.Resolution),r=>{var c=(ResolutionChoice)r; settings.Resolution=c.Value;});
 normalResolution.IsEnabled=canResolution; normalResolution.MinWidth=160;
-var ipadResolution=Combo(resRow,"iPad View Resolutions",ipadResolutions.Cast<object>(),ipadResolutions.FirstOrDefault(c=>c.Resolution==settings.Resolution),r=>{var c=(ResolutionChoice)r; settings.Resolution=c.Resolution;});
+var ipadResolution=Combo(resRow,"iPad View Resolutions",ipadResolutions.Cast<object>(),ipadResolutions.FirstOrDefault(c=>c.Value==settings.Resolution),r=>{var c=(ResolutionChoice)r; settings.Resolution=c.Value;});
 ipadResolution.IsEnabled=canResolution; ipadResolution.MinWidth=215; ipadResolution.MaxDropDownHeight=420;
 bool canDpi=GameLoopConfig.CanEditNumber(settings,"VMDPI");
 // DPI works like RAM: the saved value is appended if it is not one of the five presets.
@@ -139,7 +142,7 @@ var deviceLabel=T("Premium models",11,"#A8BDC8"); deviceLabel.Margin=new Thickne
 var device=new ComboBox{ItemsSource=devices.Cast<object>().ToArray(),SelectedItem=settings.Device,Width=342,MinWidth=0,MinHeight=32,Margin=new Thickness(0),HorizontalAlignment=HorizontalAlignment.Left};
 // Manufacturer, model and phone device are written together, so the picker is enabled only when
 // all three keys can be edited.
-device.SelectionChanged+=UpdateDeviceChoice; device.IsEnabled=new[]{"VMDeviceManufacturer","VMDeviceModel","VMPhoneDevice"}.All(k=>GameLoopConfig.CanEdit(settings,k));
+device.SelectionChanged+=UpdateDeviceChoice; device.IsEnabled=new[]{"VMDeviceManufacturer","VMDeviceModel","VMPhoneDevice"}.All(k=>GameLoopConfig.CanEditText(settings,k));
 Grid.SetColumn(device,1); model.Children.Add(device); display.Children.Add(model);
 var deviceNote=T("Custom Android identity profiles · Uses the names and model IDs supplied by Jordan Pike. Compatibility varies by game; these profiles do not guarantee FPS unlocks or improved hit registration. Restart only the emulator after saving.",11,"#929298"); deviceNote.Margin=new Thickness(0); display.Children.Add(deviceNote);
 
@@ -213,7 +216,7 @@ var row=Row(studioPage);
 // Resolution is saved through its own path because it needs both the width and height keys to be
 // editable.
 var saveRes=B("Save resolution only",()=>SaveGameLoopConfig(includeResolution:true)); saveRes.IsEnabled=GameLoopConfig.CanEditNumber(settings,"VMResWidth")&&GameLoopConfig.CanEditNumber(settings,"VMResHeight"); row.Children.Add(saveRes);
-var apply=B("Review selected model…",()=>SaveGameLoopConfig(includeResolution:false)); apply.IsEnabled=new[]{"VMDeviceManufacturer","VMDeviceModel","VMPhoneDevice"}.All(k=>GameLoopConfig.CanEdit(settings,k)); row.Children.Add(apply);
+var apply=B("Review selected model…",()=>SaveGameLoopConfig(includeResolution:false)); apply.IsEnabled=new[]{"VMDeviceManufacturer","VMDeviceModel","VMPhoneDevice"}.All(k=>GameLoopConfig.CanEditText(settings,k)); row.Children.Add(apply);
 row.Children.Add(B("Load conservative recommendation",()=>ApplyRecommendedVm(applyNow:false,quietMissing:false)));
 row.Children.Add(B("Reload installed values",()=>LoadGameLoopConfig()));
 row.Children.Add(B("Verify running emulator",()=>VerifyGameLoopLiveState()));
@@ -244,6 +247,40 @@ path.Children.Add(B("Restart safely",()=>Restart()));
 var maintain=Row(target); maintain.Children.Add(B("Review shader quarantine",()=>RestoreSupersededShader()));
 maintain.Children.Add(B("Create GameLoop shortcut",()=>CreateGameLoopShortcut()));
 maintain.Children.Add(B("Remove owned shortcut",()=>RemoveGameLoopShortcut()));
+
+// ---- The page's handlers: local functions over the one StudioPage, declared here at the top
+//      level so the launch card can use them as well as the editing controls. ----
+// Local functions cannot be overloaded, so the value arrives boxed.
+void SetSetting(string name, object value)
+{
+    switch (name)
+    {
+        case "VMCpuCount": studio.OnCpuChanged(value); break;
+        case "VMMemorySizeInMB": studio.OnRamChanged(new RamChoice((int)value)); break;
+        case "GraphicsCardEnabled": studio.OnDedicatedGpuChanged((bool)value); break;
+        case "AdbDisable": studio.OnAdbChanged((bool)value); break;
+        case "RootEnabled": studio.OnRootChanged((bool)value); break;
+        // The renderer switches' click handlers have already set their property.
+        default: studio.MarkEdited(name); break;
+    }
+}
+void SetGameSetting(string name, int value)
+{
+    if (name == "com.tencent.ig_ContentScale") settings.GameDefinition = value; else settings.GameGraphicsQuality = value;
+    studio.MarkEdited(name);
+}
+void Mark(string name, string value) => studio.MarkEdited(name);
+void UpdateDeviceChoice(object sender, SelectionChangedEventArgs e) => new GraphicsOptionsScope { device = (ComboBox)sender, page = studio }.DeviceChanged(sender, e);
+void SaveGameLoopConfig(bool includeResolution) { if (includeResolution) studio.SaveResolution(); else studio.ApplyNow(); }
+void MakeJoystickFaster() => studio.ApplyJoystickSpeed();
+void RestoreJoystickSettings() => studio.RestoreJoystickSpeed();
+void ApplyRecommendedVm(bool applyNow = false, bool quietMissing = false) => studio.Recommend();
+void LoadGameLoopConfig() => studio.Reload();
+void VerifyGameLoopLiveState() => studio.VerifyRuntime();
+void SelectExecutable() => studio.ChooseAppMarket();
+void RestoreSupersededShader() => studio.InstallShaders();
+void CreateGameLoopShortcut() => studio.CreateShortcut();
+void RemoveGameLoopShortcut() => studio.RemoveShortcut();
 }
 
     }

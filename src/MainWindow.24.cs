@@ -144,9 +144,9 @@ namespace GameloopFix
             // a single step.
             GraphicsProfile profile = pubgChoice with { };
             if (battle)
-                profile.BattleFps = choice.Value;
+                profile = profile with { BattleFps = choice.Value };
             else
-                profile.LobbyFps = choice.Value;
+                profile = profile with { LobbyFps = choice.Value };
             pubgChoice = profile;
         }
 
@@ -157,9 +157,9 @@ namespace GameloopFix
         {
             GraphicsProfile profile = pubgChoice with { };
             if (battle)
-                profile.BattleQuality = choice.Value;
+                profile = profile with { BattleQuality = choice.Value };
             else
-                profile.LobbyQuality = choice.Value;
+                profile = profile with { LobbyQuality = choice.Value };
             pubgChoice = profile;
         }
 
@@ -186,6 +186,9 @@ namespace GameloopFix
             "processes" => sample.ProcessCount,
             _ => sample.Disk
         };
+
+        // The chart and label name for SeriesValue.
+        private static double? Value(string metric, Sample s) => SeriesValue(metric, s);
 
         /// <summary>
         /// If the series has no value for this sample, the point is plotted as 0.
@@ -265,7 +268,7 @@ namespace GameloopFix
             await LoadRig();
         }
 
-        private async void AutoRefreshRigSpecs()
+        private async void DetectRig()
         {
             try
             {
@@ -279,7 +282,7 @@ namespace GameloopFix
             }
         }
 
-        private void CopyRigSpecs()
+        private void CopySpecs()
         {
             // Both copy and save throw here until the specs have been loaded at least once.
             if (rig == null)
@@ -288,7 +291,7 @@ namespace GameloopFix
             Say("Specs copied; serial identifiers are excluded.");
         }
 
-        private void SaveRigSpecs()
+        private void ExportSpecs()
         {
             if (rig == null)
                 throw new IOException("Refresh Specs first.");
@@ -297,8 +300,15 @@ namespace GameloopFix
                 File.WriteAllText(dialog.FileName, RigText());
         }
 
-        private string[] RigSectionLines(string section) =>
+        private string[] Rig(string section) =>
             rig.Where(s => s.Name == section).SelectMany(s => s.Lines).ToArray();
+
+        /// <summary>
+        /// Runs one RigCardLayout pass over the page's rig fields. The same rigHandled set is passed
+        /// so the generic-card loop sees the sections this card marks.
+        /// </summary>
+        private StackPanel RigSectionFor(int column, string title, string icon, params string[] sections) =>
+            new RigCardLayout { owner = this, handled = rigHandled, referenceLayout = rigReferenceLayout, processorBrand = rigProcessorBrand, columns = rigColumns, first = rigFirst, second = rigSecond, third = rigThird, centerBottom = rigCenterBottom, extras = rigExtras }.AddCard(column, title, icon, sections);
 
         /// <summary>
         /// Holds the state for one rig-card layout pass. columns is used by the plain layout, and

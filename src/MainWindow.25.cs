@@ -107,48 +107,62 @@ public sealed partial class MainWindow : Window
         };
     }
     /// <summary>
+    /// One node of a route diagram: an icon circle, the title, the detail and an optional time.
+    /// </summary>
+    void RouteNode(Panel items,string title,string detail,string? ms,string icon)
+    {
+        StackPanel panel=new() { Width=85,HorizontalAlignment=HorizontalAlignment.Center };
+        FrameworkElement glyph=Icon(icon,24,title=="Your PC"?"#39DFA4":"#B9D0DC",true);
+        glyph.HorizontalAlignment=HorizontalAlignment.Center;
+        Border circle=new() { Child=glyph,Width=44,Height=44,CornerRadius=new(23),BorderThickness=new(1.5),BorderBrush=Brush(title=="Your PC"?"#2AE3A7":title=="Destination"?"#F5354D":"#58707D"),Background=Brush("#11232B"),HorizontalAlignment=HorizontalAlignment.Center,Margin=new(0,0,0,4) };
+        panel.Children.Add(circle);
+        TextBlock titleText=T(title,11,"#ECECEF");titleText.FontWeight=FontWeights.SemiBold;titleText.TextAlignment=TextAlignment.Center;titleText.TextWrapping=TextWrapping.Wrap;
+        panel.Children.Add(titleText);
+        TextBlock detailText=T(detail,9,"#97ACB9");detailText.TextAlignment=TextAlignment.Center;detailText.TextWrapping=TextWrapping.Wrap;
+        panel.Children.Add(detailText);
+        if(ms!=null)
+        {
+            TextBlock metric=T(ms,10,"#54DCA8");
+            metric.TextAlignment=TextAlignment.Center;
+            panel.Children.Add(metric);
+        }
+        items.Children.Add(panel);
+    }
+    void NetworkArrow(Panel items)
+    {
+        TextBlock arrow=T("──›",14,"#AFBDC4");
+        arrow.VerticalAlignment=VerticalAlignment.Center;
+        arrow.Margin=new(0,0,0,17);
+        items.Children.Add(arrow);
+    }
+    /// <summary>
+    /// One option row: the label on the left and its action button on the right.
+    /// </summary>
+    void NetworkAction(Panel options,string label,string button,Action action)
+    {
+        Grid toolbar=NetworkToolbar(options);
+        toolbar.Margin=new(0);
+        TextBlock text=T(label,11,"#ECECEF");text.VerticalAlignment=VerticalAlignment.Center;
+        toolbar.Children.Add(text);
+        Button manage=B(button,action);
+        manage.Height=27;manage.Padding=new(8,2,8,2);manage.Margin=new(0,1,0,1);
+        Grid.SetColumn(manage,1);
+        toolbar.Children.Add(manage);
+    }
+    /// <summary>An empty surface; its Child is set later.</summary>
+    static Border Surface(Thickness margin)=>PremiumSurface(null!,15,margin);
+    /// <summary>A label over a value, like the Dashboard's BEFORE/AFTER blocks.</summary>
+    static StackPanel Data(string label,string value){StackPanel data=new();data.Children.Add(T(label,10,"#A1B5C0"));data.Children.Add(T(value,12,"#ECECEF"));return data;}
+    static TextBox Input(string text)=>new() { Text=text,Height=30,VerticalContentAlignment=VerticalAlignment.Center,Margin=new(10,0,0,0) };
+    /// <summary>
     /// Builds the route page: the header controls, the hop diagram, the lower surfaces, the trace
     /// footer and the option rows.
     /// </summary>
     void route(StackPanel routeItems,ComboBox window,StackPanel options)
     {
-        void Node(string title,string detail,string? ms,string icon)
-        {
-            StackPanel panel=new() { Width=85,HorizontalAlignment=HorizontalAlignment.Center };
-            FrameworkElement glyph=Icon(icon,24,title=="Your PC"?"#39DFA4":"#B9D0DC",true);
-            glyph.HorizontalAlignment=HorizontalAlignment.Center;
-            Border circle=new() { Child=glyph,Width=44,Height=44,CornerRadius=new(23),BorderThickness=new(1.5),BorderBrush=Brush(title=="Your PC"?"#2AE3A7":title=="Destination"?"#F5354D":"#58707D"),Background=Brush("#11232B"),HorizontalAlignment=HorizontalAlignment.Center,Margin=new(0,0,0,4) };
-            panel.Children.Add(circle);
-            TextBlock titleText=T(title,11,"#ECECEF");titleText.FontWeight=FontWeights.SemiBold;titleText.TextAlignment=TextAlignment.Center;titleText.TextWrapping=TextWrapping.Wrap;
-            panel.Children.Add(titleText);
-            TextBlock detailText=T(detail,9,"#97ACB9");detailText.TextAlignment=TextAlignment.Center;detailText.TextWrapping=TextWrapping.Wrap;
-            panel.Children.Add(detailText);
-            if(ms!=null)
-            {
-                TextBlock metric=T(ms,10,"#54DCA8");
-                metric.TextAlignment=TextAlignment.Center;
-                panel.Children.Add(metric);
-            }
-            routeItems.Children.Add(panel);
-        }
-        void Arrow()
-        {
-            TextBlock arrow=T("──›",14,"#AFBDC4");
-            arrow.VerticalAlignment=VerticalAlignment.Center;
-            arrow.Margin=new(0,0,0,17);
-            routeItems.Children.Add(arrow);
-        }
-        void Option(string label,string button,Action action)
-        {
-            Grid toolbar=NetworkToolbar(options);
-            toolbar.Margin=new(0);
-            TextBlock text=T(label,11,"#ECECEF");text.VerticalAlignment=VerticalAlignment.Center;
-            toolbar.Children.Add(text);
-            Button manage=B(button,action);
-            manage.Height=27;manage.Padding=new(8,2,8,2);manage.Margin=new(0,1,0,1);
-            Grid.SetColumn(manage,1);
-            toolbar.Children.Add(manage);
-        }
+        void Node(string title,string detail,string? ms,string icon)=>RouteNode(routeItems,title,detail,ms,icon);
+        void Arrow()=>NetworkArrow(routeItems);
+        void Option(string label,string button,Action action)=>NetworkAction(options,label,button,action);
         Grid hero=new() { Margin=new(0,0,0,10) };
         hero.ColumnDefinitions.Add(new() { Width=new(1,GridUnitType.Star) });
         hero.ColumnDefinitions.Add(new() { Width=GridLength.Auto });

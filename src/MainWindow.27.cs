@@ -27,16 +27,19 @@ namespace GameloopFix
             {
                 // A file counts as completed only when it is in this category and its path is in
                 // the completed set.
-                return f.Category == category && bjv.completedPaths.Contains(f.Path);
+                return f.Category == category && view.completedPaths.Contains(f.Path);
             }
 
             internal void Select()
             {
                 // The category is stored before the refresh so the refresh sees the new selection.
-                bjv.bjq.advancedFileCategory = category;
-                bjv.bjs();
+                view.window.advancedFileCategory = category;
+                view.Render();
             }
         }
+
+        // The window and verified manifest a category action runs against.
+        private sealed class dm { public MainWindow bjq; public AdvancedOptimizationManifest manifest; }
 
         private sealed class AdvancedCategoryAction
         {
@@ -133,7 +136,7 @@ namespace GameloopFix
         }
 
         // GameLoop page: installation, engine, folder, launch and shortcut actions.
-        private sealed class GameLoopPage
+        private sealed class GameLoopPageScope
         {
             public MainWindow owner;
             public GameLoopInstallation install;
@@ -387,6 +390,8 @@ namespace GameloopFix
                 topApply.Visibility = Visibility.Visible;
                 refreshSummary();
             }
+
+            internal void MarkRenderingEdited(params string[] names) => MarkEdited(names);
 
             internal ComboBox StudioCombo(Panel parent, string label, IEnumerable<object> choices, object value, Action<object> changed)
             {

@@ -28,7 +28,7 @@ public sealed partial class MainWindow : Window
         public CheckBox vsync;
         public CheckBox gles;
         public CheckBox optimized;
-        public GraphicsPageScope page;
+        public StudioPage page;
 
         internal void DeviceChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -446,6 +446,9 @@ public sealed partial class MainWindow : Window
             return text.Text == caption;
         }
     }
+
+    /// <summary>The table row that Place puts the next cell in.</summary>
+    private struct RowPosition { public int row; }
 
     private sealed partial class DnsPageScope
     {

@@ -240,9 +240,7 @@ public sealed partial class MainWindow : Window
                     "TGB Android engine (32-bit / 64-bit)",
                     engines.Cast<object>(),
                     GameLoopLauncher.SelectedTgbEngine(install),
-                    value => GameLoopLauncher.SelectTgbEngine(
-                        install.Root,
-                        ((GameLoopEngineChoice)value).Install));
+                    value => SelectTgbEngine((GameLoopEngineChoice)value));
             // Inserted at index 1 so the expander sits directly under the header grid and above
             // the tiles, which are appended afterwards.
             installPanel.Children.Insert(1, new Expander {

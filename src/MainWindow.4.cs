@@ -157,6 +157,18 @@ public sealed partial class MainWindow : Window
         SessionControls(stack);
         body.Children.Add(PremiumSurface(stack, 19, new Thickness(0, 0, 0, 15)));
     }
+    /// <summary>
+    /// The four display profiles, in picker order. [0] is the 720p low-end default; the keys drive
+    /// the HardwareOptions tiers and the "iPad" special cases, and iPad's 1440x1080 is the 4:3 view
+    /// best suited to 1080p monitors.
+    /// </summary>
+    static readonly HardwareProfileDef[] SessionHardwareProfiles =
+    [
+        new("720p", "720p", "1280x720", "LOW-END", "Lightest load for low-end PCs"),
+        new("1080p", "1080p", "1920x1080", "MID-RANGE", "Full HD for mid-range PCs"),
+        new("2K", "2K", "2560x1440", "HIGH-END", "Sharpest 16:9 view for strong GPUs"),
+        new("iPad", "iPad view", "1440x1080", "MID-RANGE", "4:3 view, best for 1080p monitors"),
+    ];
     SessionHardwareOptions HardwareOptions(HardwareProfileDef definition)
     {
         // Lookup is case-insensitive so keys like "2k" and "2K" share one entry.

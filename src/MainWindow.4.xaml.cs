@@ -114,7 +114,7 @@ CancelNextDialog();ApplyModules(new[]{"game-mode"});await pendingCancel;
 Check(engine.Journal.Entries.Count==journal,"Cancel apply leaves backup/settings untouched");
 networkTab="Dashboard";Navigate("Network Analyzer");UpdateLayout();
 Check(networkTab=="Dashboard"&&Descendants<Button>(body).Any(b=>b.Content?.ToString()=="Start Network Check"),"Network Analyzer opens dashboard first");
-var networkTabs=Descendants<Button>(body).Where(b=>b.Tag?.ToString()=="Network tab").Select(b=>b.Content?.ToString()).ToArray();
+var networkTabs=Descendants<Button>(body).Where(new SelfTestScope{owner=this}.IsNetworkHeaderTab).Select(b=>b.Content?.ToString()).ToArray();
 Check(networkTabs.SequenceEqual(new[]{"Dashboard","Real-time monitoring","Scanner","Ping for games","Tools","DNS Optimizer","DNS Server Comparison"}),"Seven Network Analyzer tabs appear in approved order");
 Check(Descendants<CheckBox>(body).Any(c=>c.Content?.ToString()=="GameLoop network priority (QoS)"&&!c.IsEnabled),"Unverified game QoS remains disabled and does not install a policy");
 networkTab="DNS Server Comparison";Navigate("Network Analyzer");UpdateLayout();
@@ -441,4 +441,17 @@ finally{var owned=engine.Journal.Entries.Where(c=>c.Module=="resources"&&c.Statu
 // busy to false lets Close() go ahead; the exit code comes from the collected results.
 File.WriteAllLines(System.IO.Path.Combine(folder,"results.txt"),result);busy=false;Close();
 System.Windows.Application.Current.Shutdown(result.Any(r=>r.StartsWith("FAIL "))?1:0);}
+/// <summary>
+/// Every element of type T below root in the visual tree, depth first. Only the visual tree is
+/// walked: template parts appear once the template is applied, and content of collapsed expanders
+/// does not appear.
+/// </summary>
+static IEnumerable<T> Descendants<T>(DependencyObject root) where T:DependencyObject
+{for(int i=0;i<VisualTreeHelper.GetChildrenCount(root);i++){var child=VisualTreeHelper.GetChild(root,i);if(child is T match)yield return match;foreach(var inner in Descendants<T>(child))yield return inner;}}
+static IEnumerable<T> FindVisuals<T>(DependencyObject root) where T:DependencyObject=>Descendants<T>(root);
+/// <summary>
+/// True when d sits inside a button. Text runs are not visuals, so their logical parent is followed.
+/// </summary>
+static bool HasButtonAncestor(DependencyObject d)
+{for(DependencyObject? current=d;current!=null;current=current is Visual or System.Windows.Media.Media3D.Visual3D?VisualTreeHelper.GetParent(current):LogicalTreeHelper.GetParent(current))if(current is ButtonBase)return true;return false;}
 }

@@ -229,8 +229,8 @@ public sealed partial class MainWindow : Window
         app.Children.Add(appText);
         applicationSearch.Children.Add(app);
         StackPanel list = new(); applicationSearch.Children.Add(new Border { Child = new ScrollViewer { Content = list, Height = 220, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }, BorderBrush = Brush("#293B46"), BorderThickness = new Thickness(1), Background = Brush("#0D171E"), CornerRadius = new CornerRadius(6) });
-        search.TextChanged += (_, _) => BuildRamAppList(search, list);
-        BuildRamAppList(search, list);
+        search.TextChanged += (_, _) => RenderRamList(list, search);
+        RenderRamList(list, search);
         // The load is deferred through the dispatcher so this build finishes first with whatever
         // list exists. LoadRamApps rebuilds the page once the scan completes.
         if (ramApps == null) Dispatcher.BeginInvoke(LoadRamApps);
@@ -258,6 +258,11 @@ public sealed partial class MainWindow : Window
         sessionPreferences.Save();
     }
 
+    /// <summary>
+    /// Icons by executable path, case-insensitive like the rest of the page; null marks a failed
+    /// lookup.
+    /// </summary>
+    static readonly Dictionary<string, ImageSource?> applicationIcons = new(StringComparer.OrdinalIgnoreCase);
     static ImageSource? ApplicationIcon(string path)
     {
         // Failed lookups are cached as null too, so a path with no extractable icon is not retried

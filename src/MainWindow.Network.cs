@@ -72,22 +72,24 @@ public sealed partial class MainWindow
         // The caption is chosen from networkSessionActive at build time, so the toggle re-shows
         // the page to rebuild the button with the opposite label.
         Button networkCheck = Accent(B(networkSessionActive ? "Stop Network Check" : "Start Network Check",
-            () => { networkSessionActive = !networkSessionActive; ShowPage("Network"); }));
+            ToggleNetworkSession));
         networkCheck.Margin = new Thickness(12, 0, 8, 0);
         controls.Children.Add(networkCheck);
         controls.Children.Add(B("Restore Defaults", RestoreNetworkDefaults));
         Grid.SetColumn(controls, 1);
         hero.Children.Add(controls);
         body.Children.Add(GameLoopReferenceSurface(hero, new(9, 6, 9, 6), new(0, 0, 0, 8),
-            root: true));
+            true));
 
         // 2. CONNECTION SUMMARY — one product-language state band
         StackPanel summary = new();
         Grid summaryHeader = NetworkToolbar(summary);
         summaryHeader.Margin = new(0, 0, 0, 2);
         summaryHeader.Children.Add(PremiumTitle("GameLoop Status", "gameloop"));
-        // Read once per page build; the status band does not update until the page is rebuilt.
+        // Read once per page build; afterwards the timer refreshes the GameLoop cell, which
+        // AddNetworkStat keeps in networkEmulatorStatus.
         bool emulator = WindowsHost.EmulatorRunning;
+        void NetworkStatus(Grid strip, int column, string label, string value, string note) => AddNetworkStat(strip, emulator, column, label, value, note);
         Grid networkStrip = new() { Margin = new(0, 4, 0, 0) };
         // Six columns, the first 1.65 times wider so the GameLoop state text fits beside five
         // equal metric cells.
@@ -111,7 +113,7 @@ public sealed partial class MainWindow
         Grid.SetColumn(exportSummary, 1);
         summaryHeader.Children.Add(exportSummary);
         body.Children.Add(GameLoopReferenceSurface(summary, new(12), new(0, 0, 0, 11),
-            root: true));
+            true));
 
         // 3. DIAGNOSTICS — route, latency, health and adapter actions
         Grid networkMiddle = new() { Margin = new(0, 0, 0, 8) };
@@ -240,7 +242,7 @@ public sealed partial class MainWindow
         // Added after the background rectangle so the route content is drawn on top of it.
         routePanelGrid.Children.Add(route);
         Border routePanel = GameLoopReferenceSurface(routePanelGrid, new(10),
-            new(0), root: true);
+            new(0), true);
         networkMiddle.Children.Add(routePanel);
 
         StackPanel graph = new();
@@ -266,10 +268,10 @@ public sealed partial class MainWindow
                 }
                 else
                 {
-                    analyzerCancel = new();
-                    // Fire-and-forget; the task is not awaited here, so it keeps running across
-                    // page rebuilds until its token is cancelled.
-                    _ = AnalyzeNetworkAsync(analyzerCancel.Token);
+                    // StartAnalyzer creates analyzerCancel itself and keeps probing across page
+                    // rebuilds until it is cancelled.
+                    networkMode = "Internet";
+                    StartAnalyzer("");
                 }
                 ShowPage("Network");
             }));
@@ -285,7 +287,7 @@ public sealed partial class MainWindow
             // Inverse of the mapping above; the display is reset because samples from the previous
             // window length no longer match.
             networkMinutes = window.SelectedIndex == 0 ? 1 : window.SelectedIndex == 1 ? 5 : 15;
-            ResetNetworkDisplay();
+            RefreshNetwork();
         };
         graphActions.Children.Add(window);
         networkLegend = T("● Cloudflare 1.1.1.1     ● Google 8.8.8.8", 10, "#AFBDC8");
@@ -298,13 +300,13 @@ public sealed partial class MainWindow
         networkChart.ClipToBounds = true;
         // The chart is redrawn from stored samples whenever its size changes, since drawing
         // depends on its actual width and height.
-        networkChart.SizeChanged += (_, _) => DrawNetworkChart();
+        networkChart.SizeChanged += (_, _) => RefreshNetwork();
         graph.Children.Add(networkChart);
         networkStatistics = T("Avg. — ms    |    Min. — ms    |    Max. — ms", 10,
             "#91A6B2");
         graph.Children.Add(networkStatistics);
         Border graphPanel = GameLoopReferenceSurface(graph, new(10), new(0),
-            root: true);
+            true);
         Grid.SetColumn(graphPanel, 2);
         networkMiddle.Children.Add(graphPanel);
 
@@ -347,7 +349,7 @@ public sealed partial class MainWindow
             "otherwise limited/unstable. Requires measured samples.";
         quality.Children.Add(stabilityThreshold);
         Border qualityPanel = GameLoopReferenceSurface(quality, new(8), new(0),
-            root: true);
+            true);
         networkLower.Children.Add(qualityPanel);
         StackPanel usage = new();
         usage.Children.Add(PremiumTitle("Active Network Usage", "net"));
@@ -372,7 +374,7 @@ public sealed partial class MainWindow
         usage.Children.Add(throughputNote);
         usage.Children.Add(B("Refresh", () => ShowPage("Network"))); 
         Border usagePanel = GameLoopReferenceSurface(usage, new(8), new(0),
-            root: true);
+            true);
         Grid.SetColumn(usagePanel, 2);
         networkLower.Children.Add(usagePanel);
 
@@ -385,6 +387,9 @@ public sealed partial class MainWindow
         qos.ToolTip = "Disabled: verified PUBG traffic cannot be separated reliably from all emulator traffic. No policy is installed.";
         options.Children.Add(qos);
         NetworkAction(options, "Network adapter diagnostics", "Inspect", ShowAdapterDiagnostics);
+        // Card adds its surface to body, so the power card sits between the lower panels and the
+        // comparison footer.
+        AdapterPowerCard();
         NetworkAction(options, "Network congestion detection", "Analyze", ShowCongestionDiagnostics);
         NetworkAction(options, "Safe network recommendations", "View", ShowNetworkRecommendations);
         NetworkAction(options, "DNS Optimization", "Open", () => ShowPage("Diagnostics"));
@@ -393,7 +398,7 @@ public sealed partial class MainWindow
         qosNote.Margin = new Thickness(0, 3, 0, 0);
         options.Children.Add(qosNote);
         Border optionsPanel = GameLoopReferenceSurface(options, new(8), new(0),
-            root: true);
+            true);
         Grid.SetColumn(optionsPanel, 4);
         networkLower.Children.Add(optionsPanel);
 
@@ -428,7 +433,7 @@ public sealed partial class MainWindow
         networkFooter.Children.Add(after);
         // Clicking while a test runs cancels it and returns without touching the stored results.
         Button networkRun = B(comparisonCancel is null ? "Run Comparison Test" : "Cancel Test",
-            async () =>
+            () =>
             {
                 if (comparisonCancel is not null)
                 {
@@ -437,29 +442,14 @@ public sealed partial class MainWindow
                     return;
                 }
 
-                // Kept in a local as well as the field: the field is nulled on cancel, so the
-                // check after the await must read this captured source.
-                CancellationTokenSource cancel = new();
-                comparisonCancel = cancel;
-                ShowPage("Network");
-                (PingSummary baseline, string endpointNote) = await MeasureComparisonEndpointsAsync(cancel.Token);
-                // A cancelled run keeps the previous before/after values and note.
-                if (cancel.IsCancellationRequested)
-                    return;
-
-                // A new baseline clears any earlier "after" result so the two always come from the
-                // same run pair.
-                networkBefore = baseline;
-                networkSessionNote = "Baseline captured; make one network change, then measure again";
-                networkAfter = new();
-                comparisonCancel = null;
-                ShowPage("Network");
+                // Measures a baseline only when none exists, then "after" on the same endpoint.
+                RunNetworkComparison();
             });
         networkRun.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(networkRun, 3);
         networkFooter.Children.Add(networkRun);
         body.Children.Add(GameLoopReferenceSurface(networkFooter, new(10),
-            new(0), root: true));
+            new(0), true));
         // Null means no layout chosen yet, so the first size change always applies one of the two
         // layouts; these flags are captured by the handlers below for the life of this page build.
         bool? networkCompactHero = null, networkCompactMiddle = null, networkCompactLower = null, networkCompactFooter = null;
@@ -495,9 +485,9 @@ public sealed partial class MainWindow
         networkLower.SizeChanged += (_, _) => ApplyCompactForWidth(ref networkCompactLower, networkLower,
             qualityPanel, 1150, () =>
             {
-                SetPanelColumn(qualityPanel, 0, 0, 3);
-                SetPanelColumn(usagePanel, 2, 0, 3);
-                SetPanelColumn(optionsPanel, 4, 0, 3);
+                SetPanelColumn(qualityPanel, 0, 0, 5);
+                SetPanelColumn(usagePanel, 2, 0, 5);
+                SetPanelColumn(optionsPanel, 4, 0, 5);
                 networkLower.Margin = new Thickness(0, 0, 0, 12);
             }, () =>
             {
@@ -526,5 +516,44 @@ public sealed partial class MainWindow
         // Runs after all the controls above exist, since the refresh writes into fields such as
         // networkChart, networkSummary and networkHealthValues.
         RefreshNetwork();
+    }
+
+    /// <summary>
+    /// "Network" re-renders the analyzer on its current tab (the Dashboard here); "Diagnostics"
+    /// opens the DNS Optimizer tab.
+    /// </summary>
+    private void ShowPage(string name) => Navigate(name == "Diagnostics" ? "DNS Optimizer" : "Network Analyzer");
+
+    /// <summary>
+    /// "View details" on the status band: the band's items for the emulator state at click time.
+    /// </summary>
+    private void ExportNetworkSummaryAsync() => ShowGameLoopConnection(WindowsHost.EmulatorRunning);
+
+    /// <summary>
+    /// Switches a grid between its compact and wide layouts once per threshold crossing, like the
+    /// route and DNS pages. A width of 0 comes before the first layout and is ignored. Compact mode
+    /// gets one Auto row per column, enough for the rows the compact callbacks use; wide mode has
+    /// no explicit rows, so every panel falls back to the single implicit row.
+    /// </summary>
+    private static void ApplyCompactForWidth(ref bool? state, Grid grid, FrameworkElement first, double threshold, Action compact, Action wide)
+    {
+        if (grid.ActualWidth == 0)
+            return;
+        bool isCompact = grid.ActualWidth < threshold;
+        if (state == isCompact)
+            return;
+        state = isCompact;
+        grid.RowDefinitions.Clear();
+        if (isCompact)
+            foreach (ColumnDefinition _ in grid.ColumnDefinitions)
+                grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        (isCompact ? compact : wide)();
+    }
+
+    private static void SetPanelColumn(UIElement panel, int row, int column, int span)
+    {
+        Grid.SetRow(panel, row);
+        Grid.SetColumn(panel, column);
+        Grid.SetColumnSpan(panel, span);
     }
 }

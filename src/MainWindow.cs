@@ -72,11 +72,10 @@ public sealed partial class MainWindow : Window {
     Image? studioHeaderSoldier;
     StackPanel? referenceSlogan, referenceUtility;
     Button? compactOverlayButton;
+    Border? fpsShell;
     bool resizeQueued;
     SessionBenchmark? lastBenchmark;
 
-    readonly System.Collections.Generic.Dictionary<string, TextBlock> dashboardLabels = new();
-    readonly System.Collections.Generic.Dictionary<string, System.Windows.Controls.ProgressBar> dashboardBars = new();
     /// <summary>
     /// Only the first adapter is preselected. With no adapters, selectedAdapter stays null and the
     /// buttons below throw "Choose an active adapter", which Fail reports.
@@ -108,9 +107,6 @@ public sealed partial class MainWindow : Window {
     /// below.
     /// </summary>
     private void RestoreLocalCapture(){RequireClosedEmulator();var caps=FileVault.List();if(caps.Length==0){Say("No local file captures yet.");return;}var w=Dialog("Restore local file capture");var root=new StackPanel{Margin=new(20)};root.Children.Add(T("Select a local backup",18,"#ECECEF"));var choice=new ComboBox{ItemsSource=caps,SelectedIndex=0};root.Children.Add(choice);root.Children.Add(T("The current file is backed up before replacement. Restore uses the recorded path and verifies the capture hash.",12,"#929DA9"));root.Children.Add(B("Review & restore capture",()=>{if(choice.SelectedItem is not FileCapture cap)throw new IOException("No capture selected.");RequireClosedEmulator();ApplyPlan("restore-capture",[FileVault.RestorePlan(cap)]);w.Close();}));w.Content=root;w.ShowDialog();}
-
-    readonly Engine engine; readonly Settings settings; readonly StackPanel body;
-    string page = "Home"; readonly HashSet<string> selected = new();
 
     /// <summary>
     /// Backend runs one background job at a time. It throws instead of queuing when any other busy

@@ -28,8 +28,10 @@ public sealed partial class MainWindow : Window
         var adapters = DnsOptimizer.Adapters();
         if (!adapters.Any(a => a.Id == dnsAdapter))
             dnsAdapter = adapters.FirstOrDefault()?.Id ?? "";
+        // The page's handlers live on one scope per build, holding the controls they lay out.
+        var scope = new DnsPageScope { owner = this };
 
-        var header = new Grid { Margin = new Thickness(0, 0, 0, 6) };
+        var header = scope.header = new Grid { Margin = new Thickness(0, 0, 0, 6) };
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         var title = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
@@ -40,21 +42,20 @@ public sealed partial class MainWindow : Window
         words.Children.Add(T("Test and rank public DNS servers using actual responses on this PC.", 11, "#9DAFBB"));
         title.Children.Add(words);
         header.Children.Add(title);
-        var right = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
+        var right = scope.right = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(right, 1);
         header.Children.Add(right);
-        var adapterChoice = new ComboBox { ItemsSource = adapters, SelectedItem = adapters.FirstOrDefault(a => a.Id == dnsAdapter), MinWidth = 240, MaxWidth = 300, Margin = new Thickness(0, 0, 10, 0), ToolTip = "Network adapter to configure" };
-        adapterChoice.SelectionChanged += (_, _) => { var choice = (AdapterChoice?)adapterChoice.SelectedItem; if (choice is not null) dnsAdapter = choice.Id; };
+        var adapterChoice = scope.adapterChoice = new ComboBox { ItemsSource = adapters, SelectedItem = adapters.FirstOrDefault(a => a.Id == dnsAdapter), MinWidth = 240, MaxWidth = 300, Margin = new Thickness(0, 0, 10, 0), ToolTip = "Network adapter to configure" };
+        adapterChoice.SelectionChanged += scope.AdapterChanged;
         right.Children.Add(adapterChoice);
         // The page is rebuilt when the busy state changes, so the button text and enabled state
         // are only set here, at build time.
         var measure = Accent(B(dnsBusy ? "Measuring DNS…" : "▶  Start DNS Comparison", RunDns)); measure.IsEnabled = !dnsBusy; right.Children.Add(measure);
-        // Stop cancels the shared lifetime token, which affects every test that uses it, not only
-        // the DNS run.
-        var stop = B("Stop Test", () => { lifeCts.Cancel(); Toast("Stopping active tests…", "#F0B429"); }); stop.IsEnabled = dnsBusy; right.Children.Add(stop);
+        // Stop cancels dnsCancel, the token the running DNS test listens to.
+        var stop = B("Stop Test", () => { dnsCancel?.Cancel(); Say("Stopping active tests…"); }); stop.IsEnabled = dnsBusy; right.Children.Add(stop);
         body.Children.Add(PremiumSurface(header, 8, new Thickness(0, 0, 0, 8)));
 
-        var filterSurface = new Grid { Margin = new Thickness(0, 0, 0, 10) };
+        var filterSurface = scope.filterSurface = new Grid { Margin = new Thickness(0, 0, 0, 10) };
         filterSurface.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         filterSurface.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         var filters = new WrapPanel(); filterSurface.Children.Add(filters);
@@ -62,13 +63,13 @@ public sealed partial class MainWindow : Window
         {
             // The All Servers count adds one when a custom provider exists, matching the list
             // built for the table below.
-            var f = item; var button = B(f == "All Servers" ? $"All Servers ({DnsOptimizer.Providers.Length + (customProvider is null ? 0 : 1)})" : f, () => { dnsFilter = f; Save(); RenderPage(); });
+            var f = item; var button = B(f == "All Servers" ? $"All Servers ({DnsOptimizer.Providers.Length + (customProvider is null ? 0 : 1)})" : f, () => { dnsFilter = f; dnsCustomVisible = f == "Custom"; Navigate(page); });
             button.Margin = new Thickness(0, 0, 7, 0); if (dnsFilter == f) Accent(button); filters.Children.Add(button);
         }
-        var testSettings = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
+        var testSettings = scope.testSettings = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
         Grid.SetColumn(testSettings, 1); filterSurface.Children.Add(testSettings);
         testSettings.Children.Add(T("DNS Response + ICMP Ping   ·   4 queries/server", 10, "#A9BDC8"));
-        testSettings.Children.Add(B("⚙ Settings", () => Toast("Test settings are fixed at four packets per server and require administrator rights for tuning.", "#F0B429")));
+        testSettings.Children.Add(B("⚙ Settings", scope.ShowSettingsInfo));
         body.Children.Add(filterSurface);
 
         if (dnsCustomVisible)
@@ -96,7 +97,7 @@ public sealed partial class MainWindow : Window
         for (var i = 0; i < headers.Length; i++) { var h = T(headers[i], 10, "#A8BCC8"); h.FontWeight = FontWeights.SemiBold; h.Margin = new Thickness(8, 9, 3, 3); Grid.SetColumn(h, i); table.Children.Add(h); }
         // Only resolvers that answered at least once get a rank; untested or fully failed ones
         // show "—" in the # column because FindIndex returns -1 and the +1 makes it 0.
-        var ranked = DnsOptimizer.Rank(dnsResults.Where(r => r.Successes > 0));
+        var ranked = scope.ranked = DnsOptimizer.Rank(dnsResults.Where(r => r.Successes > 0));
         var shownProviders = DnsOptimizer.Providers.AsEnumerable(); if (customProvider is not null) shownProviders = shownProviders.Append(customProvider);
         // Recommended replaces the provider list with at most three ranked resolvers that answered
         // every query, e.g. 4/4; a 3/4 result is never recommended even if it is fastest.
@@ -106,7 +107,7 @@ public sealed partial class MainWindow : Window
         if (dnsFilter == "Gaming Focused") shownProviders = Array.Empty<DnsProvider>(); // no numeric reductions are asserted
         if (dnsFilter == "Custom") shownProviders = shownProviders.Where(p => p.Category == "Custom");
         // Order the current result set first; unavailable or unmeasured entries remain below measured ranks.
-        var visibleProviders = shownProviders.OrderBy(ResultRank).ThenBy(p => Array.FindIndex(DnsOptimizer.Providers, x => x.Primary == p.Primary)).ToArray();
+        var visibleProviders = shownProviders.OrderBy(scope.RankOf).ThenBy(p => Array.FindIndex(DnsOptimizer.Providers, x => x.Primary == p.Primary)).ToArray();
         // An empty list leaves only the header row in the table; the hint text depends on which
         // filter produced the empty list, and any filter other than Gaming Focused or Recommended
         // shows the custom-server prompt.
@@ -132,14 +133,14 @@ public sealed partial class MainWindow : Window
             Add(3, T(DnsValue(result?.QueryMs), 11, result?.QueryMs is null ? "#8398A5" : "#34DDA4")); Add(4, T(DnsValue(result?.PingMs), 11, "#A7C3D3")); Add(5, T(rate, 11, result?.Successes == result?.Attempts && result is not null ? "#35E0A3" : "#D4A961")); Add(6, Chip(status, status == "Measured"));
             // Use stays enabled for untested servers and is only disabled when the latest test
             // produced no valid answer at all.
-            var use = B("Use", () => UseProvider(provider)); var useText = T("Use", 10, "#FFFFFF"); useText.TextAlignment = TextAlignment.Center; useText.FontWeight = FontWeights.SemiBold; use.Content = new Border { Child = useText, Background = new LinearGradientBrush(Brush("#FF273E").Color, Brush("#CC0620").Color, 45), CornerRadius = new CornerRadius(5), MinWidth = 50, Padding = new Thickness(8, 6, 8, 6) }; use.Background = Brush("#00000000"); use.BorderThickness = new Thickness(0); use.Padding = new Thickness(0); use.Margin = new Thickness(1, 2, 1, 2); use.MinWidth = 52; use.IsEnabled = result is null || result.Successes > 0; use.Opacity = use.IsEnabled ? 1 : .48; use.ToolTip = use.IsEnabled ? "Review and apply this DNS pair" : "This resolver returned no valid answer in the latest test"; Add(7, use);
+            var use = B("Use", () => SelectDns(provider)); var useText = T("Use", 10, "#FFFFFF"); useText.TextAlignment = TextAlignment.Center; useText.FontWeight = FontWeights.SemiBold; use.Content = new Border { Child = useText, Background = new LinearGradientBrush(Brush("#FF273E").Color, Brush("#CC0620").Color, 45), CornerRadius = new CornerRadius(5), MinWidth = 50, Padding = new Thickness(8, 6, 8, 6) }; use.Background = Brush("#00000000"); use.BorderThickness = new Thickness(0); use.Padding = new Thickness(0); use.Margin = new Thickness(1, 2, 1, 2); use.MinWidth = 52; use.IsEnabled = result is null || result.Successes > 0; use.Opacity = use.IsEnabled ? 1 : .48; use.ToolTip = use.IsEnabled ? "Review and apply this DNS pair" : "This resolver returned no valid answer in the latest test"; Add(7, use);
             // A transparent row button selects/inspects the complete row. The final
             // Use button remains a separate Apply control and owns clicks on Use.
             var rowButton = new Button { Background = Brush("#00000000"), BorderThickness = new Thickness(0), ToolTip = "Select " + provider.Name, Cursor = WpfCursors.Hand };
             // The row button spans columns 0 to 6 only, so it does not cover the Use button in
-            // column 7. The click assigns the local providerSelected before RenderPage, and a
-            // fresh render reads the selection again from dnsSelected.
-            Grid.SetRow(rowButton, row); Grid.SetColumnSpan(rowButton, 7); rowButton.Click += (_, _) => { providerSelected = provider; RenderPage(); }; table.Children.Add(rowButton);
+            // column 7. The click stores the provider in dnsSelected, which the fresh render reads
+            // for the side panel.
+            Grid.SetRow(rowButton, row); Grid.SetColumnSpan(rowButton, 7); AnalyzeDns(rowButton, provider); table.Children.Add(rowButton);
             // Every cell added through this helper lands in the current row; it captures row from
             // the loop iteration.
             void Add(int column, UIElement e) { Grid.SetRow(e, row); Grid.SetColumn(e, column); table.Children.Add(e); }
@@ -152,17 +153,16 @@ public sealed partial class MainWindow : Window
         var rightColumn = new StackPanel(); Grid.SetColumn(rightColumn, 2); columns.Children.Add(rightColumn);
         // Selection falls back in order: built-in provider with that primary, then the custom
         // provider, then the first built-in, so the side panel always has a provider to show.
-        providerSelected = DnsOptimizer.Providers.FirstOrDefault(p => p.Primary == dnsSelected) ?? (customProvider?.Primary == dnsSelected ? customProvider : null) ?? DnsOptimizer.Providers[0];
+        providerSelected = scope.providerSelected = DnsOptimizer.Providers.FirstOrDefault(p => p.Primary == dnsSelected) ?? (customProvider?.Primary == dnsSelected ? customProvider : null) ?? DnsOptimizer.Providers[0];
         var selected = new StackPanel();
         var selectedTitle = T("Selected DNS Server", 14, "#ECECEF"); selectedTitle.FontWeight = FontWeights.Bold; selected.Children.Add(selectedTitle);
         var pick = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 12, 0, 12) }; pick.Children.Add(ProviderMark(providerSelected));
         var tags = new StackPanel(); var selectedName = T(providerSelected.Name, 14, "#ECECEF"); selectedName.FontWeight = FontWeights.SemiBold; tags.Children.Add(selectedName); tags.Children.Add(T(providerSelected.Primary, 11, "#B4C8D4")); pick.Children.Add(tags); selected.Children.Add(pick);
-        var selectedResult = dnsResults.FirstOrDefault(r => r.Provider.Primary == providerSelected.Primary);
+        var selectedResult = scope.selectedResult = dnsResults.FirstOrDefault(r => r.Provider.Primary == providerSelected.Primary);
         NetValueRow(selected, "DNS Response", DnsValue(selectedResult?.QueryMs), true); NetValueRow(selected, "ICMP Ping", DnsValue(selectedResult?.PingMs), true); NetValueRow(selected, "Reliability", selectedResult is null ? "—" : $"{selectedResult.Successes}/{selectedResult.Attempts} valid", true); NetValueRow(selected, "Service", providerSelected.Detail, true);
-        // The details modal copies providerSelected into a local first so the dialog keeps showing
-        // the provider chosen at click time.
-        var selectedButtons = Row(selected); var set = Accent(B("Set as DNS", () => Apply(providerSelected, false))); set.IsEnabled = selectedResult is null || selectedResult.Successes > 0; selectedButtons.Children.Add(set); selectedButtons.Children.Add(B("Test this server", () => { _ = RunProviderTest(providerSelected); })); selectedButtons.Children.Add(B("View details", () => { var currentProvider = providerSelected; ShowModal("DNS Server Details", stack => { NetMetricGrid(stack, ("Primary DNS", currentProvider.Primary), ("Secondary DNS", string.IsNullOrWhiteSpace(currentProvider.Secondary) ? "—" : currentProvider.Secondary), ("Category", currentProvider.Category), ("DNS Response", DnsValue(dnsResults.FirstOrDefault(r => r.Provider.Primary == currentProvider.Primary)?.QueryMs)), ("ICMP Ping", DnsValue(dnsResults.FirstOrDefault(r => r.Provider.Primary == currentProvider.Primary)?.PingMs)), ("Confidence", dnsResults.FirstOrDefault(r => r.Provider.Primary == currentProvider.Primary)?.Confidence ?? "Untested")); stack.Children.Add(T(currentProvider.Detail, 11, "#BAC7D0")); stack.Children.Add(T(DnsProviderGuides.Find(currentProvider)?.Summary ?? "Compare the measured DNS response and assigned ICMP ping before applying this pair. Provider claims do not guarantee looking glass.", 10, "#9CB0BC")); }); })); rightColumn.Children.Add(PremiumSurface(selected, 10, new Thickness(0, 0, 0, 8)));
-        var graph = new StackPanel(); graph.Children.Add(PremiumTitle("Latency Comparison Graph", "net")); var plot = new Canvas { Height = 135, Background = Brush("#0B141A"), ClipToBounds = true }; plot.SizeChanged += (_, _) => DrawPlot(); graph.Children.Add(plot); graph.Children.Add(T("DNS query samples only · no simulated history. ICMP is shown in the table.", 9, "#8AA0AC")); rightColumn.Children.Add(PremiumSurface(graph, 10, new Thickness(0)));
+        // View details shows the selected provider and its latest result as text.
+        var selectedButtons = Row(selected); var set = Accent(B("Set as DNS", () => ApplyDns(providerSelected))); set.IsEnabled = selectedResult is null || selectedResult.Successes > 0; selectedButtons.Children.Add(set); selectedButtons.Children.Add(B("Test this server", () => RunOneDns(providerSelected))); selectedButtons.Children.Add(B("View details", scope.ShowSelectedDetails)); rightColumn.Children.Add(PremiumSurface(selected, 10, new Thickness(0, 0, 0, 8)));
+        var graph = new StackPanel(); graph.Children.Add(PremiumTitle("Latency Comparison Graph", "net")); var plot = new Canvas { Height = 135, Background = Brush("#0B141A"), ClipToBounds = true }; plot.SizeChanged += (_, _) => DrawDnsGraph(plot); graph.Children.Add(plot); graph.Children.Add(T("DNS query samples only · no simulated history. ICMP is shown in the table.", 9, "#8AA0AC")); rightColumn.Children.Add(PremiumSurface(graph, 10, new Thickness(0)));
         var footer = new Grid(); footer.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.2, GridUnitType.Star) }); footer.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }); footer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         // The winner is the best-ranked resolver that answered every query, matching the
         // Recommended filter rule; partial results never produce a recommendation.
@@ -186,22 +186,19 @@ public sealed partial class MainWindow : Window
             // A refresh is queued when there is no observation or it is older than 30 seconds;
             // BeginInvoke defers it until after this render completes instead of blocking layout.
             if (!dnsCurrent.TryGetValue(dnsAdapter, out var currentObservation) || (DateTime.Now - currentObservation.Item1).TotalSeconds > 30)
-                _ = Dispatcher.BeginInvoke(RefreshCurrentDns);
+                _ = Dispatcher.BeginInvoke(scope.ReadCurrent);
         }
         else current.Children.Add(T("No active IPv4 adapter", 11, "#A2B4BE"));
         Grid.SetColumn(current, 1); footer.Children.Add(current);
         var restore = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-        // "__restore" and "__auto" are marker primaries for Apply, not resolver addresses. Restore
-        // is only offered once original settings for this adapter were captured; otherwise it
-        // shows a warning instead.
-        restore.Children.Add(B("Restore Original DNS", () => { if (adapterState.TryGetValue(dnsAdapter, out var state)) Apply(new DnsProvider { Primary = "__restore" }, true); else Toast("Original DNS was not captured for this adapter.", "#F0B429"); }));
-        restore.Children.Add(B("Use Automatic DNS", () => Apply(new DnsProvider { Primary = "__auto" }, true)));
+        // Restore replays the journal's saved original for this adapter and says so when none was
+        // saved; Automatic reviews a change to DHCP-assigned DNS.
+        restore.Children.Add(B("Restore Original DNS", () => RestoreDns(false)));
+        restore.Children.Add(B("Use Automatic DNS", () => RestoreDns(true)));
         Grid.SetColumn(restore, 2); footer.Children.Add(restore); body.Children.Add(PremiumSurface(footer, 15));
         // These nullable flags start unset so the first size change always applies a layout mode.
         bool? compactHeader = null, compactFilters = null, compactColumns = null, compactFooter = null;
-        header.SizeChanged += (_, e) => ApplyDnsHeaderMode(e.NewSize.Width);
-        filterSurface.SizeChanged += (_, e) => ApplyDnsFilterMode(e.NewSize.Width);
-        columns.SizeChanged += (_, e) => ApplyDnsColumnsMode(e.NewSize.Width);
-        footer.SizeChanged += (_, e) => ApplyDnsFooterMode(e.NewSize.Width);
+        header.SizeChanged += scope.HeaderResized; filterSurface.SizeChanged += scope.FiltersResized;
+        Columns(columns, rightColumn); FooterLayout(footer, current, restore);
     }
 }

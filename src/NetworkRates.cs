@@ -6,7 +6,7 @@ namespace GameloopFix;
 /// The first call (or any call without a previous sample) deliberately publishes unknown rates.</summary>
 public static class NetworkRates
 {
-    public static (double? Down, double? Up) Calculate(IReadOnlyDictionary<string, (long In, long Out)> previous,
+    public static (double? Download, double? Upload) Calculate(IReadOnlyDictionary<string, (long In, long Out)> previous,
                                                        IReadOnlyDictionary<string, (long In, long Out)> current,
                                                        double seconds)
     {

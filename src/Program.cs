@@ -66,6 +66,33 @@ public sealed partial class MainWindow : Window
         catch (Exception failure) { Fail(failure); }
     }
 
+    // SaveStudioCore's three steps and the profile summary, over the scopes in MainWindow.28.cs.
+    private List<Change> PlanStudio(Settings snapshot, string module) => new PlanRunScope { snapshot = snapshot, scope = new PlanScope { owner = this, module = module } }.BuildPlan();
+    private string ApplyStudio(Settings snapshot, List<Change> plan, string module) => new PlanRunScope { snapshot = snapshot, plan = plan, scope = new PlanScope { owner = this, module = module } }.ApplyPlan();
+    private bool VerifyStudio(Settings snapshot, List<Change> plan) => new PlanRunScope { snapshot = snapshot, plan = plan, scope = new PlanScope { owner = this } }.PlanApplied();
+    private bool MatchesStudioSettings(HardwareProfileDef profile) => new HardwareSummaryScope { owner = this }.MatchesResolution(profile);
+    private void RefreshStudioSummary(TextBlock[] values, TextBlock[] notes, TextBlock? chipLabel, TextBlock engineText, TextBlock syncText, Border syncBadge) =>
+        new HardwareSummaryScope { owner = this, values = values, notes = notes, chipLabel = chipLabel, engineText = engineText, syncText = syncText, syncBadge = syncBadge }.Refresh();
+    private void SelectStudioProfile(HardwareProfileDef option) => new HardwareProfileOption { option = option, summary = new HardwareSummaryScope { owner = this } }.Load();
+
+    /// <summary>
+    /// Shows saved preferences that changed outside the page while Studio is open and nothing is
+    /// edited, so unsaved edits are never replaced. Detection is throttled to once every 2 s,
+    /// because the Tick calls this every time.
+    /// </summary>
+    private void RefreshStudioInstalledValues()
+    {
+        if (page != "GameLoop Studio" || settings.EditedFields.Count > 0 || settings.ModelEdited || DateTime.UtcNow - studioLastAutoSyncUtc < TimeSpan.FromSeconds(2))
+            return;
+        studioLastAutoSyncUtc = DateTime.UtcNow;
+        var fresh = new Settings();
+        GameLoopConfig.Load(fresh, GameLoopConfig.Targets().Contains(settings.Target) ? settings.Target : null);
+        if (fresh.LoadedTarget == settings.LoadedTarget && fresh.LoadedValues.All(v => settings.LoadedValues.GetValueOrDefault(v.Key) == v.Value))
+            return;
+        GameLoopConfig.Load(settings, null);
+        Navigate(page);
+    }
+
     private Action StudioProfileOverview(Panel card)
     {
         var current = SessionHardwareProfiles.FirstOrDefault(MatchesStudioSettings);
@@ -509,6 +536,56 @@ public sealed partial class MainWindow : Window
             using var output = File.Create(Path.Combine(folder, safe + ".png"));
             encoder.Save(output);
             report.Add($"PASS {safe} {bitmap.PixelWidth}x{bitmap.PixelHeight}");
+        }
+    }
+
+    /// <summary>
+    /// --screenshots-only: the harness's page screenshots without its checks. Every sidebar page is
+    /// opened, given one telemetry tick and saved under the harness's file names.
+    /// </summary>
+    private async Task CaptureUiReview()
+    {
+        Application.Current.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+        timer.Stop();
+        var folder = Path.Combine(AppContext.BaseDirectory, "ui-test-results");
+        Directory.CreateDirectory(folder);
+        var report = new System.Collections.Generic.List<string>();
+        foreach (var name in navigation.Keys.ToArray())
+            try
+            {
+                Navigate(name);
+                await Tick();
+                UpdateLayout();
+                var visual = (FrameworkElement)Content!;
+                var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap((int)visual.ActualWidth, (int)visual.ActualHeight, 96, 96, PixelFormats.Pbgra32);
+                bitmap.Render(visual);
+                var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
+                encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
+                // "Backups & Restore" becomes Backups-and-Restore.png, as in the harness.
+                var safe = name.Replace(" ", "-").Replace("&", "and");
+                using (var output = File.Create(Path.Combine(folder, safe + ".png")))
+                    encoder.Save(output);
+                report.Add($"PASS {safe} {bitmap.PixelWidth}x{bitmap.PixelHeight}");
+            }
+            catch (Exception failure) { report.Add("FAIL " + name + " " + failure); }
+        File.WriteAllLines(Path.Combine(folder, "results.txt"), report);
+        Close();
+        Application.Current.Shutdown(report.Any(line => line.StartsWith("FAIL")) ? 1 : 0);
+    }
+
+    /// <summary>
+    /// One layout line per marker: the first visible text or content control showing exactly that
+    /// text, with its position in the window and its size as in the SECTION lines, or MISSING.
+    /// </summary>
+    private void AddMarkerLayout(string[] markers, System.Collections.Generic.List<string> layout)
+    {
+        foreach (var marker in markers)
+        {
+            var found = (FrameworkElement?)Descendants<TextBlock>(this).FirstOrDefault(t => t.IsVisible && t.Text == marker)
+                ?? Descendants<ContentControl>(this).FirstOrDefault(c => c.IsVisible && c.Content as string == marker);
+            if (found == null) { layout.Add("MISSING " + marker); continue; }
+            var position = found.TranslatePoint(new Point(0, 0), this);
+            layout.Add($"MARKER {marker}\t{position.X:F1}\t{position.Y:F1}\t{found.ActualWidth:F1}\t{found.ActualHeight:F1}");
         }
     }
 }

@@ -56,6 +56,6 @@ public static class RamTrimmer
             }catch(Exception ex){result.Add($"{app.Name}: skipped / unavailable — "+ex.Message);}
         var after=WindowsHost.Memory();
         return (result.Count==0?"No selected eligible background apps. Nothing changed.":string.Join("\n",result))+
-            $"\nAvailable RAM observed: {before.availableBytes/1073741824.0:F2} → {after.availableBytes/1073741824.0:F2} GB. Apps remain open; pages may return. No direct allocation to GameLoop.";
+            $"\nAvailable RAM observed: {before.Available/1073741824.0:F2} → {after.Available/1073741824.0:F2} GB. Apps remain open; pages may return. No direct allocation to GameLoop.";
     }
 }

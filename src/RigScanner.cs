@@ -6,6 +6,11 @@ using Microsoft.Win32;
 namespace GameloopFix;
 
 /// <summary>
+/// One titled group of My Rig lines; a record so the page can swap lines with `with`.
+/// </summary>
+public sealed record RigSection(string Name, string[] Lines);
+
+/// <summary>
 /// Every survey section is built independently, and any failure becomes an "Unknown" or
 /// "Unavailable" line, so a single unreadable source never aborts the whole scan.
 /// </summary>

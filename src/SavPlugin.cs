@@ -9,3 +9,4 @@ namespace GameloopFix;
 /// </summary>
 public record ResolutionChoice(string Value,string? Use=null){public override string ToString()=>Value.Replace("x"," × ")+(Use==null?"":$"  ·  4:3  ·  {Use}");}
 public record GameSettingChoice(int Value,string Label){public override string ToString()=>Label;}
+public record GraphicsChoice(string Label,int Value){public override string ToString()=>Label;}

@@ -132,6 +132,9 @@ public sealed class WindowsHost:IChangeHost,IDisposable{
  /// not only at the leaf.
  /// </summary>
  public static void EnsureNoReparse(string path){for(var p=Path.GetFullPath(path);p!=null;p=Path.GetDirectoryName(p))if((File.Exists(p)||Directory.Exists(p))&&(File.GetAttributes(p)&FileAttributes.ReparsePoint)!=0)throw new IOException("Symbolic links and junctions are excluded.");}
+ /// <summary>Writes text to a file the user picked or to the log, refusing a symbolic link or junction on the path.</summary>
+ public static void WriteNoFollow(string path,string text){EnsureNoReparse(path);File.WriteAllText(path,text);}
+ public static void SetText(string text)=>System.Windows.Clipboard.SetText(text);
  /// <summary>
  /// Each hive is probed in both views. An HKCU 32-bit entry is dropped whenever the matching 64-bit
  /// entry was also found, so the same key is not listed twice. Keys that throw a security exception

@@ -168,3 +168,52 @@ public class JournalTests : IDisposable
         Assert.Equal(("Not read", "Not set (absent)", "5"), (StateDisplay.Format(null), StateDisplay.Format(new(false, "None", "")), StateDisplay.Format(Dword(5))));
     }
 }
+
+/// <summary>
+/// The optimizer's catalogue rules and the file vault, which Backups & Restore lists.
+/// </summary>
+[Collection("StateDir")]
+public class EngineTests
+{
+    [Fact]
+    public void Validate_and_plan_refuse_what_the_optimizer_does_not_offer()
+    {
+        Engine.Validate(new Settings { Cpu = 4, Ram = 4096 });
+        Assert.Throws<ArgumentException>(() => Engine.Validate(new Settings { Cpu = 0 }));
+        Assert.Throws<ArgumentException>(() => Engine.Validate(new Settings { Cpu = 4, Ram = 512 }));
+        var engine = new Engine();
+        foreach (var id in new[] { "audio", "pubg", "network", "memory", "timer", "priority", "invented" })
+            Assert.Throws<ArgumentException>(() => engine.Plan(id, new Settings()));
+        // Background priorities need the user's picks.
+        Assert.Throws<ArgumentException>(() => engine.Plan("background", new Settings()));
+        var pick = engine.Plan("background", new Settings(), [new ProcessTarget("42:7", "helper", 10, "Normal")]).Single();
+        Assert.Equal(("priority", "42:7", WindowsHost.Text("BelowNormal")), (pick.Kind, pick.Target, pick.After));
+        Assert.Equal(Engine.Modules.Length, Engine.Modules.Select(m => m.Id).Distinct().Count());
+        Assert.Contains(Engine.Modules, m => m.Category == "Maintenance");
+    }
+
+    [Fact]
+    public void Captured_file_is_listed_and_restored_through_the_journal()
+    {
+        var folder = Directory.CreateTempSubdirectory("vault-");
+        FileVault.TestDirectory = Path.Combine(folder.FullName, "vault");
+        try
+        {
+            var target = Path.Combine(folder.FullName, "Active.sav");
+            File.WriteAllBytes(target, [0, 1, 2, 250]);
+            var capture = FileVault.Capture(target);
+            Assert.Equal(capture, Assert.Single(FileVault.List()));
+            File.WriteAllText(target, "changed");
+            var journal = new Journal(Path.Combine(folder.FullName, "backups.json"), new WindowsHost());
+            var change = FileVault.RestorePlan(capture);
+            Assert.True(journal.Apply(change));
+            Assert.Equal(new byte[] { 0, 1, 2, 250 }, File.ReadAllBytes(target));
+            journal.Restore(change);
+            Assert.Equal("changed", File.ReadAllText(target));
+            // A stored copy changed after capture is refused.
+            File.WriteAllText(Path.Combine(FileVault.TestDirectory, capture.Id + ".bin"), "tampered");
+            Assert.Throws<IOException>(() => FileVault.RestorePlan(capture));
+        }
+        finally { FileVault.TestDirectory = null; folder.Delete(true); }
+    }
+}

@@ -1,0 +1,93 @@
+using Xunit;
+
+namespace GameloopFix.Tests;
+
+/// <summary>
+/// RAM Cleaner rule, session preferences, priority recheck and the My Rig scan, through the
+/// program's own classes. SessionPreferences lives under WindowsHost.StateDir, which follows
+/// XDG_DATA_HOME on Linux; the "StateDir" collection keeps that variable to one test at a time.
+/// </summary>
+[Collection("StateDir")]
+public class RigTests
+{
+    [Fact]
+    public void RamTrimmerDueClampsThresholdAndFloorsCooldown()
+    {
+        var ten = TimeSpan.FromMinutes(10);
+        Assert.True(RamTrimmer.Due(true, true, 90, 85, ten, 10));
+        Assert.False(RamTrimmer.Due(false, true, 90, 85, ten, 10));
+        Assert.False(RamTrimmer.Due(true, false, 90, 85, ten, 10));
+        // Threshold 60 behaves as 75, and 99 as 95.
+        Assert.False(RamTrimmer.Due(true, true, 74, 60, ten, 10));
+        Assert.True(RamTrimmer.Due(true, true, 75, 60, ten, 10));
+        Assert.True(RamTrimmer.Due(true, true, 95, 99, ten, 10));
+        // Cooldown 2 behaves as 5; a set cooldown above the floor is kept.
+        Assert.False(RamTrimmer.Due(true, true, 90, 85, TimeSpan.FromMinutes(4), 2));
+        Assert.True(RamTrimmer.Due(true, true, 90, 85, TimeSpan.FromMinutes(5), 2));
+        Assert.False(RamTrimmer.Due(true, true, 90, 85, TimeSpan.FromMinutes(9), 10));
+    }
+
+    [Fact]
+    public void SessionPreferencesRoundTripAndRepair()
+    {
+        var folder = Directory.CreateTempSubdirectory("h7-session-");
+        var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder.FullName);
+        try
+        {
+            Assert.StartsWith(folder.FullName, SessionPreferences.FilePath);
+            var saved = new SessionPreferences { AutoTrim = true, TrimThreshold = 90, TrimCooldown = 15, Priority = "High", HardwareProfile = "2K", TrimApps = [@"C:\Apps\chat.exe"] };
+            saved.HardwareProfiles["2K"] = new SessionHardwareOptions { Cpu = 8, Ram = 12288 };
+            saved.Save();
+            Assert.False(File.Exists(SessionPreferences.FilePath + ".tmp"));
+            var loaded = SessionPreferences.Load();
+            Assert.True(loaded.AutoTrim);
+            Assert.Equal((90, 15, "High", "2K"), (loaded.TrimThreshold, loaded.TrimCooldown, loaded.Priority, loaded.HardwareProfile));
+            Assert.Equal(saved.TrimApps, loaded.TrimApps);
+            Assert.Equal(12288, loaded.HardwareProfiles["2K"].Ram);
+
+            File.WriteAllText(SessionPreferences.FilePath, "{\"HardwareProfile\":\" \",\"HardwareProfiles\":null}");
+            loaded = SessionPreferences.Load();
+            Assert.Equal("720p", loaded.HardwareProfile);
+            Assert.NotNull(loaded.HardwareProfiles);
+
+            File.WriteAllText(SessionPreferences.FilePath, "{ damaged");
+            loaded = SessionPreferences.Load();
+            Assert.Equal((false, 85, 10, "720p"), (loaded.AutoTrim, loaded.TrimThreshold, loaded.TrimCooldown, loaded.HardwareProfile));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
+            folder.Delete(true);
+        }
+    }
+
+    [Fact]
+    public void PriorityAccessRecheckForgetsDenials()
+    {
+        var folder = Directory.CreateTempSubdirectory("h7-priority-");
+        PriorityAccess.TestPath = Path.Combine(folder.FullName, "priority-access.json");
+        try
+        {
+            File.WriteAllText(PriorityAccess.TestPath, "{\"4242:638000000000000000\":false}");
+            PriorityAccess.Recheck();
+            Assert.False(File.Exists(PriorityAccess.TestPath));
+            PriorityAccess.Recheck(); // nothing remembered: no error
+        }
+        finally
+        {
+            PriorityAccess.TestPath = null;
+            folder.Delete(true);
+        }
+    }
+
+    [Fact]
+    public async Task RigScanReturnsEverySectionWhenSourcesFail()
+    {
+        // Here every WMI, registry and native source fails; each must come back as its own section.
+        var sections = await RigScanner.Scan(CancellationToken.None);
+        Assert.Equal(18, sections.Length);
+        Assert.All(sections, s => Assert.NotEmpty(s.Lines));
+        Assert.Equal(new[] { "CPU", "GPU adapters", "Memory modules", "Memory slots", "Motherboard", "BIOS", "Storage devices", "Volumes", "Windows", "Virtualization runtime", "Network adapters", "Audio devices", "USB devices" }, sections.Take(13).Select(s => s.Name));
+    }
+}
