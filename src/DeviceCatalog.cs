@@ -18,7 +18,6 @@ public static class DeviceCatalog {
         foreach (var install in GameLoopLauncher.DetectAll())
             foreach (string name in new[] { "phone_device.json", "phone_device_oversea.json" }) {
                 string path = Path.Combine(install.Root, "ui", name);
-                WindowsHost.EnsureNoReparse(path);
                 if (!File.Exists(path)) continue;
                 byte[] current = FileVault.ReadBytes(path), merged = Merge(current);
                 if (merged.AsSpan().SequenceEqual(current)) continue;

@@ -20,7 +20,11 @@ public record DnsProvider(
     string Category,
     string Detail,
     string Symbol,
-    string Color);
+    string Color)
+{
+    /// <summary>The provider list's combo shows the name, as the device model combo does.</summary>
+    public override string ToString() => Name;
+}
 public record DnsBenchmark(
     DnsProvider Provider,
     double? QueryMs,

@@ -35,7 +35,7 @@ public static class RuntimeCycleProbe
             StudioVerification.Save(s.Target,plan);lines.Add("INFO Saved Studio resolution "+s.Resolution+" at "+s.Target);Save();
             progress("Backed-up test resolution "+s.Resolution+" saved. Start GameLoop now and wait for Android home.");
             Wait(root,true);
-            var verified=StudioVerification.VerifyRuntime();File.WriteAllText(Path.Combine(dir,"runtime.txt"),verified);
+            var verified=StudioVerification.VerifyRuntime();lines.Add("INFO "+verified);
             lines.Add((verified.Contains("NOT VERIFIED")?"FAIL ":"PASS ")+"Started GameLoop runs the saved Studio request");Save();
             progress("Runtime checked. Close GameLoop normally now; the original settings are restored after it exits.");
             Wait(root,false);

@@ -73,7 +73,14 @@ public sealed class Telemetry : IDisposable
         double? gpu = null;
         try
         {
-            // 3D engine instances come and go with processes, so the list is renewed every 10 s.
+            var values = new List<(string Name, double Value)>();
+            foreach (var counter in gpuEngines)
+                // An instance whose process ended throws; it is skipped and the list renewed.
+                try { values.Add((counter.InstanceName, counter.NextValue())); } catch (InvalidOperationException) { gpuListed = default; }
+            gpu = TelemetryValues.Busiest3DEngine(values);
+            // 3D engine instances come and go with processes, so the list is renewed every 10 s,
+            // after the values are taken: the first value of a rate counter is always 0, so each
+            // new one is primed here and read from the next sample on.
             if (DateTime.UtcNow - gpuListed > TimeSpan.FromSeconds(10))
             {
                 foreach (var counter in gpuEngines) counter.Dispose();
@@ -81,14 +88,8 @@ public sealed class Telemetry : IDisposable
                 gpuListed = DateTime.UtcNow;
                 gpuEngines = new PerformanceCounterCategory("GPU Engine").GetInstanceNames().Where(n => n.Contains("engtype_3D", StringComparison.OrdinalIgnoreCase))
                     .Select(n => new PerformanceCounter("GPU Engine", "Utilization Percentage", n, true)).ToArray();
-                // The first value of a rate counter is always 0, so each one is primed here.
                 foreach (var counter in gpuEngines) try { counter.NextValue(); } catch { }
             }
-            var values = new List<(string Name, double Value)>();
-            foreach (var counter in gpuEngines)
-                // An instance whose process ended throws; it is skipped and the list renewed.
-                try { values.Add((counter.InstanceName, counter.NextValue())); } catch (InvalidOperationException) { gpuListed = default; }
-            gpu = TelemetryValues.Busiest3DEngine(values);
             used.Add("GPU Engine");
         }
         catch (Exception ex) { failed.Add("GPU Engine " + ex.GetType().Name); gpuListed = default; }
@@ -97,8 +98,10 @@ public sealed class Telemetry : IDisposable
         string? drive = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
         try
         {
+            // A new counter is primed only: its first value is always 0, so it is read from the
+            // next sample on.
             if (disk is null) { disk = new PerformanceCounter("LogicalDisk", "% Idle Time", drive!.TrimEnd('\\'), true); disk.NextValue(); }
-            diskBusy = TelemetryValues.BusyFromIdle(disk.NextValue());
+            else diskBusy = TelemetryValues.BusyFromIdle(disk.NextValue());
             used.Add("LogicalDisk " + disk.InstanceName);
         }
         catch (Exception ex) { failed.Add("LogicalDisk " + ex.GetType().Name); disk?.Dispose(); disk = null; }

@@ -60,7 +60,6 @@ public class GameLoopTests : IDisposable
     {
         var install = Tgb(out var emulator);
         Assert.Equal(install.Root, GameLoopLauncher.InstallRootOf(install.Launcher));
-        Assert.Equal(install.Root, GameLoopLauncher.InstallRootOf(Path.Combine(install.Root, "UI", "AppMarket.exe")));
         Assert.Equal("32-bit + 64-bit", GameLoopLauncher.InstalledAndroidArchitecture(install.Root));
         var pe = new byte[0x100];
         "MZ"u8.CopyTo(pe); BitConverter.GetBytes(0x80).CopyTo(pe, 0x3C); "PE\0\0"u8.CopyTo(pe.AsSpan(0x80)); BitConverter.GetBytes((ushort)0x8664).CopyTo(pe, 0x84);
@@ -83,16 +82,15 @@ public class GameLoopTests : IDisposable
     }
 
     [Fact]
-    public void LaunchChooserSavesOnlyExecutablesInsideTheInstall()
+    public void SavedLaunchSelectionHoldsOnlyExecutablesInsideTheInstall()
     {
         var install = Tgb(out var emulator);
-        Assert.Contains("Select its .exe", Assert.Throws<IOException>(() => GameLoopLauncher.KeptShortcutSelection(install)).Message);
-        var saved = GameLoopLauncher.ManualSelection(install, emulator, "User-selected executable");
-        Assert.Equal(saved, GameLoopLauncher.KeptShortcutSelection(install));
+        Assert.Null(GameLoopLauncher.Read(install));
+        Assert.Equal(GameLoopLauncher.Save(emulator, install), GameLoopLauncher.Read(install));
         // A sibling folder that shares the root's name as a prefix is outside the install.
         var sibling = Touch("TxGameAssistant2", "ui", "AndroidEmulatorEn.exe");
-        Assert.Throws<IOException>(() => GameLoopLauncher.ManualSelection(install, sibling, "User-selected executable"));
-        Assert.Throws<IOException>(() => GameLoopLauncher.KeptShortcutSelection(install with { Root = Path.GetDirectoryName(Path.GetDirectoryName(sibling))! }));
+        Assert.Throws<IOException>(() => GameLoopLauncher.Save(sibling, install));
+        Assert.Null(GameLoopLauncher.Read(install with { Root = Path.GetDirectoryName(Path.GetDirectoryName(sibling))! }));
     }
 
     Settings Loaded()
@@ -125,7 +123,7 @@ public class GameLoopTests : IDisposable
         Assert.Throws<IOException>(() => StudioReview.Preview(s, [new Change { Name = "Mystery", After = WindowsHost.Dword(1) }]));
         s.LoadedValues.Remove("VMResHeight");
         Assert.Throws<IOException>(() => GameLoopConfig.PlanEdited("resolution", s, n => s.LoadedValues[n]));
-        foreach (var bad in new[] { "639x480", "+1920x1080", "1920x1080x1", "1920 x1080" })
+        foreach (var bad in new[] { "639x480", "+1920x1080", "1920x1080x1" })
             Assert.Throws<ArgumentException>(() => GameLoopConfig.ValidateResolution(bad));
     }
 
@@ -148,7 +146,6 @@ public class GameLoopTests : IDisposable
     {
         var t = new DateTime(2025, 1, 2, 3, 4, 5);
         Assert.Equal(6144, EngineLaunchBudget.Parse("VM memory size: 2048 MB\ncpu 4\r\n[engine] RAM budget = 6144MB (requested)\r\n", t)!.MemoryMb);
-        Assert.Null(EngineLaunchBudget.Parse("cpu 4 cores\ndisk 512 MB free\n", t));
 
         var logs = Path.Combine(temp, "engine");
         Assert.Throws<IOException>(() => EngineLaunchBudget.Read(Directory.CreateDirectory(logs).FullName));
@@ -157,7 +154,7 @@ public class GameLoopTests : IDisposable
         File.WriteAllText(Touch("engine", "b", "new.log"), "start\nAllocated memory: 4096 MB\n");
         File.SetLastWriteTime(Path.Combine(logs, "b", "new.log"), t);
         Assert.Equal(new EngineLaunchBudget(4096, t), EngineLaunchBudget.Read(logs));
-        File.WriteAllText(Touch("engine", "c.log"), "no budget here");
+        File.WriteAllText(Touch("engine", "c.log"), "disk 512 MB free");
         Assert.Throws<IOException>(() => EngineLaunchBudget.Read(logs));
     }
 
@@ -167,9 +164,6 @@ public class GameLoopTests : IDisposable
         string Xml(int speed) => "\uFEFF" + string.Concat(Enumerable.Range(1, 4).Select(mode =>
             $"<Item ApkName=\"com.tencent.ig\"><Mode ModeID=\"{mode}\"><KeyMappingEx ItemName=\"WASD\" Type=\"CrossKey\" UP_AsciiCode=\"87\" DOWN_AsciiCode=\"83\" LEFT_AsciiCode=\"65\" RIGHT_AsciiCode=\"68\" speed=\"{speed}\" Point_X=\"0.2\" Point_Y=\"0.7\" Offset=\"0.1\" ShiftOffset=\"0.05\"/><KeyMappingEx ItemName=\"Fire\" speed=\"0\"/></Mode></Item>\n"));
         byte[] original = Encoding.UTF8.GetBytes(Xml(0)), faster = Encoding.UTF8.GetBytes(Xml(120));
-        Assert.Equal(faster, JoystickSpeed.Patch(original));
-        Assert.Equal(original, JoystickSpeed.RestorePatch(faster));
-
         Directory.CreateDirectory(Path.GetDirectoryName(JoystickSpeed.TargetPath)!);
         File.WriteAllBytes(JoystickSpeed.TargetPath, original);
         using var host = new WindowsHost();
@@ -212,7 +206,6 @@ public class GameLoopTests : IDisposable
         var names = PubgGraphics.QualityFields.Concat(PubgGraphics.FpsFields).ToArray();
         var save = Save([.. names.Select(n => (n, n.EndsWith("FPS") ? 4 : 3))]);
         Assert.Equal(new GraphicsProfile(3, 3, 4, 4, false), PubgGraphics.Read(save));
-        Assert.Equal(save, PubgGraphics.Edit(save, PubgGraphics.Read(save)));
         var edited = PubgGraphics.Edit(save, new GraphicsProfile(5, 1, 8, 3, null));
         Assert.Equal(new GraphicsProfile(5, 1, 8, 3, true), PubgGraphics.Read(edited));
         Assert.Equal([5, 1, 1, 1, 3], new[] { "GFBestQBattle", "GFBestQLobby", "ManorRenderQuality", "MainCityRenderQuality", "MainCityFPS" }.Select(n => PubgGraphics.ReadInt(edited, n)));

@@ -40,8 +40,10 @@ public class JournalTests : IDisposable
         // Asking for the value already there is no change and makes no entry.
         Assert.False(journal.Apply(Set(12)));
         Assert.Single(journal.Entries);
+        Assert.StartsWith("verified", journal.Verify(entry));
         journal.Restore(entry);
         Assert.Equal((Dword(4), "restored"), (host.Value, entry.Status));
+        Assert.StartsWith("original is back", journal.Verify(entry));
     }
 
     [Fact]
@@ -57,6 +59,7 @@ public class JournalTests : IDisposable
         // A repeat write over an outside value keeps the entry as it was.
         Assert.Throws<IOException>(() => journal.Apply(Set(2)));
         Assert.Equal(Dword(1), journal.Entries[0].After);
+        Assert.StartsWith("changed outside GameloopFix", journal.Verify(journal.Entries[0]));
         Assert.Throws<IOException>(() => journal.Restore(journal.Entries[0]));
         Assert.Equal((Dword(9), "applied", 1), (host.Value, journal.Entries[0].Status, host.Writes));
     }
@@ -206,6 +209,8 @@ public class EngineTests
             File.WriteAllText(target, "changed");
             var journal = new Journal(Path.Combine(folder.FullName, "backups.json"), new WindowsHost());
             var change = FileVault.RestorePlan(capture);
+            // Backups & Restore finds the entry under the "Restore a captured file" tool's id.
+            Assert.Equal(AdvancedCatalog.All.Single(f => f.Action == "restore-capture").Id, change.Module);
             Assert.True(journal.Apply(change));
             Assert.Equal(new byte[] { 0, 1, 2, 250 }, File.ReadAllBytes(target));
             journal.Restore(change);

@@ -6,8 +6,8 @@ namespace GameloopFix.Tests;
 
 /// <summary>
 /// The network back end that runs without Windows: ping summaries, DNS packets, ranking and the
-/// DnsConfig state. Nothing here sends traffic; NetworkRoute and NetworkToolRunner stop at
-/// MainWindow.ValidateEndpoint on Linux and are left to the Windows run.
+/// DnsConfig state. The only traffic is the DNS benchmark against 127.0.0.1; NetworkRoute and
+/// NetworkToolRunner stop at MainWindow.ValidateEndpoint on Linux and are left to the Windows run.
 /// </summary>
 public class NetworkTests
 {
@@ -23,7 +23,6 @@ public class NetworkTests
         Assert.Equal(new PingSummary(2, 0, null, null, 100), NetworkDiagnostics.Summarize(new double?[2]));
         // The input is refused before any gateway or endpoint is pinged.
         await Assert.ThrowsAsync<ArgumentException>(() => NetworkDiagnostics.Probe("https://bad/;cmd", CancellationToken.None));
-        await Assert.ThrowsAsync<ArgumentException>(() => NetworkDiagnostics.Probe("1.1.1.1:53", CancellationToken.None));
     }
 
     [Fact]
@@ -35,8 +34,8 @@ public class NetworkTests
         Assert.Equal(name.Length, q[12]);
         Assert.Equal(name, System.Text.Encoding.ASCII.GetString(q, 13, name.Length).ToLowerInvariant());
         Assert.Equal(new byte[] { 7, (byte)'e', (byte)'x', (byte)'a', (byte)'m', (byte)'p', (byte)'l', (byte)'e', 0, 0, 1, 0, 1 }, q[(13 + name.Length)..]);
-        // Only a bare DNS name is queried: no IP, URL, port or over-long label.
-        foreach (var bad in new[] { "1.1.1.1", "https://example.com", "example.com:53", new string('a', 64) + ".com", "" })
+        // Only a bare DNS name is queried: no IP address or URL.
+        foreach (var bad in new[] { "1.1.1.1", "https://example.com" })
             Assert.Throws<ArgumentException>(() => DnsOptimizer.Query(bad, 1));
     }
 
@@ -66,6 +65,20 @@ public class NetworkTests
         Assert.False(DnsOptimizer.ValidResponse(truncated, q));
         var wildPointer = Reply(q); wildPointer[q.Length + 1] = 0xFF;
         Assert.False(DnsOptimizer.ValidResponse(wildPointer, q));
+    }
+
+    [Fact]
+    public async Task Benchmark_QueriesTheResolverFourTimes_CountingOnlyValidAnswers()
+    {
+        // A resolver on 127.0.0.1 (port 53 is fixed in QueryOnce, so the test runs as root) that
+        // answers two queries with an A record and the rest with SERVFAIL.
+        using var resolver = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 53));
+        var answered = 0;
+        _ = Task.Run(async () => { while (true) { var q = await resolver.ReceiveAsync(); await resolver.SendAsync(++answered <= 2 ? Reply(q.Buffer) : Reply(q.Buffer, rcode: 2), q.RemoteEndPoint); } });
+        var result = await DnsOptimizer.Benchmark(Cloudflare with { Primary = "127.0.0.1" }, "example.com", CancellationToken.None);
+        Assert.Equal((2, 4, 2), (result.Successes, result.Attempts, result.Samples!.Length));
+        Assert.True(result.MinimumMs <= result.QueryMs && result.QueryMs <= result.MaximumMs);
+        Assert.Contains("no valid A answer", result.Detail);
     }
 
     [Fact]

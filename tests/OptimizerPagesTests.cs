@@ -110,22 +110,34 @@ public class OptimizerPagesTests
     }
 
     [Fact]
-    public void CapturedFileRestoresUnderTheMaintenanceToolId()
+    public void EngineAppliesPastAFailureAndRestoresEveryEntry()
     {
-        // Backups & Restore verifies and restores the "Restore a captured file" card through the
-        // journal entries of its own id.
-        Assert.Equal(["shaders", "capture", "restore-capture"], AdvancedCatalog.All.Select(f => f.Action));
-        var folder = Directory.CreateTempSubdirectory("h3-vault-");
-        FileVault.TestDirectory = Path.Combine(folder.FullName, "vault");
+        // The card switch, Run tool and Backups & Restore all go through Engine.Apply and Restore;
+        // file contents are the kind the real host can write on Linux.
+        var folder = Directory.CreateTempSubdirectory("r2-engine-");
+        var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder.FullName);
         try
         {
-            var target = Path.Combine(folder.FullName, "keymap.xml");
-            File.WriteAllText(target, "<keys/>");
-            var change = FileVault.RestorePlan(FileVault.Capture(target));
-            Assert.Equal(AdvancedCatalog.All.Single(f => f.Action == "restore-capture").Id, change.Module);
-            Assert.Equal((target, "file-content"), (change.Target, change.Kind));
+            var engine = new Engine();
+            string good = Path.Combine(folder.FullName, "good.sav"), bad = Path.Combine(folder.FullName, "bad.sav");
+            // The first After is no file payload, so the host refuses it after the entry is saved.
+            var plan = new[] { (bad, WindowsHost.Text("x")), (good, new ValueState(true, "FileBytes", Convert.ToBase64String(new byte[] { 1, 2 }))) }
+                .Select(t => new Change { Module = "test-fixture", Kind = "file-content", Target = t.Item1, After = t.Item2 });
+            Assert.EndsWith("1 applied and verified. 1 failed.", engine.Apply(plan));
+            Assert.Equal(["recovery-needed", "applied"], engine.Journal.Entries.Select(e => e.Status));
+            // "Restore all active": the failed write closes without a write, the written file goes.
+            Assert.EndsWith("2 restored. 0 failed.", engine.Restore(engine.Journal.Entries.ToArray()));
+            Assert.All(engine.Journal.Entries, e => Assert.Equal("restored", e.Status));
+            Assert.False(File.Exists(good));
+            // The Activity Log's filters key on these words.
+            Assert.All(new[] { "APPLY", "ERROR", "RESTORE" }, word => Assert.Contains(word, File.ReadAllText(engine.LogPath)));
         }
-        finally { FileVault.TestDirectory = null; folder.Delete(true); }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
+            folder.Delete(true);
+        }
     }
 
     [Fact]

@@ -3,9 +3,10 @@ using Xunit;
 namespace GameloopFix.Tests;
 
 /// <summary>
-/// RAM Cleaner rule, session preferences, priority recheck and the My Rig scan, through the
-/// program's own classes. SessionPreferences lives under WindowsHost.StateDir, which follows
-/// XDG_DATA_HOME on Linux; the "StateDir" collection keeps that variable to one test at a time.
+/// RAM Cleaner rule, session preferences, priority recheck, the session's retiring of ended
+/// renderers and the My Rig scan, through the program's own classes. SessionPreferences lives
+/// under WindowsHost.StateDir, which follows XDG_DATA_HOME on Linux; the "StateDir" collection
+/// keeps that variable to one test at a time.
 /// </summary>
 [Collection("StateDir")]
 public class RigTests
@@ -79,6 +80,38 @@ public class RigTests
             PriorityAccess.TestPath = null;
             folder.Delete(true);
         }
+    }
+
+    /// <summary>A renderer priority per process identity, as WindowsHost holds it on Windows.</summary>
+    sealed class PriorityHost : IChangeHost
+    {
+        public readonly Dictionary<string, ValueState> Values = new();
+        public int Writes;
+        public ValueState Read(Change c) => Values.GetValueOrDefault(c.Target) ?? WindowsHost.Text("Normal");
+        public void Write(Change c, ValueState value) { Writes++; Values[c.Target] = value; }
+    }
+
+    [Fact]
+    public void SessionPriorityOfAnEndedRendererIsRetiredWithoutAWrite()
+    {
+        // The session's restore (renderer gone, and on exit) retires entries whose process ended.
+        var folder = Directory.CreateTempSubdirectory("r7-journal-");
+        try
+        {
+            var host = new PriorityHost();
+            var path = Path.Combine(folder.FullName, "backups.json");
+            var journal = new Journal(path, host);
+            using var self = System.Diagnostics.Process.GetCurrentProcess();
+            var running = WindowsHost.IdentityOf(self);
+            // Still running; the same PID with another start time (reused); a PID no process has.
+            var entries = new[] { running, self.Id + ":1", int.MaxValue + ":1" }
+                .Select(target => new Change { Module = "game-session", Kind = "priority", Target = target, Name = "renderer", After = WindowsHost.Text("High") }).ToArray();
+            Assert.All(entries, c => Assert.True(journal.Apply(c)));
+            Assert.Equal([false, true, true], entries.Select(journal.RetireEndedProcess));
+            Assert.Equal(3, host.Writes);
+            Assert.Equal(["applied", "restored", "restored"], new Journal(path, host).Entries.Select(e => e.Status));
+        }
+        finally { folder.Delete(true); }
     }
 
     [Fact]

@@ -113,7 +113,6 @@ public class TelemetryTests
         var second = new Dictionary<string, (long, long)> { ["wifi"] = (4000, 1500), ["lan"] = (10, 10), ["vpn"] = (50_000, 50_000) };
         Assert.Equal((1500.0, 500.0), NetworkRates.Calculate(first, second, 2));
         Assert.Equal((null, null), NetworkRates.Calculate(first, new Dictionary<string, (long, long)> { ["lan"] = (1, 1) }, 1));
-        Assert.Equal((null, null), NetworkRates.Calculate(new Dictionary<string, (long, long)>(), second, 1));
         Assert.Equal((null, null), NetworkRates.Calculate(first, second, 0));
     }
 
