@@ -550,22 +550,19 @@ public sealed partial class MainWindow : Window
         var folder = Path.Combine(AppContext.BaseDirectory, "ui-test-results");
         Directory.CreateDirectory(folder);
         var report = new System.Collections.Generic.List<string>();
+        // SelfTestScope.Capture is the harness's page capture: layout, then Content to folder/name.png.
+        var capture = new SelfTestScope { owner = this, folder = folder };
         foreach (var name in navigation.Keys.ToArray())
             try
             {
                 Navigate(name);
                 await Tick();
-                UpdateLayout();
-                var visual = (FrameworkElement)Content!;
-                var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap((int)visual.ActualWidth, (int)visual.ActualHeight, 96, 96, PixelFormats.Pbgra32);
-                bitmap.Render(visual);
-                var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
-                encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
                 // "Backups & Restore" becomes Backups-and-Restore.png, as in the harness.
                 var safe = name.Replace(" ", "-").Replace("&", "and");
-                using (var output = File.Create(Path.Combine(folder, safe + ".png")))
-                    encoder.Save(output);
-                report.Add($"PASS {safe} {bitmap.PixelWidth}x{bitmap.PixelHeight}");
+                capture.Capture(safe);
+                // At 96 DPI the picture has the content's size in pixels.
+                var visual = (FrameworkElement)Content!;
+                report.Add($"PASS {safe} {(int)visual.ActualWidth}x{(int)visual.ActualHeight}");
             }
             catch (Exception failure) { report.Add("FAIL " + name + " " + failure); }
         File.WriteAllLines(Path.Combine(folder, "results.txt"), report);
