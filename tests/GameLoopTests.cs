@@ -31,13 +31,6 @@ public class GameLoopTests : IDisposable
         Directory.Delete(temp, true);
     }
 
-    sealed class FakeHost : IChangeHost
-    {
-        public ValueState Value = new(false, "None", "");
-        public ValueState Read(Change c) => Value;
-        public void Write(Change c, ValueState value) => Value = value;
-    }
-
     string Touch(params string[] parts)
     {
         var path = Path.Combine([temp, .. parts]);
@@ -231,7 +224,7 @@ public class GameLoopTests : IDisposable
         Assert.Null(GameLoopConnection.PlanEnableAdb(Global, WindowsHost.Dword(0)));
         Assert.Throws<IOException>(() => GameLoopConnection.PlanEnableAdb(Global, WindowsHost.Dword(2)));
         // A fresh install has no AdbDisable yet: enabling creates it, and its absence is the backup.
-        var host = new FakeHost();
+        var host = new ValueHost();
         var journal = new Journal(Path.Combine(temp, "backups.json"), host);
         var enable = GameLoopConnection.PlanEnableAdb(Global, host.Value);
         Assert.True(WindowsHost.IsLiveAdbPreference(enable));

@@ -10,15 +10,6 @@ namespace GameloopFix.Tests;
 /// </summary>
 public class JournalTests : IDisposable
 {
-    sealed class Host : IChangeHost
-    {
-        public ValueState Value = new(false, "None", "");
-        public Exception? Fail;
-        public int Writes;
-        public ValueState Read(Change c) => Value;
-        public void Write(Change c, ValueState v) { if (Fail is not null) throw Fail; Writes++; Value = v; }
-    }
-
     readonly string dir = Directory.CreateTempSubdirectory("journal-").FullName;
     string File_ => Path.Combine(dir, "backups.json");
     public void Dispose() => Directory.Delete(dir, true);
@@ -28,7 +19,7 @@ public class JournalTests : IDisposable
     [Fact]
     public void Repeat_writes_merge_keep_the_first_original_and_move_ownership()
     {
-        var host = new Host { Value = Dword(4) };
+        var host = new ValueHost { Value = Dword(4) };
         var journal = new Journal(File_, host);
         var first = Set(8, "studio");
         Assert.True(journal.Apply(first));
@@ -49,7 +40,7 @@ public class JournalTests : IDisposable
     [Fact]
     public void Stale_review_and_outside_change_are_refused_before_any_write()
     {
-        var host = new Host { Value = Dword(8) };
+        var host = new ValueHost { Value = Dword(8) };
         var journal = new Journal(File_, host);
         var stale = Set(1); stale.ExpectedBefore = Dword(12);
         Assert.Throws<IOException>(() => journal.Apply(stale));
@@ -67,7 +58,7 @@ public class JournalTests : IDisposable
     [Fact]
     public void Failed_write_is_saved_for_recovery_rethrown_and_restorable_after_reload()
     {
-        var host = new Host { Value = Dword(4096) };
+        var host = new ValueHost { Value = Dword(4096) };
         new Journal(File_, host).Apply(Set(1));
         var journal = new Journal(File_, host);
         host.Fail = new System.ComponentModel.Win32Exception(5);
@@ -85,7 +76,7 @@ public class JournalTests : IDisposable
     [Fact]
     public void Restore_closes_without_writing_when_the_original_is_back()
     {
-        var host = new Host();
+        var host = new ValueHost();
         var journal = new Journal(File_, host);
         var change = Set(1);
         journal.Apply(change);
@@ -100,7 +91,7 @@ public class JournalTests : IDisposable
     [Fact]
     public void Clear_completed_drops_only_restored_entries()
     {
-        var host = new Host();
+        var host = new ValueHost();
         var journal = new Journal(File_, host);
         var done = Set(1); journal.Apply(done); journal.Restore(done);
         var active = new Change { Target = "HKCU|64|Other", Name = "value", After = Dword(3) };
@@ -114,10 +105,10 @@ public class JournalTests : IDisposable
     public void Journal_file_defaults_a_missing_kind_and_refuses_an_unreadable_file()
     {
         File.WriteAllText(File_, """[{"Module":"old","Target":"t","Name":"n","Before":{"Exists":false,"Kind":"None","Data":""},"After":{"Exists":true,"Kind":"DWord","Data":"1"},"Status":"applied"}]""");
-        var entry = Assert.Single(new Journal(File_, new Host()).Entries);
+        var entry = Assert.Single(new Journal(File_, new ValueHost()).Entries);
         Assert.Equal(("registry", Dword(1)), (entry.Kind, entry.After));
         File.WriteAllText(File_, "invalid");
-        Assert.ThrowsAny<JsonException>(() => new Journal(File_, new Host()));
+        Assert.ThrowsAny<JsonException>(() => new Journal(File_, new ValueHost()));
     }
 
     /// <summary>
@@ -143,7 +134,7 @@ public class JournalTests : IDisposable
     public void Fresh_graphics_edit_keeps_later_game_bytes_and_refuses_other_changes()
     {
         var source = Save(3, 4, 0);
-        var host = new Host { Value = State(source) };
+        var host = new ValueHost { Value = State(source) };
         var journal = new Journal(File_, host);
         journal.ApplyFreshPubg(Graphics(source, PubgGraphics.Edit(source, new(5, 5, 5, 5, null))));
         // The game rewrites an unrelated byte; the next edit is reviewed against that save.

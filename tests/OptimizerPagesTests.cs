@@ -86,27 +86,17 @@ public class OptimizerPagesTests
     [Fact]
     public void OptimizerSwitchPlansOnAndOffValues()
     {
-        var folder = Directory.CreateTempSubdirectory("h3-state-");
-        var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder.FullName);
-        try
-        {
-            var engine = new Engine();
-            var on = engine.Plan("game-mode", new Settings());
-            var off = engine.PlanOff("game-mode");
-            Assert.Equal(["AutoGameModeEnabled", "AllowAutoGameMode"], on.Select(c => c.Name));
-            Assert.All(on, c => Assert.True(c.Module == "game-mode" && c.Kind == "registry" && c.Target == @"HKCU|64|Software\Microsoft\GameBar" && c.After == WindowsHost.Dword(1)));
-            // The off value is journaled under its own key, so switching on again restores it.
-            Assert.Equal(on.Select(c => (c.Target, c.Name)), off.Select(c => (c.Target, c.Name)));
-            Assert.All(off, c => Assert.True(c.Module == "optimizer-off:game-mode" && c.After == WindowsHost.Dword(0)));
-            Assert.Equal(new KeyboardRepeat(0, 31), JsonSerializer.Deserialize<KeyboardRepeat>(engine.Plan("keyboard", new Settings()).Single().After.Data));
-            Assert.Equal(new KeyboardRepeat(1, 20), JsonSerializer.Deserialize<KeyboardRepeat>(engine.PlanOff("keyboard").Single().After.Data));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
-            folder.Delete(true);
-        }
+        using var state = new TempStateDir("h3-state-");
+        var engine = new Engine();
+        var on = engine.Plan("game-mode", new Settings());
+        var off = engine.PlanOff("game-mode");
+        Assert.Equal(["AutoGameModeEnabled", "AllowAutoGameMode"], on.Select(c => c.Name));
+        Assert.All(on, c => Assert.True(c.Module == "game-mode" && c.Kind == "registry" && c.Target == @"HKCU|64|Software\Microsoft\GameBar" && c.After == WindowsHost.Dword(1)));
+        // The off value is journaled under its own key, so switching on again restores it.
+        Assert.Equal(on.Select(c => (c.Target, c.Name)), off.Select(c => (c.Target, c.Name)));
+        Assert.All(off, c => Assert.True(c.Module == "optimizer-off:game-mode" && c.After == WindowsHost.Dword(0)));
+        Assert.Equal(new KeyboardRepeat(0, 31), JsonSerializer.Deserialize<KeyboardRepeat>(engine.Plan("keyboard", new Settings()).Single().After.Data));
+        Assert.Equal(new KeyboardRepeat(1, 20), JsonSerializer.Deserialize<KeyboardRepeat>(engine.PlanOff("keyboard").Single().After.Data));
     }
 
     [Fact]
@@ -114,30 +104,21 @@ public class OptimizerPagesTests
     {
         // The card switch, Run tool and Backups & Restore all go through Engine.Apply and Restore;
         // file contents are the kind the real host can write on Linux.
-        var folder = Directory.CreateTempSubdirectory("r2-engine-");
-        var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder.FullName);
-        try
-        {
-            var engine = new Engine();
-            string good = Path.Combine(folder.FullName, "good.sav"), bad = Path.Combine(folder.FullName, "bad.sav");
-            // The first After is no file payload, so the host refuses it after the entry is saved.
-            var plan = new[] { (bad, WindowsHost.Text("x")), (good, new ValueState(true, "FileBytes", Convert.ToBase64String(new byte[] { 1, 2 }))) }
-                .Select(t => new Change { Module = "test-fixture", Kind = "file-content", Target = t.Item1, After = t.Item2 });
-            Assert.EndsWith("1 applied and verified. 1 failed.", engine.Apply(plan));
-            Assert.Equal(["recovery-needed", "applied"], engine.Journal.Entries.Select(e => e.Status));
-            // "Restore all active": the failed write closes without a write, the written file goes.
-            Assert.EndsWith("2 restored. 0 failed.", engine.Restore(engine.Journal.Entries.ToArray()));
-            Assert.All(engine.Journal.Entries, e => Assert.Equal("restored", e.Status));
-            Assert.False(File.Exists(good));
-            // The Activity Log's filters key on these words.
-            Assert.All(new[] { "APPLY", "ERROR", "RESTORE" }, word => Assert.Contains(word, File.ReadAllText(engine.LogPath)));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
-            folder.Delete(true);
-        }
+        using var state = new TempStateDir("r2-engine-");
+        var folder = state.Folder;
+        var engine = new Engine();
+        string good = Path.Combine(folder.FullName, "good.sav"), bad = Path.Combine(folder.FullName, "bad.sav");
+        // The first After is no file payload, so the host refuses it after the entry is saved.
+        var plan = new[] { (bad, WindowsHost.Text("x")), (good, new ValueState(true, "FileBytes", Convert.ToBase64String(new byte[] { 1, 2 }))) }
+            .Select(t => new Change { Module = "test-fixture", Kind = "file-content", Target = t.Item1, After = t.Item2 });
+        Assert.EndsWith("1 applied and verified. 1 failed.", engine.Apply(plan));
+        Assert.Equal(["recovery-needed", "applied"], engine.Journal.Entries.Select(e => e.Status));
+        // "Restore all active": the failed write closes without a write, the written file goes.
+        Assert.EndsWith("2 restored. 0 failed.", engine.Restore(engine.Journal.Entries.ToArray()));
+        Assert.All(engine.Journal.Entries, e => Assert.Equal("restored", e.Status));
+        Assert.False(File.Exists(good));
+        // The Activity Log's filters key on these words.
+        Assert.All(new[] { "APPLY", "ERROR", "RESTORE" }, word => Assert.Contains(word, File.ReadAllText(engine.LogPath)));
     }
 
     [Fact]

@@ -31,36 +31,27 @@ public class RigTests
     [Fact]
     public void SessionPreferencesRoundTripAndRepair()
     {
-        var folder = Directory.CreateTempSubdirectory("h7-session-");
-        var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder.FullName);
-        try
-        {
-            Assert.StartsWith(folder.FullName, SessionPreferences.FilePath);
-            var saved = new SessionPreferences { AutoTrim = true, TrimThreshold = 90, TrimCooldown = 15, Priority = "High", HardwareProfile = "2K", TrimApps = [@"C:\Apps\chat.exe"] };
-            saved.HardwareProfiles["2K"] = new SessionHardwareOptions { Cpu = 8, Ram = 12288 };
-            saved.Save();
-            Assert.False(File.Exists(SessionPreferences.FilePath + ".tmp"));
-            var loaded = SessionPreferences.Load();
-            Assert.True(loaded.AutoTrim);
-            Assert.Equal((90, 15, "High", "2K"), (loaded.TrimThreshold, loaded.TrimCooldown, loaded.Priority, loaded.HardwareProfile));
-            Assert.Equal(saved.TrimApps, loaded.TrimApps);
-            Assert.Equal(12288, loaded.HardwareProfiles["2K"].Ram);
+        using var state = new TempStateDir("h7-session-");
+        var folder = state.Folder;
+        Assert.StartsWith(folder.FullName, SessionPreferences.FilePath);
+        var saved = new SessionPreferences { AutoTrim = true, TrimThreshold = 90, TrimCooldown = 15, Priority = "High", HardwareProfile = "2K", TrimApps = [@"C:\Apps\chat.exe"] };
+        saved.HardwareProfiles["2K"] = new SessionHardwareOptions { Cpu = 8, Ram = 12288 };
+        saved.Save();
+        Assert.False(File.Exists(SessionPreferences.FilePath + ".tmp"));
+        var loaded = SessionPreferences.Load();
+        Assert.True(loaded.AutoTrim);
+        Assert.Equal((90, 15, "High", "2K"), (loaded.TrimThreshold, loaded.TrimCooldown, loaded.Priority, loaded.HardwareProfile));
+        Assert.Equal(saved.TrimApps, loaded.TrimApps);
+        Assert.Equal(12288, loaded.HardwareProfiles["2K"].Ram);
 
-            File.WriteAllText(SessionPreferences.FilePath, "{\"HardwareProfile\":\" \",\"HardwareProfiles\":null}");
-            loaded = SessionPreferences.Load();
-            Assert.Equal("720p", loaded.HardwareProfile);
-            Assert.NotNull(loaded.HardwareProfiles);
+        File.WriteAllText(SessionPreferences.FilePath, "{\"HardwareProfile\":\" \",\"HardwareProfiles\":null}");
+        loaded = SessionPreferences.Load();
+        Assert.Equal("720p", loaded.HardwareProfile);
+        Assert.NotNull(loaded.HardwareProfiles);
 
-            File.WriteAllText(SessionPreferences.FilePath, "{ damaged");
-            loaded = SessionPreferences.Load();
-            Assert.Equal((false, 85, 10, "720p"), (loaded.AutoTrim, loaded.TrimThreshold, loaded.TrimCooldown, loaded.HardwareProfile));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
-            folder.Delete(true);
-        }
+        File.WriteAllText(SessionPreferences.FilePath, "{ damaged");
+        loaded = SessionPreferences.Load();
+        Assert.Equal((false, 85, 10, "720p"), (loaded.AutoTrim, loaded.TrimThreshold, loaded.TrimCooldown, loaded.HardwareProfile));
     }
 
     [Fact]
