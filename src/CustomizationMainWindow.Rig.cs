@@ -201,7 +201,7 @@ public sealed partial class MainWindow
             foreach(var rest in parts.Skip(1))RigLabeled(usbHardware,rest,false);
         }
         RigNotice(usbHardware,"Detected USB class devices; hubs and composite entries may appear separately. Serial identifiers are omitted.");
-        foreach(var section in rig.Where(x=>!rigHandled.Contains(x.Name))){var panel=RigSectionFor(2,section.Name,"file",section.Name);foreach(var line in section.Lines)RigNotice(panel,line);}
+        foreach(var section in rig.Where(x=>!rigHandled.Contains(x.Name)).ToArray()){var panel=RigSectionFor(2,section.Name,"file",section.Name);foreach(var line in section.Lines)RigNotice(panel,line);}
         body.Children.Add(T("Unavailable data stays Unknown · RAM data rates are MT/s, not physical clock MHz · Read-only hardware information",10,"#8096A3"));
     }
     /// <summary>

@@ -34,7 +34,7 @@ public sealed class DesktopTools : IDisposable {
         // Tray menu events are marshalled onto the WPF dispatcher because the owner window may
         // only be touched from its own thread.
         c.Items.Add("Open dashboard",null,(_,_)=>owner.Dispatcher.Invoke(()=>{Show(); if(owner is MainWindow m) m.OpenDashboard();}));
-        c.Items.Add("Live monitor",null,(_,_)=>owner.Dispatcher.Invoke(monitor));
+        c.Items.Add("Live monitor",null,(_,_)=>owner.Dispatcher.Invoke(()=>{Show(); monitor();}));
         c.Items.Add("Toggle mini overlay",null,(_,_)=>owner.Dispatcher.Invoke(overlay));
         c.Items.Add("Exit",null,(_,_)=>owner.Dispatcher.Invoke(exit));
         tray.ContextMenuStrip=c; tray.DoubleClick+=(_,_)=>owner.Dispatcher.Invoke(Show);
@@ -42,7 +42,7 @@ public sealed class DesktopTools : IDisposable {
     public void Show() { owner.Show(); owner.WindowState=WindowState.Normal; owner.Activate(); }
     public void Status(string text) { if(owner is MainWindow m) m.ShowStatus(text); }
     /// <summary>The targets are pages of this window; <paramref name="opened"/> runs once the page is shown.</summary>
-    public void LaunchApp(string target,Action opened) { Show(); if(owner is MainWindow m) m.OpenPage(target); opened(); }
+    public void LaunchApp(string target,Action opened) { if(owner is MainWindow m) m.OpenPage(target); opened(); }
     nint Hook(nint hwnd,int msg,nint w,nint l,ref bool handled) {
         // 786 is WM_HOTKEY and w carries the id given to RegisterHotKey; the monitor hotkey also
         // restores the main window first.

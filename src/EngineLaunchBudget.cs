@@ -16,7 +16,9 @@ public sealed record EngineLaunchBudget(int MemoryMb, DateTime LoggedAt) {
     public static EngineLaunchBudget Read(string root) {
         FileInfo log = new DirectoryInfo(root).EnumerateFiles("*.log", SearchOption.AllDirectories).OrderByDescending(f => f.LastWriteTime).FirstOrDefault()
             ?? throw new IOException("No GameLoop engine log was found in " + root + ".");
-        return Parse(File.ReadAllText(log.FullName), log.LastWriteTime)
+        // The running engine keeps its log open for writing, so share both ways.
+        using StreamReader reader = new(new FileStream(log.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+        return Parse(reader.ReadToEnd(), log.LastWriteTime)
             ?? throw new IOException("The newest GameLoop engine log (" + log.Name + ") states no memory budget.");
     }
 

@@ -74,6 +74,7 @@ public sealed partial class MainWindow:Window{
         var stateText=T("",10,"#A8BBC5");stateText.Margin=new Thickness(54,3,0,0);stateText.ToolTip=status;
         void RefreshState(){
             if(instantToggle){
+                status=OptimizerState(id);
                 bool pending=ModuleNeedsRecovery(id);
                 stateText.Text=pending?"Recovery pending":status=="Applied / verified"?"On · verified":status=="Custom value"?"Custom value":"Off · value ready";
                 stateText.Foreground=pending?Brush("#E9BC63"):Brush(status=="Off / ready"?"#7E8E99":"#83D6A6");

@@ -228,6 +228,9 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private bool OptimizerIsOn(string id) => !ModuleHasAppliedBackup("optimizer-off:" + id) && (ModuleHasAppliedBackup(id) || ModuleAlreadyConfigured(id));
 
+    /// <summary>The state an instant-switch card names, read from what OptimizerIsOn reads.</summary>
+    private string OptimizerState(string id) => !OptimizerIsOn(id) ? "Off / ready" : ModuleHasAppliedBackup(id) ? "Applied / verified" : "Custom value";
+
     /// <summary>
     /// Default restores journal entries instead of applying anything; other profiles apply each
     /// module directly and collect a per-module report, so one failure does not stop the rest.

@@ -27,7 +27,7 @@ public sealed partial class MainWindow
         Grid hero = new()
         {
             Margin = new Thickness(0),
-            Height = 55
+            MinHeight = 55
         };
         hero.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         hero.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });

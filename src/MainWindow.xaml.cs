@@ -196,8 +196,6 @@ public sealed partial class MainWindow : Window
         restore.Children.Add(B("Restore Original DNS", () => RestoreDns(false)));
         restore.Children.Add(B("Use Automatic DNS", () => RestoreDns(true)));
         Grid.SetColumn(restore, 2); footer.Children.Add(restore); body.Children.Add(PremiumSurface(footer, 15));
-        // These nullable flags start unset so the first size change always applies a layout mode.
-        bool? compactHeader = null, compactFilters = null, compactColumns = null, compactFooter = null;
         header.SizeChanged += scope.HeaderResized; filterSurface.SizeChanged += scope.FiltersResized;
         Columns(columns, rightColumn); FooterLayout(footer, current, restore);
     }

@@ -557,6 +557,8 @@ public sealed partial class MainWindow : Window
             {
                 Navigate(name);
                 await Tick();
+                // The page's entrance animation runs for up to 180 ms; wait it out as CaptureReferencePage does.
+                await Task.Delay(400);
                 // "Backups & Restore" becomes Backups-and-Restore.png, as in the harness.
                 var safe = name.Replace(" ", "-").Replace("&", "and");
                 capture.Capture(safe);

@@ -17,7 +17,7 @@ public class JournalTests : IDisposable
     static Change Set(int n, string module = "game-mode") => new() { Module = module, Target = "HKCU|64|Test", Name = "value", After = Dword(n) };
 
     [Fact]
-    public void Repeat_writes_merge_keep_the_first_original_and_move_ownership()
+    public void RepeatWritesMergeKeepTheFirstOriginalAndMoveOwnership()
     {
         var host = new ValueHost { Value = Dword(4) };
         var journal = new Journal(File_, host);
@@ -38,7 +38,7 @@ public class JournalTests : IDisposable
     }
 
     [Fact]
-    public void Stale_review_and_outside_change_are_refused_before_any_write()
+    public void StaleReviewAndOutsideChangeAreRefusedBeforeAnyWrite()
     {
         var host = new ValueHost { Value = Dword(8) };
         var journal = new Journal(File_, host);
@@ -56,7 +56,7 @@ public class JournalTests : IDisposable
     }
 
     [Fact]
-    public void Failed_write_is_saved_for_recovery_rethrown_and_restorable_after_reload()
+    public void FailedWriteIsSavedForRecoveryRethrownAndRestorableAfterReload()
     {
         var host = new ValueHost { Value = Dword(4096) };
         new Journal(File_, host).Apply(Set(1));
@@ -73,8 +73,23 @@ public class JournalTests : IDisposable
         Assert.Equal(Dword(4096), host.Value);
     }
 
+    /// <summary>A host whose writes do not take: it keeps reading its first value.</summary>
+    sealed class DeafHost : IChangeHost
+    {
+        public ValueState Read(Change c) => Dword(4);
+        public void Write(Change c, ValueState v) { }
+    }
+
     [Fact]
-    public void Restore_closes_without_writing_when_the_original_is_back()
+    public void WriteThatDoesNotReadBackThrowsAndStaysForRecovery()
+    {
+        var error = Assert.Throws<IOException>(() => new Journal(File_, new DeafHost()).Apply(Set(8)));
+        Assert.Contains("did not read back", error.Message);
+        Assert.Equal("recovery-needed", Assert.Single(new Journal(File_, new DeafHost()).Entries).Status);
+    }
+
+    [Fact]
+    public void RestoreClosesWithoutWritingWhenTheOriginalIsBack()
     {
         var host = new ValueHost();
         var journal = new Journal(File_, host);
@@ -89,7 +104,7 @@ public class JournalTests : IDisposable
     }
 
     [Fact]
-    public void Clear_completed_drops_only_restored_entries()
+    public void ClearCompletedDropsOnlyRestoredEntries()
     {
         var host = new ValueHost();
         var journal = new Journal(File_, host);
@@ -102,7 +117,7 @@ public class JournalTests : IDisposable
     }
 
     [Fact]
-    public void Journal_file_defaults_a_missing_kind_and_refuses_an_unreadable_file()
+    public void JournalFileDefaultsAMissingKindAndRefusesAnUnreadableFile()
     {
         File.WriteAllText(File_, """[{"Module":"old","Target":"t","Name":"n","Before":{"Exists":false,"Kind":"None","Data":""},"After":{"Exists":true,"Kind":"DWord","Data":"1"},"Status":"applied"}]""");
         var entry = Assert.Single(new Journal(File_, new ValueHost()).Entries);
@@ -131,7 +146,7 @@ public class JournalTests : IDisposable
     static Change Graphics(byte[] reviewed, byte[] after) => new() { Module = "pubg-graphics", Kind = "pubg-save", Target = "fixture", Name = "Active.sav", ExpectedBefore = State(reviewed), After = State(after) };
 
     [Fact]
-    public void Fresh_graphics_edit_keeps_later_game_bytes_and_refuses_other_changes()
+    public void FreshGraphicsEditKeepsLaterGameBytesAndRefusesOtherChanges()
     {
         var source = Save(3, 4, 0);
         var host = new ValueHost { Value = State(source) };
@@ -155,7 +170,7 @@ public class JournalTests : IDisposable
     }
 
     [Fact]
-    public void Large_byte_values_are_summarised()
+    public void LargeByteValuesAreSummarised()
     {
         var text = StateDisplay.Format(new ValueState(true, "FileBytes", Convert.ToBase64String(new byte[10_000])));
         Assert.True(text.Length < 150 && text.Contains("10,000"), text);
@@ -170,11 +185,12 @@ public class JournalTests : IDisposable
 public class EngineTests
 {
     [Fact]
-    public void Validate_and_plan_refuse_what_the_optimizer_does_not_offer()
+    public void ValidateAndPlanRefuseWhatTheOptimizerDoesNotOffer()
     {
         Engine.Validate(new Settings { Cpu = 4, Ram = 4096 });
         Assert.Throws<ArgumentException>(() => Engine.Validate(new Settings { Cpu = 0 }));
         Assert.Throws<ArgumentException>(() => Engine.Validate(new Settings { Cpu = 4, Ram = 512 }));
+        using var state = new TempStateDir("engine-");
         var engine = new Engine();
         foreach (var id in new[] { "audio", "pubg", "network", "memory", "timer", "priority", "invented" })
             Assert.Throws<ArgumentException>(() => engine.Plan(id, new Settings()));
@@ -187,7 +203,7 @@ public class EngineTests
     }
 
     [Fact]
-    public void Captured_file_is_listed_and_restored_through_the_journal()
+    public void CapturedFileIsListedAndRestoredThroughTheJournal()
     {
         var folder = Directory.CreateTempSubdirectory("vault-");
         FileVault.TestDirectory = Path.Combine(folder.FullName, "vault");

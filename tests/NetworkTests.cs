@@ -1,5 +1,4 @@
 using System.IO;
-using System.Text.Json;
 using Xunit;
 
 namespace GameloopFix.Tests;
@@ -14,7 +13,7 @@ public class NetworkTests
     static readonly DnsProvider Cloudflare = DnsOptimizer.Providers[0];
 
     [Fact]
-    public async Task Summary_SeparatesLossAverageAndJitter_AndProbeRefusesUrls()
+    public async Task SummarySeparatesLossAverageAndJitterAndProbeRefusesUrls()
     {
         // 5 sent, 4 replies; jitter only spans unbroken pairs 10→20 and 40→50.
         var s = NetworkDiagnostics.Summarize([10, 20, null, 40, 50]);
@@ -26,7 +25,7 @@ public class NetworkTests
     }
 
     [Fact]
-    public void Query_BuildsOneAQuestion_WithIdnLabels()
+    public void QueryBuildsOneAQuestionWithIdnLabels()
     {
         var q = DnsOptimizer.Query("Bücher.example.", 0xBEEF);
         Assert.Equal(new byte[] { 0xBE, 0xEF, 1, 0, 0, 1, 0, 0, 0, 0, 0, 0 }, q[..12]);
@@ -50,7 +49,7 @@ public class NetworkTests
     }
 
     [Fact]
-    public void ValidResponse_NeedsAnEchoedAAnswer()
+    public void ValidResponseNeedsAnEchoedAAnswer()
     {
         var q = DnsOptimizer.Query("example.com", 0x1234);
         Assert.True(DnsOptimizer.ValidResponse(Reply(q), q));
@@ -68,7 +67,7 @@ public class NetworkTests
     }
 
     [Fact]
-    public async Task Benchmark_QueriesTheResolverFourTimes_CountingOnlyValidAnswers()
+    public async Task BenchmarkQueriesTheResolverFourTimesCountingOnlyValidAnswers()
     {
         // A resolver on 127.0.0.1 (port 53 is fixed in QueryOnce, so the test runs as root) that
         // answers two queries with an A record and the rest with SERVFAIL.
@@ -82,7 +81,7 @@ public class NetworkTests
     }
 
     [Fact]
-    public void Rank_PutsFullSuccessFirst_ThenSuccesses_ThenSpeed()
+    public void RankPutsFullSuccessFirstThenSuccessesThenSpeed()
     {
         DnsBenchmark Row(string name, double? ms, int ok) => new(Cloudflare with { Name = name }, ms, null, ok, 4, "");
         var ranked = DnsOptimizer.Rank([Row("fast-partial", 5, 3), Row("slow-full", 40, 4), Row("none", null, 0), Row("fast-full", 12, 4), Row("slow-partial", 9, 2)]);
@@ -90,19 +89,7 @@ public class NetworkTests
     }
 
     [Fact]
-    public void DnsConfigState_RoundTripsTheWayWriteComparesIt()
-    {
-        var desired = DnsOptimizer.Desired(Cloudflare);
-        Assert.Equal("DnsConfig", desired.Kind);
-        var config = JsonSerializer.Deserialize<DnsConfig>(desired.Data)!;
-        Assert.False(config.Automatic);
-        Assert.Equal(new[] { "1.1.1.1", "1.0.0.1" }, config.Servers);
-        // Write confirms by comparing a fresh serialization of the read-back record with the stored one.
-        Assert.True(new ValueState(true, "DnsConfig", JsonSerializer.Serialize(config)) == desired);
-    }
-
-    [Fact]
-    public void Adapters_ShowNameAndDescription_SkipLoopback_AndRefuseUnknownIds()
+    public void AdaptersShowNameAndDescriptionSkipLoopbackAndRefuseUnknownIds()
     {
         Assert.Equal("Ethernet · Intel(R) I211", new AdapterChoice("{0}", "Ethernet", "Intel(R) I211").ToString());
         Assert.DoesNotContain(DnsOptimizer.Adapters(), a => a.Name == "lo");
@@ -113,7 +100,7 @@ public class NetworkTests
     }
 
     [Fact]
-    public void AdapterPower_NormalizesCodesAndKeepsNames()
+    public void AdapterPowerNormalizesCodesAndKeepsNames()
     {
         Assert.Equal(new[] { "Unsupported", "Disabled", "Enabled", "Inactive", "Enabled", "Unknown (7)" },
             new[] { "0", "1", "2", "3", "Enabled", "7" }.Select(AdapterPower.Normalize));

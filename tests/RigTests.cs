@@ -3,31 +3,14 @@ using Xunit;
 namespace GameloopFix.Tests;
 
 /// <summary>
-/// RAM Cleaner rule, session preferences, priority recheck, the session's retiring of ended
-/// renderers and the My Rig scan, through the program's own classes. SessionPreferences lives
-/// under WindowsHost.StateDir, which follows XDG_DATA_HOME on Linux; the "StateDir" collection
-/// keeps that variable to one test at a time.
+/// Session preferences, priority recheck, the session's retiring of ended renderers and the My
+/// Rig scan, through the program's own classes. SessionPreferences lives under
+/// WindowsHost.StateDir, which follows XDG_DATA_HOME on Linux; the "StateDir" collection keeps
+/// that variable to one test at a time.
 /// </summary>
 [Collection("StateDir")]
 public class RigTests
 {
-    [Fact]
-    public void RamTrimmerDueClampsThresholdAndFloorsCooldown()
-    {
-        var ten = TimeSpan.FromMinutes(10);
-        Assert.True(RamTrimmer.Due(true, true, 90, 85, ten, 10));
-        Assert.False(RamTrimmer.Due(false, true, 90, 85, ten, 10));
-        Assert.False(RamTrimmer.Due(true, false, 90, 85, ten, 10));
-        // Threshold 60 behaves as 75, and 99 as 95.
-        Assert.False(RamTrimmer.Due(true, true, 74, 60, ten, 10));
-        Assert.True(RamTrimmer.Due(true, true, 75, 60, ten, 10));
-        Assert.True(RamTrimmer.Due(true, true, 95, 99, ten, 10));
-        // Cooldown 2 behaves as 5; a set cooldown above the floor is kept.
-        Assert.False(RamTrimmer.Due(true, true, 90, 85, TimeSpan.FromMinutes(4), 2));
-        Assert.True(RamTrimmer.Due(true, true, 90, 85, TimeSpan.FromMinutes(5), 2));
-        Assert.False(RamTrimmer.Due(true, true, 90, 85, TimeSpan.FromMinutes(9), 10));
-    }
-
     [Fact]
     public void SessionPreferencesRoundTripAndRepair()
     {

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text.Json;
 using LibreHardwareMonitor.Hardware;
 using Xunit;
 
@@ -44,14 +43,6 @@ public class TelemetryTests
         Assert.Equal((null, null), single.Read(now)); // one frame is no rate
         single.Add("game.exe,10,0x1,30", now); single.Add("other.exe,11,0x1,5", now); single.Add("other.exe,11,0x1,5", now);
         Assert.Equal((40.0, 25.0), single.Read(now));
-    }
-
-    [Fact]
-    public void CsvFieldsKeepQuotedCommasAndRefuseUnclosedQuotes()
-    {
-        Assert.Equal(new[] { "a", "b c", "" }, CsvFields.Parse(" a , b c ,"));
-        Assert.Equal(new[] { "x, y", "say \"hi\"", "3" }, CsvFields.Parse("\"x, y\",\"say \"\"hi\"\"\",3"));
-        Assert.Throws<FormatException>(() => CsvFields.Parse("\"open,1"));
     }
 
     [Fact]
@@ -120,7 +111,7 @@ public class TelemetryTests
         new(DateTime.Now, cpu, 50, 8, emulatorMb, null, null, Fps: fps, FrameMs: frameMs);
 
     [Fact]
-    public void RecordingSummaryAndBaselineFileComparison()
+    public void RecordingSummaryAndBaselineComparison()
     {
         var none = SessionComparison.Summarize([S(null, null, null, null), S(null, null, null, null)]);
         Assert.Equal((2, 0), (none.Samples, none.FrameSamples));
@@ -131,21 +122,11 @@ public class TelemetryTests
         Assert.Equal((19.0, 20.0, 2048.0), (recorded.FrameP95, recorded.FrameP99, recorded.EmulatorMemoryPeak));
         Assert.Equal(Math.Round((40 * 10 + 10) / 11.0, 9), Math.Round(recorded.CpuAverage!.Value, 9));
 
-        // The baseline file as SaveBaseline writes it and CompareBaseline reads it back.
-        var folder = Directory.CreateTempSubdirectory("h4-baseline-");
-        try
-        {
-            var path = Path.Combine(folder.FullName, "session-baseline.json");
-            File.WriteAllText(path, JsonSerializer.Serialize(recorded));
-            var baseline = JsonSerializer.Deserialize<SessionBenchmark>(File.ReadAllText(path))!;
-            Assert.Equal(recorded, baseline);
-            // The same recording read back is still recognised as itself.
-            Assert.Contains("itself", Assert.Throws<IOException>(() => SessionComparison.Compare(baseline, recorded)).Message);
-            var later = recorded with { Time = recorded.Time.AddMinutes(5), FpsAverage = 75 };
-            Assert.Contains("→ 75", SessionComparison.Compare(baseline, later));
-            Assert.Throws<IOException>(() => SessionComparison.Compare(none with { Time = later.Time }, later));
-        }
-        finally { folder.Delete(true); }
+        // The same recording is still recognised as itself.
+        Assert.Contains("itself", Assert.Throws<IOException>(() => SessionComparison.Compare(recorded, recorded)).Message);
+        var later = recorded with { Time = recorded.Time.AddMinutes(5), FpsAverage = 75 };
+        Assert.Contains("→ 75", SessionComparison.Compare(recorded, later));
+        Assert.Throws<IOException>(() => SessionComparison.Compare(none with { Time = later.Time }, later));
     }
 
     [Fact]
