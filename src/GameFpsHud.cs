@@ -108,7 +108,8 @@ public sealed class GameFpsHud:Window
       label.Text=shown.Fps is double fps?$"{fps:F0} FPS":"— FPS";
       var work=SystemParameters.WorkArea;
       int defaultLeft=(int)work.Left+24,defaultTop=(int)work.Top+46;
-      int width=OverlayWidth,height=OverlayHeight;
+      DpiScale own=VisualTreeHelper.GetDpi(this);
+      int width=(int)Math.Round(OverlayWidth*own.DpiScaleX),height=(int)Math.Round(OverlayHeight*own.DpiScaleY);
       if(attach)
       {
         NativePoint point=default;
@@ -140,12 +141,14 @@ public sealed class GameFpsHud:Window
     {
       label.Text="— FPS";
       var work=SystemParameters.WorkArea;
+      DpiScale own=VisualTreeHelper.GetDpi(this);
+      int width=(int)Math.Round(OverlayWidth*own.DpiScaleX),height=(int)Math.Round(OverlayHeight*own.DpiScaleY);
       (int left,int top)=movedX is int mx&&movedY is int my
-        ? ClampToDesktop(mx,my,OverlayWidth,OverlayHeight)
+        ? ClampToDesktop(mx,my,width,height)
         : ((int)work.Left+24,(int)work.Top+46);
       if(!IsVisible) Show();
       if(!dragging)
-        SetWindowPos(new WindowInteropHelper(this).Handle,new IntPtr(-1),left,top,OverlayWidth,OverlayHeight,0x0050);
+        SetWindowPos(new WindowInteropHelper(this).Handle,new IntPtr(-1),left,top,width,height,0x0050);
     }
   }
 
