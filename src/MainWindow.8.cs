@@ -97,9 +97,8 @@ namespace GameloopFix
             try { discovered = await Backend("Reviewing selected applications…", GameSessionApps.List); }
             catch (Exception exception) { Fail(exception); return; }
             // The busy check comes after the await because another session action can start while
-            // the list is being built; this throw escapes the async void handler instead of going
-            // through Fail.
-            if (sessionTransition) throw new IOException("A session action is already running.");
+            // the list is being built; the error is reported through Fail.
+            if (sessionTransition) { Fail(new IOException("A session action is already running.")); return; }
             // An essential exclusion always wins: a path on both lists is dropped here, and paths
             // are compared without regard to case.
             apps = discovered.Where(a => sessionPreferences.CloseApps.Contains(a.Path, StringComparer.OrdinalIgnoreCase) && !sessionPreferences.AllowApps.Contains(a.Path, StringComparer.OrdinalIgnoreCase)).ToArray();
