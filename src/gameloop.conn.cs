@@ -43,8 +43,8 @@ public static class GameLoopConnection {
    .Select(e=>e.Port).Where(p=>p==5555||p==7555||p>=5554&&p<=5599).Distinct().OrderBy(p=>p==5555?0:p==5554?1:2).ThenBy(p=>p).Take(16).ToArray();
  private static string[] VerifiedDevices(string adb,string[] devices)
   => devices.Where(serial=>{try{return Shell(adb,serial,"getprop","sys.tencent.model").Trim().Equals("Syzs",StringComparison.OrdinalIgnoreCase);}catch(Exception){return false;}})
-   .Select(serial=>{try{string id=Shell(adb,serial,"cat","/proc/sys/kernel/random/boot_id").Trim();return Guid.TryParse(id,out _)?id:serial;}catch(Exception){return serial;}})
-   .GroupBy(id=>id).Select(g=>g.First()).ToArray();
+   .Select(serial=>{try{string id=Shell(adb,serial,"cat","/proc/sys/kernel/random/boot_id").Trim();return (serial:serial,id:Guid.TryParse(id,out _)?id:serial);}catch(Exception){return (serial:serial,id:serial);}})
+   .GroupBy(d=>d.id).Select(g=>g.First().serial).ToArray();
  private static string MissingDeviceMessage(GameLoopInstallation install){
   var runtime=GameLoopRuntime.Capture(install.Root,true);
   if(!runtime.WindowPid.HasValue)return "The selected "+(install.Edition=="GameLoop Global"?"Global":"TGB")+" emulator is not running. Launch it from the GameLoop tab, wait for Android home, then click Reconnect.";
