@@ -88,8 +88,8 @@ public sealed partial class MainWindow : Window
         // A status starting with "Replies " marks a finished measurement and switches the pill to
         // the green result style; otherwise the pill shows the first line of the status text.
         bool good=toolStatus.StartsWith("Replies ");var pill=T(toolCancel!=null?"●  Measuring…":good?"●  Measured diagnostic results":toolStatus.Split('\n')[0],12,good?"#7CE9BD":"#ACBDC8");pill.FontWeight=FontWeights.SemiBold;pill.TextAlignment=TextAlignment.Center;pill.Margin=new Thickness(0);status.Children.Add(new Border{Background=Brush(good?"#123029":"#13212A"),BorderBrush=Brush(good?"#225544":"#34464E"),BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(20),Padding=new Thickness(10),Child=pill,Margin=new Thickness(0,0,0,5)});
-        // A status line's value after its prefix, else "—" (dc.StatusValue).
-        string Value(string prefix)=>new dc{bij=this}.StatusValue(prefix);
+        // A status line's value after its prefix, else "—" (NetworkToolScope.StatusValue).
+        string Value(string prefix)=>new NetworkToolScope{window=this}.StatusValue(prefix);
         // The reply summary is expected as "received/cap". Anything else shows dashes, and "No
         // reply" is cap minus received. For "6/8", sent shows 8, received 6 and no reply 2.
         string summary=Value("Replies ");int missing=0;string[] counts=summary.Split('/');bool parsedCounts=counts.Length==2&&int.TryParse(counts[0],out int received)&&int.TryParse(counts[1],out int cap);
@@ -133,7 +133,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private static bool vp(string text,out double value)=>double.TryParse(text,System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.CurrentCulture,out value);
     /// <summary>The window that the Tools closure classes act on.</summary>
-    private sealed partial class dc{public MainWindow bij;}
+    private sealed partial class NetworkToolScope{public MainWindow window;}
     private void ExportNetworkTool(){var d=new SaveFileDialog{FileName="GameloopFix-network-test.txt",Filter="Text|*.txt"};if(d.ShowDialog(this)==true)File.WriteAllText(d.FileName,toolOutput);}
     private void DrawToolGraph(Canvas canvas)
     {

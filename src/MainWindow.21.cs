@@ -90,9 +90,9 @@ public sealed partial class MainWindow : Window
         art.Children.Add(new Rectangle { Width = 1460, Height = 140, Fill = new LinearGradientBrush(Brush("#05090D").Color, Brush("#090A0F").Color, 0) });
         // Alpha at the middle stop is a third of the centre alpha, so 75 gives 25 and 83 gives 27.
         // The edge is fully transparent, so the glow fades into the background.
-        RadialGradientBrush Glow(byte alpha, double q, double dx, double rx, double ry) =>
+        RadialGradientBrush Glow(byte alpha, double cx, double cy, double rx, double ry) =>
             new(new GradientStopCollection { new(Color.FromArgb(alpha, 255, 0, 42), 0), new(Color.FromArgb((byte)(alpha / 3), 166, 0, 29), 0.36), new(Color.FromArgb(0, 80, 0, 15), 1) })
-            { Center = new Point(q, dx), GradientOrigin = new Point(q, dx), RadiusX = rx, RadiusY = ry };
+            { Center = new Point(cx, cy), GradientOrigin = new Point(cx, cy), RadiusX = rx, RadiusY = ry };
         art.Children.Add(new Rectangle { Width = 1460, Height = 140, Fill = Glow(75, .52, 1, .47, .9) });
         art.Children.Add(new Rectangle { Width = 1460, Height = 140, Fill = Glow(83, .92, .85, .25, .9) });
         // Each shape is a parallelogram or triangle across the full 140 height. Later entries

@@ -15,44 +15,44 @@ namespace GameloopFix;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class dc {
+    private sealed partial class NetworkToolScope {
 /// <summary>
 /// Only the first line of toolStatus that starts with the prefix is used, with the prefix cut off
 /// and the rest trimmed. If no line matches, the result is "—".
 /// </summary>
-internal string StatusValue(string prefix){string b=bij.toolStatus.Split('\n').FirstOrDefault(s=>s.StartsWith(prefix)); return b==null?"—":b[prefix.Length..].Trim();}
-internal void CopyOutput()=>WpfClipboard.SetText(bij.toolOutput);
+internal string StatusValue(string prefix){string b=window.toolStatus.Split('\n').FirstOrDefault(s=>s.StartsWith(prefix)); return b==null?"—":b[prefix.Length..].Trim();}
+internal void CopyOutput()=>WpfClipboard.SetText(window.toolOutput);
 /// <summary>
 /// Only the in-memory probe samples are cleared, and only after the user confirms.
 /// </summary>
-internal void ClearHistory(){if(bij.Confirm("Clear history","Clear only in-memory measured samples?")){bij.networkHistory.Clear(); bij.Say("Probe history cleared.");}}
-internal void OpenDnsOptimizer()=>bij.Navigate("DNS Optimizer");
+internal void ClearHistory(){if(window.Confirm("Clear history","Clear only in-memory measured samples?")){window.networkHistory.Clear(); window.Say("Probe history cleared.");}}
+internal void OpenDnsOptimizer()=>window.Navigate("DNS Optimizer");
 }
 private sealed class ToolModeSelection { public string mode;
-public MainWindow.dc owner;
+public MainWindow.NetworkToolScope owner;
 /// <summary>
 /// Mode changes are ignored while toolCancel is set, which keeps the mode fixed during a run.
 /// Navigating to the current page rebuilds it with the new mode.
 /// </summary>
-internal void Select(){ if(owner.bij.toolCancel==null){owner.bij.toolMode=mode;owner.bij.Navigate(owner.bij.page);} }
+internal void Select(){ if(owner.window.toolCancel==null){owner.window.toolMode=mode;owner.window.Navigate(owner.window.page);} }
 }
 private sealed class PortSelection { public ComboBox port;
-public MainWindow.dc owner;
+public MainWindow.NetworkToolScope owner;
 /// <summary>
 /// Only an int selection is taken. A null or other item leaves toolPort unchanged.
 /// </summary>
-internal void OnPortChanged(object sender,SelectionChangedEventArgs e){if(port.SelectedItem is int selectedPort)owner.bij.toolPort=selectedPort;}
+internal void OnPortChanged(object sender,SelectionChangedEventArgs e){if(port.SelectedItem is int selectedPort)owner.window.toolPort=selectedPort;}
 }
 private sealed class GraphViewSelection { public string view;
-public MainWindow.dc owner;
+public MainWindow.NetworkToolScope owner;
 /// <summary>
 /// Any view name other than "Graph" turns the graph off.
 /// </summary>
-internal void Select(){owner.bij.toolGraph=view=="Graph";owner.bij.Navigate(owner.bij.page);}
+internal void Select(){owner.window.toolGraph=view=="Graph";owner.window.Navigate(owner.window.page);}
 }
 private sealed class GraphResize { public Canvas graph;
-public MainWindow.dc owner;
-internal void OnSizeChanged(object sender,SizeChangedEventArgs e)=>owner.bij.DrawToolGraph(graph);
+public MainWindow.NetworkToolScope owner;
+internal void OnSizeChanged(object sender,SizeChangedEventArgs e)=>owner.window.DrawToolGraph(graph);
 }
 private sealed class OptimizerFeatureCard { public bool instantToggle;
 public MainWindow window;
@@ -233,5 +233,5 @@ internal bool Matches(AdvancedOptimizationFile f)=>(window.advancedFileCategory=
 /// </summary>
 internal void OnSearchChanged(object sender,TextChangedEventArgs e) { window.advancedFileSearch=search.Text; window.advancedFileCategory="All categories"; Render(); }
 }
-private sealed partial class dn { public string category; public MainWindow.AdvancedFilesView view; }
+private sealed partial class AdvancedCategorySelection { public string category; public MainWindow.AdvancedFilesView view; }
 }

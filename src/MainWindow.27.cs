@@ -16,7 +16,7 @@ namespace GameloopFix
     public sealed partial class MainWindow
     {
         // Advanced files: per-category selection and completion checks.
-        private sealed partial class dn
+        private sealed partial class AdvancedCategorySelection
         {
             internal bool MatchesCategory(AdvancedOptimizationFile f)
             {
@@ -39,12 +39,12 @@ namespace GameloopFix
         }
 
         // The window and verified manifest a category action runs against.
-        private sealed class dm { public MainWindow bjq; public AdvancedOptimizationManifest manifest; }
+        private sealed class AdvancedManifestScope { public MainWindow window; public AdvancedOptimizationManifest manifest; }
 
         private sealed class AdvancedCategoryAction
         {
             public string category;
-            public dm scope;
+            public AdvancedManifestScope scope;
 
             internal bool MatchesCategory(AdvancedOptimizationFile f)
             {
@@ -54,7 +54,7 @@ namespace GameloopFix
             internal void Apply()
             {
                 // The category is applied together with the manifest held by the scope.
-                scope.bjq.ApplyAdvancedCategory(category, scope.manifest);
+                scope.window.ApplyAdvancedCategory(category, scope.manifest);
             }
         }
 
@@ -65,7 +65,7 @@ namespace GameloopFix
 
             internal void Restore()
             {
-                categoryAction.scope.bjq.ApplyAdvancedOriginal(file);
+                categoryAction.scope.window.ApplyAdvancedOriginal(file);
             }
         }
 
