@@ -1,7 +1,0 @@
-using System.Windows;
-
-namespace GameloopFix;
-
-public sealed partial class MainWindow : Window
-{
-}
