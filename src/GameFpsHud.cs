@@ -67,7 +67,7 @@ public sealed class GameFpsHud:Window
       // Index -20 is the extended window style: clearing 0x20 keeps the overlay clickable for
       // dragging, while 0x08000000 stops it taking focus and 0x80 keeps it out of the task
       // switcher.
-      long value=(long)GetWindowLongPtr(hwnd,-20);
+      long value=GetWindowLongPtr(hwnd,-20);
       SetWindowLongPtr(hwnd,-20,new IntPtr((value&~0x20L)|0x08000000L|0x00000080L));
     };
   }

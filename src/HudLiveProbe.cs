@@ -35,7 +35,7 @@ public static class HudLiveProbe
         Check(hud.IsVisible&&!hud.ShowActivated&&hud.IsHitTestVisible,hud.Title+" is visible, never activated and accepts drag input");
         // Index -20 is the extended style: no-activate 0x08000000 and tool window 0x80 set,
         // click-through 0x20 clear.
-        long style=(long)GetWindowLongPtr(new WindowInteropHelper(hud).Handle,-20);
+        long style=GetWindowLongPtr(new WindowInteropHelper(hud).Handle,-20);
         Check((style&0x08000000L)!=0&&(style&0x80L)!=0&&(style&0x20L)==0,hud.Title+" keeps its no-activate tool-window style and stays clickable");
         Check(hud.Left>=work.Left&&hud.Top>=work.Top&&hud.Left+hud.ActualWidth<=work.Right&&hud.Top+hud.ActualHeight<=work.Bottom,hud.Title+" lies inside the work area");
       }

@@ -332,7 +332,7 @@ public sealed partial class MainWindow : Window
         {
             // Reference comparison against the shared style resource identifies network header
             // tabs without relying on their captions.
-            return (object)button.Style == owner.FindResource("NetworkHeaderTab");
+            return button.Style == owner.FindResource("NetworkHeaderTab");
         }
 
         internal bool MatchesRegistry(KeyValuePair<string, ValueState> pair)

@@ -85,7 +85,7 @@ namespace GameloopFix
             var actions = new WrapPanel { Margin = new Thickness(0, 7, 0, 0) }; automation.Children.Add(actions);
             // Resetting rendererChecked forces the capability check to run again instead of
             // reusing the cached result.
-            foreach (var action in new[] { ("End optimization session & restore", (Action)EndGameSession), ("Reopen closed apps…", (Action)ReopenApps), ("Recheck priority access", () => { PriorityAccess.Recheck(); rendererChecked = DateTime.MinValue; QueueRendererCapabilities(); Say("Previous denials cleared for a fresh reviewed attempt. No priorities were changed."); }) })
+            foreach (var action in new[] { ("End optimization session & restore", (Action)EndGameSession), ("Reopen closed apps…", ReopenApps), ("Recheck priority access", () => { PriorityAccess.Recheck(); rendererChecked = DateTime.MinValue; QueueRendererCapabilities(); Say("Previous denials cleared for a fresh reviewed attempt. No priorities were changed."); }) })
             {
                 var button = B(action.Item1, action.Item2); button.FontSize = 10; button.Padding = new Thickness(10, 7, 10, 7); actions.Children.Add(button);
             }

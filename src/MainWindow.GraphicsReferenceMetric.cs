@@ -36,7 +36,7 @@ namespace GameloopFix
             default:
                 xFor = 1500; break;
             }
-            width = (double)xFor;
+            width = xFor;
             fill = new System.Windows.Shapes.Rectangle { Width = 135.0, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
             // The source rect is 135 wide to match the rectangle, so the art is not stretched
             // sideways. For example, "LOBBY FPS" takes the region x 1160–1295, y 301–401.

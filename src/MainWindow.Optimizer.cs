@@ -44,7 +44,7 @@ public sealed partial class MainWindow : Window
         filters.Children.Add(LibraryPicker("Category", new[] { "All" }.Concat(Engine.Modules.Select(m => m.Category).Distinct()).Cast<object>(), category, 127, v => { category = (string)v; Navigate(page); }));
         wrap.Children.Add(head);
         var actions = new WrapPanel { Margin = new Thickness(0, 2, 0, 0) };
-        foreach (var (label, act) in new[] { ("Select all", (Action)(() => { foreach (var m in Engine.Modules) selected.Add(m.Id); profile = "Custom"; Navigate(page); })), ("Clear selection", (Action)(() => { selected.Clear(); profile = "Custom"; Navigate(page); })), ("Analyze selected", (Action)(() => Analyze(selected))) })
+        foreach (var (label, act) in new[] { ("Select all", (Action)(() => { foreach (var m in Engine.Modules) selected.Add(m.Id); profile = "Custom"; Navigate(page); })), ("Clear selection", () => { selected.Clear(); profile = "Custom"; Navigate(page); }), ("Analyze selected", () => Analyze(selected)) })
         {
             var b = B(label, act);
             b.FontSize = 10;
@@ -52,7 +52,7 @@ public sealed partial class MainWindow : Window
             b.Margin = new Thickness(0, 0, 7, 0);
             actions.Children.Add(b);
         }
-        var selectionTools = new Expander { Header = "Selection tools", Content = actions, FontSize = 10, Foreground = (Brush)Brush("#91A5B1") };
+        var selectionTools = new Expander { Header = "Selection tools", Content = actions, FontSize = 10, Foreground = Brush("#91A5B1") };
         search.TextChanged += (_, _) => { optimizerSearch = search.Text; FilterOriginalCards(); };
         BuildOriginalCards();
         body.Children.Add(PremiumSurface(selectionTools, 15));
@@ -69,8 +69,8 @@ public sealed partial class MainWindow : Window
         button.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch;
         button.VerticalContentAlignment = System.Windows.VerticalAlignment.Top;
         bool active = profile == name;
-        button.Background = (Brush)Brush(active ? "#480C1C" : "#101E28");
-        button.BorderBrush = (Brush)Brush(active ? "#FF2448" : "#3A5260");
+        button.Background = Brush(active ? "#480C1C" : "#101E28");
+        button.BorderBrush = Brush(active ? "#FF2448" : "#3A5260");
         button.BorderThickness = new Thickness(active ? 2 : 1);
         var grid = new Grid();
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(58) });

@@ -117,7 +117,7 @@ public sealed partial class MainWindow : Window {
             // Each card takes its column from the number of children already in the grid, so the
             // cards fill columns 0 to 3 in array order. Only the last card, frame-ms, has no right
             // gap.
-            var outer = DashboardPanel(card, new Thickness(16,14,16,12)); outer.Background = new LinearGradientBrush(Brush(id=="fps" ? "#231D29" : "#191C24").Color, Brush("#13161C").Color, 45); outer.BorderBrush = Brush(id=="fps" ? "#493140" : "#2B303B"); outer.Margin = new Thickness(0,0,id!="frame-ms" ? 10 : 0,12); Grid.SetColumn(outer,(int)grid.Children.Count); grid.Children.Add(outer);
+            var outer = DashboardPanel(card, new Thickness(16,14,16,12)); outer.Background = new LinearGradientBrush(Brush(id=="fps" ? "#231D29" : "#191C24").Color, Brush("#13161C").Color, 45); outer.BorderBrush = Brush(id=="fps" ? "#493140" : "#2B303B"); outer.Margin = new Thickness(0,0,id!="frame-ms" ? 10 : 0,12); Grid.SetColumn(outer,grid.Children.Count); grid.Children.Add(outer);
         }
         body.Children.Add(grid);
     }

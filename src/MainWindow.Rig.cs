@@ -110,7 +110,7 @@ public sealed partial class MainWindow
             foreach(var line in RigLines(cpu).Skip(1)){foreach(var part in RigParts(line)){if(part.StartsWith("Physical cores:",System.StringComparison.Ordinal)||part.StartsWith("Logical threads:",System.StringComparison.Ordinal))continue;if(part.StartsWith("Virtualization extensions:",System.StringComparison.Ordinal))virtualization.Add(part);else RigLabeled(processor,part,false);}}
             if(virtualization.Count>0)RigExpander(processor,"Virtualization details",virtualization);}
         var memory=RigSectionFor(0,"Memory modules","ram","Memory modules","Memory slots");
-        ((System.Windows.UIElement)memory.Children[0]).SetValue(System.Windows.FrameworkElement.MarginProperty,new System.Windows.Thickness(0,0,0,2));
+        memory.Children[0].SetValue(System.Windows.FrameworkElement.MarginProperty,new System.Windows.Thickness(0,0,0,2));
         var memoryLines=Rig("Memory modules"); string total=RigMemoryTotal(memoryLines); var slots=Rig("Memory slots").Select(x=>RigValue(x,"Slots exposed by firmware")).FirstOrDefault(x=>x!=null);
         // The module lines count as exact only when the first one is not an Unavailable or Unknown
         // notice. In that case the slot count is the number of lines. Otherwise each line is shown

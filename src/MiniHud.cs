@@ -56,7 +56,7 @@ public sealed class MiniHud:Window
       var hwnd=new WindowInteropHelper(this).Handle;
       // As GameFpsHud: 0x08000000 stops the panel taking focus and 0x80 keeps it out of the task
       // switcher.
-      long value=(long)GetWindowLongPtr(hwnd,-20);
+      long value=GetWindowLongPtr(hwnd,-20);
       SetWindowLongPtr(hwnd,-20,new IntPtr(value|0x08000000L|0x00000080L));
     };
   }
