@@ -119,7 +119,7 @@ public sealed class GameFpsHud:Window
           // A DPI of 0 means the query failed, so 96 (scale 1.0) is used; at 144 DPI the box
           // becomes 195x78.
           double scale=(dpi==0?96u:dpi)/96.0;
-          width=(int)Math.Round(130*scale);height=(int)Math.Round(52*scale);
+          width=(int)Math.Round(OverlayWidth*scale);height=(int)Math.Round(OverlayHeight*scale);
           var p2=Position(point.X,point.Y,point.X+rect.Right,point.Y+rect.Bottom,width,height);
           defaultLeft=p2.Left;defaultTop=p2.Top;
         }
