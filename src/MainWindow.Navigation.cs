@@ -126,7 +126,7 @@ public sealed partial class MainWindow:Window
  /// <summary>
  /// Dialogs are owned by this window and centred on it, so they close and minimise with it.
  /// </summary>
- Window Dialog(string name){var w=new Window{Title=name,Owner=this,Width=760,Height=540,WindowStartupLocation=WindowStartupLocation.CenterOwner,Background=Brush("#111115"),Foreground=Brush("#ECECEF")};return w;}
+ Window Dialog(string name){return new Window{Title=name,Owner=this,Width=760,Height=540,WindowStartupLocation=WindowStartupLocation.CenterOwner,Background=Brush("#111115"),Foreground=Brush("#ECECEF")};}
  /// <summary>
  /// Returns true only when Confirm is pressed; Cancel or closing the window returns false.
  /// </summary>

@@ -9,8 +9,7 @@ public sealed partial class MainWindow
     {
         if (brand == "AMD")
         {
-            var amd=new System.Windows.Shapes.Rectangle { Width=width, Height=height, Fill=RigReferencePicture(new System.Windows.Rect(253,260,90,98)), IsHitTestVisible=false };
-            return amd;
+            return new System.Windows.Shapes.Rectangle { Width=width, Height=height, Fill=RigReferencePicture(new System.Windows.Rect(253,260,90,98)), IsHitTestVisible=false };
         }
         if (brand == "Intel")
         {
