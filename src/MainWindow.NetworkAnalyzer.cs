@@ -146,7 +146,7 @@ public sealed partial class MainWindow
         row.SizeChanged += (_, _) => { var narrow = row.ActualWidth > 0 && row.ActualWidth < 660d; if (narrow) { Grid.SetColumn(actions, 0); Grid.SetRow(actions, 1); } else { Grid.SetColumn(actions, 1); Grid.SetRow(actions, 0); } };
         var result = T("Ready · eight probes per destination", 11, "#91A3AF"); result.Margin = new(0d, 5d, 0d, 7d); control.Children.Add(result);
         Button start = null!; start = B("Test connection quality", () => _ = networkDiagnostic(input, result, start));
-        Accent(start); start.Margin = new(0d); actions.Children.Add(start); var cancel = B("Cancel network test", () => networkProbe?.Cancel()); cancel.Margin = new(8d, 0d, 0d, 0d); actions.Children.Add(cancel);
+        Accent(start); start.Margin = new(0d); actions.Children.Add(start); networkQuality = (result, start); var cancel = B("Cancel network test", () => networkProbe?.Cancel()); cancel.Margin = new(8d, 0d, 0d, 0d); actions.Children.Add(cancel);
         var controls = Row(control); controls.Children.Add(B("Export probe log", ExportNetwork)); controls.Children.Add(B("DNS Optimizer", () => { networkTab = "DNS Optimizer"; Navigate(page); }));
         control.Children.Add(T("ICMP is a diagnostic observation. No-reply can mean filtering and does not prove PUBG packet loss.", 10, "#8096A3"));
     }
@@ -160,8 +160,9 @@ public sealed partial class MainWindow
         if (networkProbe != null) { Say("A connection test is already running."); return; }
         using var cancel = new CancellationTokenSource(); networkProbe = cancel;
         // The button stays disabled until the finally block, so test runs cannot overlap. Any
-        // live monitoring is stopped first.
-        start.IsEnabled = false; analyzerCancel?.Cancel(); result.Text = "Testing…";
+        // live monitoring is stopped first; its finally rebuilds the page, so once it has ended
+        // the test goes on with the rebuilt page's result line and button.
+        start.IsEnabled = false; if (analyzerCancel != null) { analyzerCancel.Cancel(); while (analyzerCancel != null) await Task.Delay(100); (result, start) = networkQuality ?? (result, start); start.IsEnabled = false; } result.Text = "Testing…";
         // An empty box falls back to the analyzer's custom endpoint and probes it alone.
         // Otherwise the typed endpoint comes first, followed by up to two IPv4 gateways, with
         // duplicates removed ignoring case. A rejected endpoint throws ArgumentException,

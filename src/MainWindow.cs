@@ -54,6 +54,8 @@ public sealed partial class MainWindow : Window {
     private TextBlock? networkEmulatorStatus;
     DateTime networkStatusReadAt;
     private System.Threading.CancellationTokenSource? networkProbe;
+    /// <summary>The result line and button of the latest connection quality surface.</summary>
+    (TextBlock, Button)? networkQuality;
     private DateTime? dnsMeasuredAt;
     System.Threading.CancellationTokenSource? analyzerCancel, dnsCancel;
     private TextBlock? networkSummary, networkDetails, networkStatistics, networkLegend;
